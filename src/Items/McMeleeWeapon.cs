@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using GameNetcodeStuff;
-using MineCompany.Enchanting;
 using MineCompany.World;
 using MineCompany.Effects;
 using Unity.Netcode;

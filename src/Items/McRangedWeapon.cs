@@ -263,6 +263,16 @@ namespace MineCompany.Items
             }
         }
 
+        // The server relays the shot; the other screens get arrows that only show.
+        [ServerRpc]
+        void ShootServerRpc(Vector3 origin, Vector3[] velocities, ShotFlags flags) => ShootClientRpc(origin, velocities, flags);
+
+        [ClientRpc]
+        void ShootClientRpc(Vector3 origin, Vector3[] velocities, ShotFlags flags)
+        {
+            if (!IsOwner) SpawnArrows(origin, velocities, flags, false); // the shooter already has the real ones
+        }
+
         struct ShotFlags : INetworkSerializable
         {
             public bool Crit;

@@ -249,7 +249,7 @@ public class McPillager : McMob
     }
 
     // The captain drops an ominous bottle; a pillager killed by a player may drop a crossbow.
-    protected override IEnumerable<(string Item, int Stack)> RollDrops(bool byPlayer)
+    protected override IEnumerable<(string item, int count)> RollDrops(bool byPlayer)
     {
         foreach (var drop in base.RollDrops(byPlayer)) yield return drop;
         if (_captain.Value) yield return ("ominous_bottle", 1);

@@ -15,7 +15,7 @@ namespace MineCompany.Mobs
 
         protected override void Pose()
         {
-            SetRot("head", HeadPitch * Mathf.Deg2Rad, HeadYaw * Mathf.Deg2Rad);
+            SetRot("head", HeadPitch * Mathf.Deg2Rad, HeadYaw * Mathf.Deg2Rad, 0);
 
             var animPos = WalkPos * 0.6662f;
             var speed = WalkSpeed;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using MineCompany.Battle;
 using UnityEngine;
 using UnityEngine.AI;
 using Random = UnityEngine.Random;

@@ -87,6 +87,45 @@ public partial class McFishingRod : McItemBase
             RefOf(enemy is not null ? enemy.NetworkObject : item is not null ? item.NetworkObject : null), at);
     }
 
+    [ServerRpc]
+    private void CatchServerRpc(HookKind kind, int playerId, NetworkObjectReference target, Vector3 at)
+    {
+        if (!InReach(at)) return;
+        CatchClientRpc(kind, playerId, target, at);
+    }
+
+    [ClientRpc]
+    private void CatchClientRpc(HookKind kind, int playerId, NetworkObjectReference target, Vector3 at)
+    {
+        if (IsOwner || _hook is null) return; // the owner's screen predicted the catch
+        Resolve(kind, playerId, target, out PlayerControllerB? player, out EnemyAI? enemy, out GrabbableObject? item);
+        _hook.Catch(kind, player, enemy, item, at);
+    }
+
+    [ServerRpc]
+    private void ReelServerRpc(HookKind kind, int playerId, NetworkObjectReference target, Vector3 standAt)
+    {
+        Resolve(kind, playerId, target, out PlayerControllerB? player, out EnemyAI? enemy, out GrabbableObject? item);
+        Component? hooked = player != null ? player : enemy != null ? enemy : item;
+        if (!InReach(kind == HookKind.None ? transform.position : standAt) || hooked != null && !InReach(hooked.transform.position)) return;
+        ReelClientRpc(kind, playerId, target, standAt);
+    }
+
+    /// Each hookee is pulled where it is driven: a player on its own screen, an enemy where its AI runs, an item on the server.
+    [ClientRpc]
+    private void ReelClientRpc(HookKind kind, int playerId, NetworkObjectReference target, Vector3 standAt)
+    {
+        if (!IsOwner) RemoveHook();
+        Resolve(kind, playerId, target, out PlayerControllerB? player, out EnemyAI? enemy, out GrabbableObject? item);
+        if (player != null && player == GameNetworkManager.Instance.localPlayerController) player.StartCoroutine(PullPlayer(player, standAt));
+        if (enemy != null && enemy.IsOwner) enemy.StartCoroutine(PullEnemy(enemy, standAt));
+        if (item != null && IsServer && playerHeldBy != null) item.StartCoroutine(PullItem(item, standAt, playerHeldBy));
+    }
+
+    /// Sent by the one holding this rod, with a point the line can reach.
+    private bool InReach(Vector3 at) => playerHeldBy != null && playerHeldBy.currentlyHeldObjectServer == this
+        && Combat.IsFinite(at) && Vector3.Distance(at, playerHeldBy.transform.position) <= 32 * Block;
+
     private static NetworkObjectReference RefOf(NetworkObject? obj) => obj is not null ? new NetworkObjectReference(obj) : default;
 
     private static void Resolve(HookKind kind, int playerId, NetworkObjectReference target, out PlayerControllerB? player, out EnemyAI? enemy, out GrabbableObject? item)

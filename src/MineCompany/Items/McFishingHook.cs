@@ -15,7 +15,7 @@ internal class McFishingHook : MonoBehaviour
 {
     internal const float MaxRangeBlocks = 32f;
     private const int StructureMask = 1084754248;
-    private static readonly Vector3 RodTip = new(6.5f, 6.5f, 0f) * 0.04f;
+    private static readonly Vector3 RodTip = new Vector3(6.5f, 6.5f, 0f) * 0.04f;
     private McFishingRod _rod;
     private bool _real;
     private Vector3 _velocity;

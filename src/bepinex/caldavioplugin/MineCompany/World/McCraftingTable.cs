@@ -50,7 +50,7 @@ namespace MineCompany.World
 
         internal bool CanCraft(McRecipe r)
         {
-            return r.Cost.All(c => Count(c.Id) >= c.Amount);
+            return r.Cost.All(c => Count(c.Id) >= c.Count);
         }
 
         public override void OnNetworkSpawn()

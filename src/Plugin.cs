@@ -1,0 +1,32 @@
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+
+namespace MineCompany;
+
+/// <summary>
+/// What BepInEx starts: everything else is started by the game through the patches.
+/// </summary>
+[BepInPlugin("sollavel.minecompany", "MineCompany", "1.0.0")]
+public class McPlugin : BaseUnityPlugin
+{
+    private void Awake()
+    {
+        MineCompany.Logger.Source = Logger;
+        McConfig.Bind(Config);
+        McAssets.Init(System.IO.Path.GetDirectoryName(Info.Location));
+        new Harmony(Info.Metadata.GUID).PatchAll(typeof(McPlugin).Assembly);
+        McContent.RegisterAll();
+        McAssets.Preload(McContent.SoundsToPreload());
+    }
+}
+
+/// <summary>The plug-in's log, for the classes that aren't the plug-in.</summary>
+internal static class Logger
+{
+    internal static ManualLogSource Source;
+
+    internal static void LogInfo(string message) => Source?.LogInfo(message);
+    internal static void LogWarning(string message) => Source?.LogWarning(message);
+    internal static void LogError(string message) => Source?.LogError(message);
+}

@@ -1,0 +1,88 @@
+// Stand-in for Lethal Company (the game's own classes): the HUD - control tips, item slot icons, health.
+using System.Runtime.CompilerServices;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance;
+
+    public GameObject HUDContainer;
+    public TextMeshProUGUI[] controlTipLines = new TextMeshProUGUI[0];
+    public Image[] itemSlotIcons = new Image[0];
+    public Image[] itemSlotIconFrames = new Image[0];
+    public Image itemOnlySlotIcon;
+    public Image holdingTwoHandedItem;
+    public RawImage playerScreenTexture;
+    public TextMeshProUGUI healthCounter;
+    // How cracked the helmet visor is: 0 none, 1 cracked, 2 badly cracked.
+    public int visorCracks;
+
+    private static readonly Color SlotFrame = new(0.9f, 0.4f, 0.1f, 0.5f);
+    private static readonly Color SelectedSlotFrame = new(0.9f, 0.4f, 0.1f, 1f);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start()
+    {
+        ClearControlTips();
+        HighlightSlot(0);
+    }
+
+    public override void OnDestroy()
+    {
+        if (Instance == this) Instance = null;
+        base.OnDestroy();
+    }
+
+    public void ChangeControlTip(int toolTipNumber, string changeTo, bool clearAllOther = false)
+    {
+        if (clearAllOther) ClearControlTips();
+        if (toolTipNumber >= 0 && toolTipNumber < controlTipLines.Length && controlTipLines[toolTipNumber] != null)
+            controlTipLines[toolTipNumber].text = changeTo;
+    }
+
+    // With an item in hand the first line tells how to drop it and the given lines follow.
+    public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null)
+    {
+        ClearControlTips();
+        int first = 0;
+        if (holdingItem && itemProperties != null && controlTipLines.Length > 0)
+        {
+            controlTipLines[0].text = $"Drop {itemProperties.itemName} : [G]";
+            first = 1;
+        }
+        if (allLines == null) return;
+        for (int i = 0; i < allLines.Length && i + first < controlTipLines.Length; i++)
+            controlTipLines[i + first].text = allLines[i];
+    }
+
+    public void ClearControlTips()
+    {
+        foreach (var line in controlTipLines)
+            if (line != null) line.text = "";
+    }
+
+    public void UpdateHealthUI(int health, bool hideHealthNumber = false)
+    {
+        if (healthCounter != null) healthCounter.text = hideHealthNumber ? "" : health.ToString();
+    }
+
+    public void SetCracksOnVisor(float health)
+    {
+        visorCracks = health >= 45 ? 0 : health >= 20 ? 1 : 2;
+    }
+
+    internal void HighlightSlot(int slot)
+    {
+        for (int i = 0; i < itemSlotIconFrames.Length; i++)
+            if (itemSlotIconFrames[i] != null) itemSlotIconFrames[i].color = i == slot ? SelectedSlotFrame : SlotFrame;
+    }
+}

@@ -1,0 +1,106 @@
+// Stand-in for Lethal Company (the game's own classes): interact triggers, entrances and the level's fixtures.
+using System;
+using System.Linq;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Events;
+
+[Serializable]
+public class InteractEvent : UnityEvent<PlayerControllerB>
+{
+}
+
+[Serializable]
+public class InteractEventFloat : UnityEvent<float>
+{
+}
+
+public class InteractTrigger : NetworkBehaviour
+{
+    public Sprite hoverIcon;
+    public string hoverTip = "Interact";
+    public Sprite disabledHoverIcon;
+    public string disabledHoverTip = "";
+    public string holdTip = "";
+    public bool interactable = true;
+    public bool oneHandedItemAllowed = true;
+    public bool twoHandedItemAllowed;
+    public bool holdInteraction;
+    public float timeToHold = 0.5f;
+    public bool interactCooldown = true;
+    public float cooldownTime = 1f;
+    public float currentCooldownValue;
+    public bool triggerOnce;
+    public bool hasTriggered;
+    public bool disableTriggerMesh = true;
+    public InteractEvent onInteract = new();
+    public InteractEvent onInteractEarly = new();
+    public InteractEvent onStopInteract = new();
+    public InteractEvent onCancelAnimation = new();
+    public InteractEvent onInteractEarlyOtherClients = new();
+    public InteractEventFloat holdingInteractEvent = new();
+
+    private void Update()
+    {
+        if (currentCooldownValue > 0f) currentCooldownValue -= Time.deltaTime;
+    }
+
+    // The player pressed interact on this trigger (and held it for holdInteraction ones).
+    public void Interact(Transform playerTransform)
+    {
+        if (triggerOnce && hasTriggered) return;
+        if (!interactable || playerTransform == null) return;
+        var player = playerTransform.GetComponent<PlayerControllerB>();
+        if (player == null || player.isPlayerDead) return;
+        if (interactCooldown)
+        {
+            if (currentCooldownValue > 0f) return;
+            currentCooldownValue = cooldownTime;
+        }
+        hasTriggered = true;
+        onInteract.Invoke(player);
+    }
+}
+
+public class EntranceTeleport : NetworkBehaviour
+{
+    public bool isEntranceToBuilding;
+    public Transform entrancePoint;
+    public int entranceId;
+    public Transform exitPoint;
+
+    public bool FindExitPoint()
+    {
+        var other = FindObjectsOfType<EntranceTeleport>()
+            .FirstOrDefault(e => e != this && e.entranceId == entranceId && e.isEntranceToBuilding != isEntranceToBuilding);
+        exitPoint = other != null ? (other.entrancePoint != null ? other.entrancePoint : other.transform) : null;
+        return exitPoint != null;
+    }
+
+    // Walks the local player through to the matching entrance on the other side.
+    public void TeleportPlayer()
+    {
+        var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player == null || (exitPoint == null && !FindExitPoint())) return;
+        player.TeleportPlayer(exitPoint.position);
+        player.isInsideFactory = isEntranceToBuilding;
+        foreach (var item in player.ItemSlots.Append(player.ItemOnlySlot))
+            if (item != null) item.isInFactory = isEntranceToBuilding;
+    }
+}
+
+public class DoorLock : NetworkBehaviour
+{
+    public bool isLocked;
+}
+
+public class AnimatedObjectTrigger : NetworkBehaviour
+{
+    public bool boolValue;
+}
+
+public class TerminalAccessibleObject : NetworkBehaviour
+{
+    public string objectCode = "";
+}

@@ -1,0 +1,404 @@
+// Stand-in for the Unity engine (UnityEngine): Mathf, Random, AnimationCurve/Keyframe.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public static class Mathf
+    {
+        public const float PI = (float)Math.PI;
+        public const float Infinity = float.PositiveInfinity;
+        public const float NegativeInfinity = float.NegativeInfinity;
+        public const float Deg2Rad = PI * 2f / 360f;
+        public const float Rad2Deg = 1f / Deg2Rad;
+        public static readonly float Epsilon = float.Epsilon;
+
+        public static float Sin(float f) => (float)Math.Sin(f);
+        public static float Cos(float f) => (float)Math.Cos(f);
+        public static float Tan(float f) => (float)Math.Tan(f);
+        public static float Asin(float f) => (float)Math.Asin(f);
+        public static float Acos(float f) => (float)Math.Acos(f);
+        public static float Atan(float f) => (float)Math.Atan(f);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static float Abs(float f) => Math.Abs(f);
+        public static int Abs(int v) => Math.Abs(v);
+        public static float Min(float a, float b) => a < b ? a : b;
+        public static float Min(params float[] values) => values.Length == 0 ? 0f : values.Min();
+        public static int Min(int a, int b) => a < b ? a : b;
+        public static int Min(params int[] values) => values.Length == 0 ? 0 : values.Min();
+        public static float Max(float a, float b) => a > b ? a : b;
+        public static float Max(params float[] values) => values.Length == 0 ? 0f : values.Max();
+        public static int Max(int a, int b) => a > b ? a : b;
+        public static int Max(params int[] values) => values.Length == 0 ? 0 : values.Max();
+        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+        public static float Exp(float power) => (float)Math.Exp(power);
+        public static float Log(float f, float p) => (float)Math.Log(f, p);
+        public static float Log(float f) => (float)Math.Log(f);
+        public static float Log10(float f) => (float)Math.Log10(f);
+        public static float Ceil(float f) => (float)Math.Ceiling(f);
+        public static float Floor(float f) => (float)Math.Floor(f);
+        public static float Round(float f) => (float)Math.Round(f);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static int RoundToInt(float f) => (int)Math.Round(f);
+        public static float Sign(float f) => f >= 0f ? 1f : -1f;
+
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+        public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
+
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+
+        public static float LerpAngle(float a, float b, float t)
+        {
+            float delta = Repeat(b - a, 360f);
+            if (delta > 180f) delta -= 360f;
+            return a + delta * Clamp01(t);
+        }
+
+        public static float MoveTowards(float current, float target, float maxDelta) =>
+            Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+
+        public static float MoveTowardsAngle(float current, float target, float maxDelta)
+        {
+            float delta = DeltaAngle(current, target);
+            if (-maxDelta < delta && delta < maxDelta) return target;
+            return MoveTowards(current, current + delta, maxDelta);
+        }
+
+        public static float SmoothStep(float from, float to, float t)
+        {
+            t = Clamp01(t);
+            t = -2f * t * t * t + 3f * t * t;
+            return to * t + from * (1f - t);
+        }
+
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
+
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
+
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
+        {
+            smoothTime = Max(0.0001f, smoothTime);
+            float omega = 2f / smoothTime;
+            float x = omega * deltaTime;
+            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            float change = current - target;
+            float originalTo = target;
+            float maxChange = maxSpeed * smoothTime;
+            change = Clamp(change, -maxChange, maxChange);
+            target = current - change;
+            float temp = (currentVelocity + omega * change) * deltaTime;
+            currentVelocity = (currentVelocity - omega * temp) * exp;
+            float output = target + (change + temp) * exp;
+            if (originalTo - current > 0f == output > originalTo)
+            {
+                output = originalTo;
+                currentVelocity = (output - originalTo) / deltaTime;
+            }
+            return output;
+        }
+
+        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed = Infinity) =>
+            SmoothDamp(current, current + DeltaAngle(current, target), ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
+
+        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
+
+        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        public static float PingPong(float t, float length)
+        {
+            t = Repeat(t, length * 2f);
+            return length - Math.Abs(t - length);
+        }
+
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = Repeat(target - current, 360f);
+            if (delta > 180f) delta -= 360f;
+            return delta;
+        }
+
+        public static float Gamma(float value, float absmax, float gamma)
+        {
+            bool negative = value < 0f;
+            float abs = Math.Abs(value);
+            if (abs > absmax) return negative ? -abs : abs;
+            float r = Pow(abs / absmax, gamma) * absmax;
+            return negative ? -r : r;
+        }
+
+        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
+
+        public static int NextPowerOfTwo(int value)
+        {
+            int p = 1;
+            while (p < value) p <<= 1;
+            return p;
+        }
+
+        public static int ClosestPowerOfTwo(int value)
+        {
+            int next = NextPowerOfTwo(value), prev = next >> 1;
+            return value - prev < next - value ? Math.Max(1, prev) : next;
+        }
+
+        public static float GammaToLinearSpace(float value) =>
+            value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
+
+        public static float LinearToGammaSpace(float value) =>
+            value <= 0.0031308f ? value * 12.92f : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
+
+        // Classic Perlin noise in [0, 1].
+        static readonly int[] Perm = BuildPerm();
+
+        static int[] BuildPerm()
+        {
+            var rng = new System.Random(1337);
+            var p = Enumerable.Range(0, 256).OrderBy(_ => rng.Next()).ToArray();
+            return p.Concat(p).ToArray();
+        }
+
+        public static float PerlinNoise(float x, float y)
+        {
+            int xi = FloorToInt(x) & 255, yi = FloorToInt(y) & 255;
+            float xf = x - Floor(x), yf = y - Floor(y);
+            float u = Fade(xf), v = Fade(yf);
+            int aa = Perm[Perm[xi] + yi], ab = Perm[Perm[xi] + yi + 1], ba = Perm[Perm[xi + 1] + yi], bb = Perm[Perm[xi + 1] + yi + 1];
+            float x1 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1, yf), u);
+            float x2 = LerpUnclamped(Grad(ab, xf, yf - 1), Grad(bb, xf - 1, yf - 1), u);
+            return Clamp01((LerpUnclamped(x1, x2, v) + 1f) * 0.5f);
+        }
+
+        static float Fade(float t) => t * t * t * (t * (t * 6 - 15) + 10);
+
+        static float Grad(int hash, float x, float y) => (hash & 3) switch
+        {
+            0 => x + y,
+            1 => -x + y,
+            2 => x - y,
+            _ => -x - y
+        };
+    }
+
+    public static class Random
+    {
+        // Xorshift128 like the engine's generator.
+        static uint _x, _y, _z, _w;
+
+        static Random() => InitState(Environment.TickCount);
+
+        public struct State
+        {
+            internal uint x, y, z, w;
+        }
+
+        public static State state
+        {
+            get => new() { x = _x, y = _y, z = _z, w = _w };
+            set { _x = value.x; _y = value.y; _z = value.z; _w = value.w; }
+        }
+
+        public static void InitState(int seed)
+        {
+            _x = (uint)seed;
+            _y = _x * 1812433253u + 1u;
+            _z = _y * 1812433253u + 1u;
+            _w = _z * 1812433253u + 1u;
+        }
+
+        static uint Next()
+        {
+            uint t = _x ^ (_x << 11);
+            _x = _y; _y = _z; _z = _w;
+            return _w = _w ^ (_w >> 19) ^ t ^ (t >> 8);
+        }
+
+        static float NextFloat01() => (Next() & 0x7FFFFF) / 8388607f;
+
+        public static float value => NextFloat01();
+
+        public static float Range(float minInclusive, float maxInclusive) => Mathf.LerpUnclamped(minInclusive, maxInclusive, NextFloat01());
+
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (minInclusive == maxExclusive) return minInclusive;
+            if (maxExclusive < minInclusive) return maxExclusive + 1 + (int)(Next() % (uint)(minInclusive - maxExclusive));
+            return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
+        }
+
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                Vector3 v;
+                do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
+                while (v.sqrMagnitude > 1f);
+                return v;
+            }
+        }
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                Vector2 v;
+                do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
+                while (v.sqrMagnitude > 1f);
+                return v;
+            }
+        }
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                Vector3 v;
+                do v = insideUnitSphere;
+                while (v.sqrMagnitude < 1e-6f);
+                return v.normalized;
+            }
+        }
+
+        public static Quaternion rotation => rotationUniform;
+
+        public static Quaternion rotationUniform
+        {
+            get
+            {
+                float u1 = value, u2 = value * Mathf.PI * 2f, u3 = value * Mathf.PI * 2f;
+                float a = Mathf.Sqrt(1f - u1), b = Mathf.Sqrt(u1);
+                return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
+            }
+        }
+
+        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
+        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
+        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin = 0f, float valueMax = 1f,
+            float alphaMin = 1f, float alphaMax = 1f)
+        {
+            var c = Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax), true);
+            c.a = Range(alphaMin, alphaMax);
+            return c;
+        }
+    }
+
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+    public enum WeightedMode { None, In, Out, Both }
+
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public WeightedMode weightedMode;
+        public int tangentMode;
+
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
+            inWeight = outWeight = 1f / 3f;
+            weightedMode = WeightedMode.None;
+            tangentMode = 0;
+        }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight) : this(time, value, inTangent, outTangent)
+        {
+            this.inWeight = inWeight; this.outWeight = outWeight;
+        }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        readonly List<Keyframe> _keys = new();
+
+        public AnimationCurve() { }
+        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
+
+        public Keyframe[] keys
+        {
+            get => _keys.ToArray();
+            set { _keys.Clear(); _keys.AddRange(value ?? Array.Empty<Keyframe>()); _keys.Sort((a, b) => a.time.CompareTo(b.time)); }
+        }
+
+        public int length => _keys.Count;
+        public Keyframe this[int index] => _keys[index];
+        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
+        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
+
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+
+        public int AddKey(Keyframe key)
+        {
+            if (_keys.Any(k => k.time == key.time)) return -1;
+            _keys.Add(key);
+            _keys.Sort((a, b) => a.time.CompareTo(b.time));
+            return _keys.IndexOf(key);
+        }
+
+        public int MoveKey(int index, Keyframe key)
+        {
+            _keys.RemoveAt(index);
+            return AddKey(key);
+        }
+
+        public void RemoveKey(int index) => _keys.RemoveAt(index);
+        public void ClearKeys() => _keys.Clear();
+
+        public float Evaluate(float time)
+        {
+            if (_keys.Count == 0) return 0f;
+            var first = _keys[0];
+            var last = _keys[^1];
+            if (_keys.Count == 1) return first.value;
+            float span = last.time - first.time;
+            if (time < first.time)
+                time = preWrapMode switch
+                {
+                    WrapMode.Loop => first.time + Mathf.Repeat(time - first.time, span),
+                    WrapMode.PingPong => first.time + Mathf.PingPong(time - first.time, span),
+                    _ => first.time
+                };
+            else if (time > last.time)
+                time = postWrapMode switch
+                {
+                    WrapMode.Loop => first.time + Mathf.Repeat(time - first.time, span),
+                    WrapMode.PingPong => first.time + Mathf.PingPong(time - first.time, span),
+                    _ => last.time
+                };
+            int i = 0;
+            while (i < _keys.Count - 2 && time >= _keys[i + 1].time) i++;
+            var k0 = _keys[i];
+            var k1 = _keys[i + 1];
+            float dt = k1.time - k0.time;
+            if (dt <= 0f) return k1.value;
+            if (float.IsInfinity(k0.outTangent) || float.IsInfinity(k1.inTangent)) return time >= k1.time ? k1.value : k0.value;
+            // Cubic Hermite with the keys' tangents.
+            float t = (time - k0.time) / dt;
+            float t2 = t * t, t3 = t2 * t;
+            float h00 = 2 * t3 - 3 * t2 + 1, h10 = t3 - 2 * t2 + t, h01 = -2 * t3 + 3 * t2, h11 = t3 - t2;
+            return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
+        }
+
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
+            float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
+        }
+
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
+        }
+    }
+}

@@ -1,0 +1,307 @@
+// Stand-in for the Unity engine (UnityEngine): Transform hierarchy and RectTransform.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform _parent;
+        internal readonly List<Transform> _children = new();
+        internal Vector3 _localPosition;
+        internal Quaternion _localRotation = Quaternion.identity;
+        internal Vector3 _localScale = Vector3.one;
+
+        internal Transform() { }
+
+        public bool hasChanged { get; set; }
+
+        public Transform parent
+        {
+            get => _parent;
+            set => SetParent(value, true);
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == _parent) return;
+            for (var t = p; t is not null; t = t._parent)
+                if (t == this) { Debug.LogError("SetParent would make a cycle"); return; }
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            _parent?._children.Remove(this);
+            _parent = p;
+            p?._children.Add(this);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                var ps = p is null ? Vector3.one : p.lossyScale;
+                _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            hasChanged = true;
+            EngineDriver.RefreshTree(_gameObject);
+        }
+
+        static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Transform root
+        {
+            get
+            {
+                var t = this;
+                while (t._parent is not null) t = t._parent;
+                return t;
+            }
+        }
+
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
+        public int GetSiblingIndex() => _parent is null ? 0 : _parent._children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent is null) return;
+            _parent._children.Remove(this);
+            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void DetachChildren()
+        {
+            foreach (var ch in _children.ToList()) ch.SetParent(null);
+        }
+
+        // "a/b/c" walks direct children by name.
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                t = part == ".." ? t._parent : t._children.FirstOrDefault(c => c._gameObject._name == part);
+                if (t is null) return null;
+            }
+            return t;
+        }
+
+        public Transform FindChild(string n) => Find(n);
+
+        public bool IsChildOf(Transform p)
+        {
+            for (var t = this; t is not null; t = t._parent)
+                if (t == p) return true;
+            return false;
+        }
+
+        public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
+
+        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
+        public Quaternion localRotation { get => _localRotation; set { _localRotation = value.Normalized(); hasChanged = true; } }
+        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
+
+        public Vector3 position
+        {
+            get => _parent is null ? _localPosition : _parent.TransformPoint(_localPosition);
+            set => localPosition = _parent is null ? value : _parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => _parent is null ? _localRotation : _parent.rotation * _localRotation;
+            set => localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+
+        public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
+        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
+        public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = _localPosition; r = _localRotation; }
+
+        Matrix4x4 LocalMatrix => Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
+        public Matrix4x4 localToWorldMatrix => _parent is null ? LocalMatrix : _parent.localToWorldMatrix * LocalMatrix;
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            var v = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
+            return _parent is null ? v : _parent.TransformPoint(v);
+        }
+
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var v = _parent is null ? p : _parent.InverseTransformPoint(p);
+            return InvScale(Quaternion.Inverse(_localRotation) * (v - _localPosition));
+        }
+
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+
+        Vector3 InvScale(Vector3 v) => new(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
+
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
+
+        public Vector3 TransformVector(Vector3 v)
+        {
+            var r = _localRotation * Vector3.Scale(_localScale, v);
+            return _parent is null ? r : _parent.TransformVector(r);
+        }
+
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            var r = _parent is null ? v : _parent.InverseTransformVector(v);
+            return InvScale(Quaternion.Inverse(_localRotation) * r);
+        }
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+        public void Translate(Vector3 translation, Space relativeTo) =>
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
+        public void Translate(Vector3 translation, Transform relativeTo) =>
+            position += relativeTo is null ? translation : relativeTo.TransformDirection(translation);
+
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        {
+            var q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = _localRotation * q;
+            else rotation = rotation * (Quaternion.Inverse(rotation) * q * rotation);
+        }
+
+        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        {
+            if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var dir = worldPosition - position;
+            if (dir.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(dir, worldUp);
+        }
+    }
+
+    public sealed class RectTransform : Transform
+    {
+        public enum Axis { Horizontal, Vertical }
+        public enum Edge { Left, Right, Top, Bottom }
+
+        Vector2 _anchorMin = new(0.5f, 0.5f), _anchorMax = new(0.5f, 0.5f), _pivot = new(0.5f, 0.5f);
+        Vector2 _anchoredPosition, _sizeDelta = new(100, 100);
+
+        public Vector2 anchorMin { get => _anchorMin; set { _anchorMin = value; SyncLocal(); } }
+        public Vector2 anchorMax { get => _anchorMax; set { _anchorMax = value; SyncLocal(); } }
+        public Vector2 pivot { get => _pivot; set { _pivot = value; SyncLocal(); } }
+        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 anchoredPosition { get => _anchoredPosition; set { _anchoredPosition = value; SyncLocal(); } }
+
+        public Vector3 anchoredPosition3D
+        {
+            get => new(_anchoredPosition.x, _anchoredPosition.y, _localPosition.z);
+            set { _localPosition.z = value.z; anchoredPosition = value; }
+        }
+
+        // The pivot's place relative to the parent's pivot, from the anchors (as Unity lays it out).
+        void SyncLocal()
+        {
+            var reference = Vector2.zero;
+            if (_parent is RectTransform p)
+            {
+                var pr = p.rect;
+                var a = new Vector2(Mathf.LerpUnclamped(_anchorMin.x, _anchorMax.x, _pivot.x), Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y));
+                reference = pr.min + Vector2.Scale(pr.size, a);
+            }
+            _localPosition = new Vector3(_anchoredPosition.x + reference.x, _anchoredPosition.y + reference.y, _localPosition.z);
+        }
+
+        Vector2 ParentSize => _parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
+
+        public Rect rect
+        {
+            get
+            {
+                var size = _sizeDelta + Vector2.Scale(ParentSize, _anchorMax - _anchorMin);
+                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public Vector2 offsetMin
+        {
+            get => _anchoredPosition - Vector2.Scale(_sizeDelta, _pivot);
+            set
+            {
+                var offset = value - offsetMin;
+                _sizeDelta -= offset;
+                anchoredPosition = _anchoredPosition + Vector2.Scale(offset, Vector2.one - _pivot);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => _anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
+            set
+            {
+                var offset = value - offsetMax;
+                _sizeDelta += offset;
+                anchoredPosition = _anchoredPosition + Vector2.Scale(offset, _pivot);
+            }
+        }
+
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            int i = (int)axis;
+            var s = _sizeDelta;
+            s[i] = size - ParentSize[i] * (_anchorMax[i] - _anchorMin[i]);
+            _sizeDelta = s;
+        }
+
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+        }
+
+        public void GetLocalCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = new Vector3(r.xMin, r.yMin);
+            corners[1] = new Vector3(r.xMin, r.yMax);
+            corners[2] = new Vector3(r.xMax, r.yMax);
+            corners[3] = new Vector3(r.xMax, r.yMin);
+        }
+    }
+}

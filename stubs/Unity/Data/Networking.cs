@@ -1,0 +1,185 @@
+// Stand-in for the Unity engine (UnityEngine.Networking): web requests that read local file:// URIs; audio clips via NVorbis.
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using NVorbis;
+
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequestAsyncOperation
+    {
+        internal UnityWebRequestAsyncOperation(UnityWebRequest request) => webRequest = request;
+        public UnityWebRequest webRequest { get; }
+        public bool isDone => webRequest.isDone;
+        public float progress => isDone ? 1f : 0f;
+        public bool allowSceneActivation { get; set; } = true;
+        public int priority { get; set; }
+        public event Action<UnityWebRequestAsyncOperation> completed;
+        internal void Complete() => completed?.Invoke(this);
+    }
+
+    public abstract class DownloadHandler : IDisposable
+    {
+        public byte[] data { get; internal set; }
+        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
+        public bool isDone { get; internal set; }
+        public string error { get; internal set; }
+
+        // Turns the fetched bytes into the handler's result; returns an error text on failure.
+        internal virtual string Receive(byte[] bytes)
+        {
+            data = bytes;
+            return null;
+        }
+
+        public virtual void Dispose() { }
+    }
+
+    public sealed class DownloadHandlerBuffer : DownloadHandler
+    {
+        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
+    }
+
+    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    {
+        readonly AudioType _type;
+
+        public DownloadHandlerAudioClip(string url, AudioType audioType) => _type = audioType;
+        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) => _type = audioType;
+
+        public AudioClip audioClip { get; private set; }
+        public bool streamAudio { get; set; }
+        public bool compressed { get; set; }
+
+        public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
+
+        internal override string Receive(byte[] bytes)
+        {
+            data = bytes;
+            if (_type != AudioType.OGGVORBIS && _type != AudioType.UNKNOWN)
+                return "Only Ogg Vorbis is decoded by this stand-in (asked for " + _type + ")";
+            try
+            {
+                using var reader = new VorbisReader(new MemoryStream(bytes), true);
+                long samples = reader.TotalSamples;
+                if (samples <= 0) samples = (long)Math.Round(reader.TotalTime.TotalSeconds * reader.SampleRate);
+                audioClip = AudioClip.Create("", (int)samples, reader.Channels, reader.SampleRate, false);
+                return null;
+            }
+            catch (Exception e)
+            {
+                return "Failed to decode audio: " + e.Message;
+            }
+        }
+    }
+
+    public class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+
+        public const string kHttpVerbGET = "GET";
+
+        public UnityWebRequest() { }
+
+        public UnityWebRequest(string url, string method = kHttpVerbGET)
+        {
+            this.url = url;
+            this.method = method;
+        }
+
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler) : this(url, method)
+        {
+            this.downloadHandler = downloadHandler;
+        }
+
+        public string url { get; set; }
+        public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.OriginalString; }
+        public string method { get; set; } = kHttpVerbGET;
+        public DownloadHandler downloadHandler { get; set; }
+        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
+        public int timeout { get; set; }
+        public Result result { get; private set; } = Result.InProgress;
+        public string error { get; private set; }
+        public bool isDone { get; private set; }
+        public long responseCode { get; private set; }
+        public float downloadProgress => isDone ? 1f : 0f;
+        public ulong downloadedBytes { get; private set; }
+        public bool isNetworkError => result == Result.ConnectionError;
+        public bool isHttpError => result == Result.ProtocolError;
+
+        public static UnityWebRequest Get(string uri) => new(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
+
+        // There is no network: the request runs at once, reading local files only.
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            var op = new UnityWebRequestAsyncOperation(this);
+            if (isDone) return op;
+            Perform();
+            isDone = true;
+            if (downloadHandler != null) { downloadHandler.isDone = true; downloadHandler.error = error; }
+            op.Complete();
+            return op;
+        }
+
+        void Perform()
+        {
+            string path = LocalPath(url);
+            if (path == null)
+            {
+                Fail(Result.ConnectionError, "Cannot resolve destination host");
+                return;
+            }
+            if (!File.Exists(path))
+            {
+                Fail(Result.ConnectionError, "Cannot connect to destination host");
+                return;
+            }
+            byte[] bytes;
+            try { bytes = File.ReadAllBytes(path); }
+            catch (Exception e) { Fail(Result.ConnectionError, e.Message); return; }
+            downloadedBytes = (ulong)bytes.Length;
+            responseCode = 200;
+            string problem = downloadHandler?.Receive(bytes);
+            if (problem != null) { Fail(Result.DataProcessingError, problem); return; }
+            result = Result.Success;
+        }
+
+        void Fail(Result r, string message)
+        {
+            result = r;
+            error = message;
+        }
+
+        // file:///C:/x, file:///home/x and file:////home/x all name a local file.
+        static string LocalPath(string url)
+        {
+            if (string.IsNullOrEmpty(url)) return null;
+            if (!url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                return url.Contains("://") ? null : url;
+            string rest = Uri.UnescapeDataString(url.Substring(5)).TrimStart('/');
+            bool drive = rest.Length >= 2 && rest[1] == ':';
+            if (drive || RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return rest;
+            return "/" + rest;
+        }
+
+        public void Abort()
+        {
+            if (isDone) return;
+            isDone = true;
+            Fail(Result.ConnectionError, "Request aborted");
+        }
+
+        public void Dispose()
+        {
+            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
+        }
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
+            new(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
+
+        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.OriginalString, audioType);
+    }
+}

@@ -1,0 +1,98 @@
+// Stand-in for the Unity engine (TMPro): TextMeshPro text components and font assets as data holders.
+using System.Text.RegularExpressions;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
+        Left = 513, Center = 514, Right = 516, Justified = 520, Flush = 528, CenterGeoAligned = 544,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032, BottomFlush = 1040, BottomGeoAligned = 1056,
+        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, BaselineJustified = 2056, BaselineFlush = 2064, BaselineGeoAligned = 2080,
+        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104, MidlineFlush = 4112, MidlineGeoAligned = 4128,
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
+        Converted = 65535
+    }
+
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+
+    [System.Flags]
+    public enum FontStyles
+    {
+        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
+        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
+    }
+
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+
+    public abstract class TMP_Asset : ScriptableObject
+    {
+    }
+
+    public class TMP_FontAsset : TMP_Asset
+    {
+        public Material material { get; set; }
+    }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        string _text = "";
+
+        public virtual string text
+        {
+            get => _text;
+            set { _text = value ?? ""; SetVerticesDirty(); }
+        }
+
+        public void SetText(string sourceText) => text = sourceText;
+        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
+
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
+        public bool richText { get; set; } = true;
+        public bool isRightToLeftText { get; set; }
+        public float characterSpacing { get; set; }
+        public float wordSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public float paragraphSpacing { get; set; }
+        public Vector4 margin { get; set; }
+        public int maxVisibleCharacters { get; set; } = 99999;
+        public int maxVisibleLines { get; set; } = 99999;
+        public float outlineWidth { get; set; }
+        public Color32 outlineColor { get; set; } = new(0, 0, 0, 255);
+        public Color32 faceColor { get; set; } = new(255, 255, 255, 255);
+        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
+        public bool autoSizeTextContainer { get; set; }
+
+        // Wrapping: the older bool and the newer mode are one setting.
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public bool enableWordWrapping
+        {
+            get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace;
+            set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
+        }
+
+        // The text as shown: rich-text tags removed.
+        public string GetParsedText() => richText ? Regex.Replace(_text, "<[^<>]+>", "") : _text;
+
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => BuildMesh();
+    }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+    }
+
+    public class TextMeshPro : TMP_Text
+    {
+        public int sortingOrder { get; set; }
+    }
+}

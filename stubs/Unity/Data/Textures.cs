@@ -1,0 +1,307 @@
+// Stand-in for the Unity engine (UnityEngine): textures with real pixels (rows bottom-up), sprites and render textures.
+using System;
+using System.Linq;
+using StbImageSharp;
+
+namespace UnityEngine
+{
+    public enum TextureFormat
+    {
+        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
+        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
+        BC7 = 25, RG16 = 62, R8 = 63
+    }
+
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9, R8 = 16, BGRA32 = 20 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public class Texture : Object
+    {
+        internal int _width, _height;
+        // Pixel storage: row y starts at y * width, row 0 is the bottom row, as in Unity.
+        internal Color[] _pixels = Array.Empty<Color>();
+
+        public virtual int width { get => _width; set => throw new NotSupportedException("width can't be set on this texture"); }
+        public virtual int height { get => _height; set => throw new NotSupportedException("height can't be set on this texture"); }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public virtual int mipmapCount => 1;
+        public virtual bool isReadable => true;
+        public Vector2 texelSize => new(_width > 0 ? 1f / _width : 0f, _height > 0 ? 1f / _height : 0f);
+
+        internal void Allocate(int w, int h)
+        {
+            _width = w;
+            _height = h;
+            _pixels = new Color[Math.Max(0, w) * Math.Max(0, h)];
+        }
+
+        internal int Index(int x, int y)
+        {
+            x = Wrap(x, _width);
+            y = Wrap(y, _height);
+            return y * _width + x;
+        }
+
+        int Wrap(int v, int size) => wrapMode switch
+        {
+            TextureWrapMode.Repeat => (v % size + size) % size,
+            TextureWrapMode.Mirror => MirrorIndex(v, size),
+            _ => Math.Clamp(v, 0, size - 1),
+        };
+
+        static int MirrorIndex(int v, int size)
+        {
+            int period = size * 2;
+            int m = (v % period + period) % period;
+            return m < size ? m : period - 1 - m;
+        }
+
+        internal Color ReadPixel(int x, int y) => _pixels[Index(x, y)];
+    }
+
+    public class Texture2D : Texture
+    {
+        TextureFormat _format;
+        int _mipCount;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            _format = textureFormat;
+            Allocate(width, height);
+            _mipCount = mipChain ? MipsFor(width, height) : 1;
+        }
+
+        static int MipsFor(int w, int h) => 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(w, h))));
+
+        public TextureFormat format => _format;
+        public override int mipmapCount => _mipCount;
+
+        static Texture2D _white, _black;
+        public static Texture2D whiteTexture => _white ??= Solid(Color.white, "UnityWhite");
+        public static Texture2D blackTexture => _black ??= Solid(new Color(0, 0, 0, 1), "UnityBlack");
+
+        static Texture2D Solid(Color c, string name)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
+            Array.Fill(t._pixels, c);
+            return t;
+        }
+
+        // 8-bit formats keep what fits in a byte per channel; float formats keep the value.
+        Color Store(Color c)
+        {
+            switch (_format)
+            {
+                case TextureFormat.RHalf: case TextureFormat.RGHalf: case TextureFormat.RGBAHalf:
+                case TextureFormat.RFloat: case TextureFormat.RGFloat: case TextureFormat.RGBAFloat:
+                    return c;
+            }
+            Color q = (Color)(Color32)c;
+            if (_format == TextureFormat.RGB24 || _format == TextureFormat.RGB565) q.a = 1f;
+            return q;
+        }
+
+        public Color GetPixel(int x, int y) => ReadPixel(x, y);
+        public Color GetPixel(int x, int y, int mipLevel) => ReadPixel(x, y);
+
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * _width - 0.5f, y = v * _height - 0.5f;
+            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
+            float fx = x - x0, fy = y - y0;
+            var bottom = Color.Lerp(ReadPixel(x0, y0), ReadPixel(x0 + 1, y0), fx);
+            var top = Color.Lerp(ReadPixel(x0, y0 + 1), ReadPixel(x0 + 1, y0 + 1), fx);
+            return Color.Lerp(bottom, top, fy);
+        }
+
+        public Color[] GetPixels() => (Color[])_pixels.Clone();
+        public Color[] GetPixels(int miplevel) => GetPixels();
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel = 0)
+        {
+            if (x < 0 || y < 0 || x + blockWidth > _width || y + blockHeight > _height)
+                throw new ArgumentException("Texture rectangle is out of bounds");
+            var result = new Color[blockWidth * blockHeight];
+            for (int row = 0; row < blockHeight; row++)
+                Array.Copy(_pixels, (y + row) * _width + x, result, row * blockWidth, blockWidth);
+            return result;
+        }
+
+        public Color32[] GetPixels32() => _pixels.Select(c => (Color32)c).ToArray();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= _width || y >= _height) return;
+            _pixels[y * _width + x] = Store(color);
+        }
+
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+
+        public void SetPixels(Color[] colors) => SetPixels(colors, 0);
+
+        public void SetPixels(Color[] colors, int miplevel)
+        {
+            if (colors.Length < _pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = Store(colors[i]);
+        }
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
+        {
+            if (x < 0 || y < 0 || x + blockWidth > _width || y + blockHeight > _height)
+                throw new ArgumentException("Texture rectangle is out of bounds");
+            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least blockWidth*blockHeight");
+            for (int row = 0; row < blockHeight; row++)
+                for (int col = 0; col < blockWidth; col++)
+                    _pixels[(y + row) * _width + x + col] = Store(colors[row * blockWidth + col]);
+        }
+
+        public void SetPixels32(Color32[] colors, int miplevel = 0) => SetPixels(colors.Select(c => (Color)c).ToArray());
+
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel = 0) =>
+            SetPixels(x, y, blockWidth, blockHeight, colors.Select(c => (Color)c).ToArray());
+
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+
+        public bool Reinitialize(int width, int height) => Reinitialize(width, height, _format, _mipCount > 1);
+
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            _format = format;
+            Allocate(width, height);
+            _mipCount = hasMipMap ? MipsFor(width, height) : 1;
+            return true;
+        }
+
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+
+        // Decodes PNG/JPG/etc. into RGBA; the file's top row becomes the last row here.
+        public bool LoadImage(byte[] data, bool markNonReadable = false)
+        {
+            ImageResult img;
+            try { img = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            if (img == null) return false;
+            Reinitialize(img.Width, img.Height, TextureFormat.RGBA32, _mipCount > 1);
+            var src = img.Data;
+            for (int y = 0; y < img.Height; y++)
+            {
+                int srcRow = (img.Height - 1 - y) * img.Width * 4;
+                for (int x = 0; x < img.Width; x++)
+                {
+                    int i = srcRow + x * 4;
+                    _pixels[y * img.Width + x] = new Color32(src[i], src[i + 1], src[i + 2], src[i + 3]);
+                }
+            }
+            return true;
+        }
+
+        // Copies from the active render texture (RenderTexture.active), as the engine does.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (sx < 0 || sy < 0 || sx >= rt._width || sy >= rt._height) continue;
+                    SetPixel(destX + x, destY + y, rt._pixels[sy * rt._width + sx]);
+                }
+        }
+    }
+
+    public class RenderTexture : Texture
+    {
+        bool _created;
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            Allocate(width, height);
+            this.depth = depth;
+            this.format = format;
+        }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+            : this(width, height, depth, format) { }
+
+        public override int width { get => _width; set => Resize(value, _height); }
+        public override int height { get => _height; set => Resize(_width, value); }
+
+        void Resize(int w, int h)
+        {
+            var old = _pixels;
+            int ow = _width, oh = _height;
+            Allocate(w, h);
+            for (int y = 0; y < Math.Min(h, oh); y++)
+                for (int x = 0; x < Math.Min(w, ow); x++)
+                    _pixels[y * w + x] = old[y * ow + x];
+        }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+
+        public static RenderTexture active { get; set; }
+
+        public bool Create() => _created = true;
+        public bool IsCreated() => _created;
+        public void Release() => _created = false;
+        public void DiscardContents() { }
+
+        // What a camera stand-in (or a test) draws into the texture.
+        public Color GetPixel(int x, int y) => ReadPixel(x, y);
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _width && y < _height) _pixels[y * _width + x] = color; }
+        public Color[] GetPixels() => (Color[])_pixels.Clone();
+        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
+        public void Fill(Color color) => Array.Fill(_pixels, color);
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
+            RenderTextureFormat format = RenderTextureFormat.Default) => new(width, height, depthBuffer, format);
+
+        public static void ReleaseTemporary(RenderTexture temp) { }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        // In pixels from the rect's bottom-left corner, as Unity reports it.
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Vector4 border { get; private set; }
+        public SpriteMeshType meshType { get; private set; }
+
+        public Bounds bounds => new(
+            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0),
+            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default, bool generateFallbackPhysicsShape = false) =>
+            new()
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                meshType = meshType,
+                border = border,
+            };
+    }
+}

@@ -1,0 +1,383 @@
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI): canvases, graphics that build their UI mesh on demand, images, buttons.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    [RequireComponent(typeof(RectTransform))]
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public Camera worldCamera { get; set; }
+        public float planeDistance { get; set; } = 100f;
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public bool pixelPerfect { get; set; }
+        public int targetDisplay { get; set; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+
+        // The outermost canvas above (or this one).
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (var t = transform.parent; t != null; t = t.parent)
+                    if (t.GetComponent<Canvas>() is Canvas c && c != null) root = c;
+                return root;
+            }
+        }
+
+        public bool isRootCanvas => rootCanvas == this;
+        public static void ForceUpdateCanvases() { }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    public sealed class CanvasRenderer : Component
+    {
+        Color _color = Color.white;
+        public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
+        public int materialCount { get; set; }
+        public void SetColor(Color color) => _color = color;
+        public Color GetColor() => _color;
+        public void SetAlpha(float alpha) => _color.a = alpha;
+        public float GetAlpha() => _color.a;
+        public void Clear() { }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+        public bool IsDestroyed() => this == null;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public struct UIVertex
+    {
+        public Vector3 position;
+        public Vector3 normal;
+        public Vector4 tangent;
+        public Color32 color;
+        public Vector4 uv0, uv1, uv2, uv3;
+
+        public static UIVertex simpleVert = new()
+        {
+            position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f),
+            color = new Color32(255, 255, 255, 255),
+        };
+    }
+
+    public class VertexHelper : IDisposable
+    {
+        readonly List<UIVertex> _verts = new();
+        readonly List<int> _indices = new();
+
+        public VertexHelper() { }
+        public VertexHelper(Mesh m) { }
+
+        public int currentVertCount => _verts.Count;
+        public int currentIndexCount => _indices.Count;
+
+        public void Clear() { _verts.Clear(); _indices.Clear(); }
+
+        public void AddVert(UIVertex v) => _verts.Add(v);
+
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
+        {
+            var v = UIVertex.simpleVert;
+            v.position = position;
+            v.color = color;
+            v.uv0 = new Vector4(uv0.x, uv0.y, 0, 0);
+            _verts.Add(v);
+        }
+
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
+        {
+            var v = UIVertex.simpleVert;
+            v.position = position;
+            v.color = color;
+            v.uv0 = uv0;
+            _verts.Add(v);
+        }
+
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) =>
+            _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, normal = normal, tangent = tangent });
+
+        public void AddTriangle(int idx0, int idx1, int idx2)
+        {
+            _indices.Add(idx0);
+            _indices.Add(idx1);
+            _indices.Add(idx2);
+        }
+
+        public void AddUIVertexQuad(UIVertex[] verts)
+        {
+            int start = currentVertCount;
+            for (int i = 0; i < 4; i++) AddVert(verts[i]);
+            AddTriangle(start, start + 1, start + 2);
+            AddTriangle(start + 2, start + 3, start);
+        }
+
+        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
+        {
+            int start = currentVertCount;
+            _verts.AddRange(verts);
+            foreach (var i in indices) _indices.Add(start + i);
+        }
+
+        public void AddUIVertexTriangleStream(List<UIVertex> verts)
+        {
+            int start = currentVertCount;
+            _verts.AddRange(verts);
+            for (int i = 0; i < verts.Count; i++) _indices.Add(start + i);
+        }
+
+        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
+        public void SetUIVertex(UIVertex vertex, int i) => _verts[i] = vertex;
+
+        // One vertex per index, the way the UI hands triangles to mesh effects.
+        public void GetUIVertexStream(List<UIVertex> stream)
+        {
+            stream.Clear();
+            foreach (var i in _indices) stream.Add(_verts[i]);
+        }
+
+        public void FillMesh(Mesh mesh)
+        {
+            mesh.Clear();
+            var pos = new Vector3[_verts.Count];
+            var cols = new Color32[_verts.Count];
+            var uvs = new Vector2[_verts.Count];
+            for (int i = 0; i < _verts.Count; i++)
+            {
+                pos[i] = _verts[i].position;
+                cols[i] = _verts[i].color;
+                uvs[i] = new Vector2(_verts[i].uv0.x, _verts[i].uv0.y);
+            }
+            mesh.vertices = pos;
+            mesh.colors32 = cols;
+            mesh.uv = uvs;
+            mesh.triangles = _indices.ToArray();
+        }
+
+        public void Dispose() => Clear();
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(CanvasRenderer))]
+    public abstract class Graphic : UIBehaviour
+    {
+        static Material _defaultMaterial;
+        Material _material;
+        Color _color = Color.white;
+        bool _verticesDirty = true;
+        VertexHelper _built;
+
+        public static Material defaultGraphicMaterial => _defaultMaterial ??= new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+
+        public virtual Color color
+        {
+            get => _color;
+            set { if (_color == value) return; _color = value; SetVerticesDirty(); }
+        }
+
+        public virtual bool raycastTarget { get; set; } = true;
+        public Vector4 raycastPadding { get; set; }
+
+        public virtual Material material
+        {
+            get => _material != null ? _material : defaultMaterial;
+            set { _material = value; SetMaterialDirty(); }
+        }
+
+        public virtual Material materialForRendering => material;
+        public virtual Texture mainTexture => Texture2D.whiteTexture;
+
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+        public int depth => -1;
+
+        public virtual void SetAllDirty()
+        {
+            SetLayoutDirty();
+            SetVerticesDirty();
+            SetMaterialDirty();
+        }
+
+        public virtual void SetVerticesDirty() => _verticesDirty = true;
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetNativeSize() { }
+
+        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
+
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
+
+        // The mesh the canvas would draw, rebuilt through OnPopulateMesh when something marked it dirty.
+        public VertexHelper BuildMesh()
+        {
+            if (_built == null || _verticesDirty)
+            {
+                _built ??= new VertexHelper();
+                OnPopulateMesh(_built);
+                _verticesDirty = false;
+            }
+            return _built;
+        }
+
+        public bool isVerticesDirty => _verticesDirty;
+
+        public virtual void Rebuild(CanvasUpdate update)
+        {
+            if (update == CanvasUpdate.PreRender) BuildMesh();
+        }
+
+        // The default is one quad over the rect in the graphic's colour.
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            var r = GetPixelAdjustedRect();
+            Color32 c = color;
+            vh.Clear();
+            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector2(0f, 0f));
+            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector2(0f, 1f));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector2(1f, 1f));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector2(1f, 0f));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
+        }
+
+        protected virtual void OnEnable() => SetAllDirty();
+        protected virtual void OnDisable() { }
+    }
+
+    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+        public bool isMaskingGraphic { get; set; }
+        public virtual void RecalculateClipping() { }
+        public virtual void RecalculateMasking() { }
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+
+        Sprite _sprite;
+        float _fillAmount = 1f;
+
+        public Sprite sprite
+        {
+            get => _sprite;
+            set { if (_sprite == value) return; _sprite = value; SetAllDirty(); }
+        }
+
+        public Sprite overrideSprite { get => _override ?? _sprite; set { _override = value; SetAllDirty(); } }
+        Sprite _override;
+
+        public Type type { get; set; } = Type.Simple;
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public int fillOrigin { get; set; }
+        public bool fillClockwise { get; set; } = true;
+        public bool fillCenter { get; set; } = true;
+        public bool preserveAspect { get; set; }
+        public bool useSpriteMesh { get; set; }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float alphaHitTestMinimumThreshold { get; set; }
+
+        public float fillAmount
+        {
+            get => _fillAmount;
+            set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); }
+        }
+
+        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
+        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : base.mainTexture;
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        Texture _texture;
+
+        public Texture texture
+        {
+            get => _texture;
+            set { if (_texture == value) return; _texture = value; SetAllDirty(); }
+        }
+
+        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
+        public override Texture mainTexture => _texture != null ? _texture : base.mainTexture;
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+        public virtual bool IsInteractable() => interactable;
+        public virtual void Select() { }
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable]
+        public class ButtonClickedEvent : UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; set; } = new();
+
+        // What a click does: nothing when disabled or not interactable.
+        public void Press()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            onClick.Invoke();
+        }
+    }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+
+        public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
+        public Vector2 referenceResolution { get; set; } = new(800f, 600f);
+        public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
+        public float matchWidthOrHeight { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
+    }
+
+    public class GraphicRaycaster : UIBehaviour
+    {
+        public bool ignoreReversedGraphics { get; set; } = true;
+    }
+}
