@@ -1,3 +1,4 @@
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -14,8 +15,11 @@ public class McPlugin : BaseUnityPlugin
     {
         MineCompany.Logger.Source = Logger;
         McConfig.Bind(Config);
+        Logger.LogInfo("Config bound: " + Config.ConfigFilePath);
         McAssets.Init(System.IO.Path.GetDirectoryName(Info.Location));
-        new Harmony(Info.Metadata.GUID).PatchAll(typeof(McPlugin).Assembly);
+        var harmony = new Harmony(Info.Metadata.GUID);
+        harmony.PatchAll(typeof(McPlugin).Assembly);
+        Logger.LogInfo($"Patched {harmony.GetPatchedMethods().Count()} game methods");
         McContent.RegisterAll();
         McAssets.Preload(McContent.SoundsToPreload());
     }
