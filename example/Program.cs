@@ -7,4 +7,4 @@ GameSession.StartHost();
 GameSession.LoadMoon("Experimentation");
 EngineDriver.Run(5f);
 GameSession.EndDay();
-Console.WriteLine($"Ran {Time.frameCount} frames, {Time.time:0.0} s of game time.");
+Console.WriteLine($"Ran {Time.frameCount} frames, {Time.time:0.0} s of game time, {EngineDriver.Exceptions.Count} exceptions.");

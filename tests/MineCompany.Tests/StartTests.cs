@@ -17,5 +17,7 @@ public class StartTests
         Assert.Equal(11, Mobs.McMobs.Types.Values.Count(t => mobs.Contains(t.enemyName)));
         Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "GeneratedFloorPostProcessing"
             && Harmony.GetPatchInfo(m).Owners.Contains(Host.Plugin.Info.Metadata.GUID));
+        Host.Frames(3f);
+        Assert.Empty(UnityEngine.EngineDriver.Exceptions);
     }
 }
