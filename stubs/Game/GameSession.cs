@@ -58,8 +58,6 @@ public static class GameSession
 
     public static Terminal Terminal => Object.FindObjectsOfType<Terminal>().FirstOrDefault();
 
-    public static SelectableLevel CurrentLevel => _level != null && StartOfRound.Instance != null ? StartOfRound.Instance.currentLevel : null;
-
     // Opens a hosted game in orbit: the ship, the crew's four seats (the first one ours), HUD, terminal and the moons.
     // Everything is built inactive and then switched on, so Awake and (on the first frame) Start run as in a loaded scene.
     public static PlayerControllerB StartHost(string saveFileName = DefaultSaveFile)

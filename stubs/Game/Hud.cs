@@ -42,13 +42,6 @@ public class HUDManager : NetworkBehaviour
         base.OnDestroy();
     }
 
-    public void ChangeControlTip(int toolTipNumber, string changeTo, bool clearAllOther = false)
-    {
-        if (clearAllOther) ClearControlTips();
-        if (toolTipNumber >= 0 && toolTipNumber < controlTipLines.Length && controlTipLines[toolTipNumber] != null)
-            controlTipLines[toolTipNumber].text = changeTo;
-    }
-
     // With an item in hand the first line tells how to drop it and the given lines follow.
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null)
     {

@@ -10,10 +10,8 @@ public class Item : ScriptableObject
     public string itemName = "";
     public List<ItemGroup> spawnPositionTypes = new();
     public bool twoHanded;
-    public bool twoHandedAnimation;
     public bool canBeGrabbedBeforeGameStart;
     public float weight = 1f;
-    public bool itemIsTrigger;
     public bool holdButtonUse;
     public bool itemSpawnsOnGround = true;
     public bool isConductiveMetal;
@@ -28,9 +26,7 @@ public class Item : ScriptableObject
     public string[] toolTips;
     public float verticalOffset;
     public float floorYOffset;
-    public bool syncGrabFunction;
     public bool syncUseFunction;
-    public bool syncDiscardFunction;
     public bool syncInteractLRFunction;
     public bool requiresBattery;
     public bool automaticallySetUsingPower;
@@ -42,7 +38,6 @@ public class Item : ScriptableObject
     public AudioClip dropSFX;
     public AudioClip pocketSFX;
     public string grabAnim = "";
-    public string pocketAnim = "";
     public float grabAnimationTime;
     public Sprite itemIcon;
     public Mesh[] meshVariants = new Mesh[0];
@@ -51,7 +46,6 @@ public class Item : ScriptableObject
 
 public class ItemGroup : ScriptableObject
 {
-    public string itemSpawnTypeName = "";
 }
 
 public class AllItemsList : ScriptableObject
@@ -103,7 +97,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool isInShipRoom;
     public bool scrapPersistedThroughRounds;
     public int scrapValue;
-    public bool itemUsedUp;
     public bool isBeingUsed;
     public float useCooldown;
     public float currentUseCooldown;
@@ -216,14 +209,6 @@ public class GrabbableObject : NetworkBehaviour
         targetFloorPosition = LocalOf(floor);
         if (randomizePosition)
             targetFloorPosition += new Vector3(Random.Range(-0.5f, 0.5f), 0f, Random.Range(-0.5f, 0.5f));
-    }
-
-    public Vector3 GetItemFloorPosition(Vector3 startPosition = default)
-    {
-        if (startPosition == Vector3.zero) startPosition = transform.position + Vector3.up * 0.15f;
-        if (Physics.Raycast(startPosition, Vector3.down, out var hit, 80f, FloorMask | 1, QueryTriggerInteraction.Ignore))
-            return hit.point + Vector3.up * (0.04f + (itemProperties != null ? itemProperties.verticalOffset : 0f));
-        return startPosition;
     }
 
     public void EnablePhysics(bool enable)
@@ -350,8 +335,6 @@ public class PhysicsProp : GrabbableObject
 public class LungProp : GrabbableObject
 {
     public bool isLungDocked = true;
-    public bool isLungPowered = true;
-    public bool isLungDockedInElevator;
 
     public override void GrabItem()
     {

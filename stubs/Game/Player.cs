@@ -97,7 +97,6 @@ namespace GameNetcodeStuff
         public bool takingFallDamage;
         public float movementSpeed = 4.6f;
         public float jumpForce = 13f;
-        public float sprintMeter = 1f;
         public Vector3 externalForces;
         public Vector3 externalForceAutoFade;
 
@@ -411,42 +410,6 @@ namespace GameNetcodeStuff
             isGrabbingObjectAnimation = false;
         }
 
-        // Drops the held item at the player's feet (or places it when asked).
-        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default,
-            bool matchRotationOfParent = true)
-        {
-            var obj = currentlyHeldObjectServer;
-            if (obj == null) return;
-            int slot = currentItemSlot;
-            SetSpecialGrabAnimationBool(false, obj);
-            if (playerBodyAnimator != null)
-            {
-                playerBodyAnimator.SetBool("cancelHolding", true);
-                playerBodyAnimator.SetTrigger("Throw");
-            }
-            Transform parent;
-            Vector3 floor;
-            if (placeObject)
-            {
-                parent = parentObjectTo != null ? parentObjectTo.transform : DropParent();
-                floor = placePosition;
-            }
-            else
-            {
-                parent = DropParent();
-                floor = obj.GetItemFloorPosition();
-            }
-            SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, floor, obj, parent);
-            obj.DiscardItemOnClient();
-            if (IsLocalPlayer)
-            {
-                var icon = SlotIcon(slot);
-                if (icon != null) icon.enabled = false;
-                HUDManager.Instance?.ClearControlTips();
-                if (HUDManager.Instance?.holdingTwoHandedItem != null) HUDManager.Instance.holdingTwoHandedItem.enabled = false;
-            }
-        }
-
         private Transform DropParent()
         {
             var ship = StartOfRound.Instance;
@@ -455,36 +418,6 @@ namespace GameNetcodeStuff
         }
 
         private static Vector3 LocalIn(Transform parent, Vector3 world) => parent != null ? parent.InverseTransformPoint(world) : world;
-
-        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition,
-            GrabbableObject dropObject, Transform parent)
-        {
-            dropObject.parentObject = null;
-            dropObject.heldByPlayerOnServer = false;
-            dropObject.transform.SetParent(parent, true);
-            SetItemInElevator(droppedInShipRoom, droppedInElevator, dropObject);
-            dropObject.isInFactory = isInsideFactory;
-            dropObject.EnablePhysics(true);
-            dropObject.EnableItemMeshes(true);
-            if (dropObject.originalScale != Vector3.zero) dropObject.transform.localScale = dropObject.originalScale;
-            dropObject.isHeld = false;
-            dropObject.isPocketed = false;
-            dropObject.fallTime = 0f;
-            dropObject.hasHitGround = false;
-            dropObject.reachedFloorTarget = false;
-            dropObject.startFallingPosition = LocalIn(parent, dropObject.transform.position);
-            dropObject.targetFloorPosition = LocalIn(parent, targetFloorPosition);
-            carryWeight = Mathf.Clamp(carryWeight - (dropObject.itemProperties.weight - 1f), 1f, 10f);
-            for (int i = 0; i < ItemSlots.Length; i++)
-                if (ItemSlots[i] == dropObject) ItemSlots[i] = null;
-            if (ItemOnlySlot == dropObject) ItemOnlySlot = null;
-            if (currentlyHeldObjectServer == dropObject)
-            {
-                currentlyHeldObjectServer = null;
-                isHoldingObject = false;
-                twoHanded = false;
-            }
-        }
 
         public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
         {

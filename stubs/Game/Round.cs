@@ -66,7 +66,6 @@ public class GameNetworkManager : MonoBehaviour
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
-    public bool disableSteam = true;
     public bool gameHasStarted;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -128,7 +127,6 @@ public class StartOfRound : NetworkBehaviour
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public GameObject[] allPlayerObjects = new GameObject[0];
     public Transform[] playerSpawnPositions = new Transform[0];
-    public int connectedPlayersAmount;
 
     public Transform elevatorTransform;
     public Transform propsContainer;
@@ -148,8 +146,6 @@ public class StartOfRound : NetworkBehaviour
 
     public int collidersAndRoomMask = 2304;
     public int collidersAndRoomMaskAndDefault = 2305;
-    public int collidersRoomDefaultAndFoliage = 3329;
-    public int allPlayersCollideWithMask = -1111790665;
 
     // Raised whenever a player's carried weight changes.
     public event Action ChangedWeight;

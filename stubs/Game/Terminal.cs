@@ -12,24 +12,14 @@ using UnityEngine;
 public class TerminalNode : ScriptableObject
 {
     public string displayText = "";
-    public string terminalEvent = "";
     public bool clearPreviousText = true;
     public int maxCharactersToType = 50;
     public int buyItemIndex = -1;
     public bool isConfirmationNode;
-    public int buyRerouteToMoon = -1;
-    public int displayPlanetInfo = -1;
-    public int shipUnlockableID = -1;
-    public bool buyUnlockable;
     public int itemCost;
-    public int creatureFileID = -1;
-    public string creatureName = "";
-    public int storyLogFileID = -1;
     public bool overrideOptions;
     public bool acceptAnything;
     public CompatibleNoun[] terminalOptions = new CompatibleNoun[0];
-    public AudioClip playClip;
-    public int playSyncedClip = -1;
 }
 
 public class TerminalKeyword : ScriptableObject
@@ -38,7 +28,6 @@ public class TerminalKeyword : ScriptableObject
     public bool isVerb;
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
     public TerminalNode specialKeywordResult;
-    public bool accessTerminalObjects;
     public TerminalKeyword defaultVerb;
 }
 
@@ -108,13 +97,6 @@ public class Terminal : NetworkBehaviour
         terminalInUse = true;
         var me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (me != null) me.inTerminalMenu = true;
-    }
-
-    public void QuitTerminal()
-    {
-        terminalInUse = false;
-        var me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        if (me != null) me.inTerminalMenu = false;
     }
 
     // What the input field reports while the player types: the whole screen text after the change.

@@ -20,14 +20,12 @@ public class InteractTrigger : NetworkBehaviour
 {
     public Sprite hoverIcon;
     public string hoverTip = "Interact";
-    public Sprite disabledHoverIcon;
     public string disabledHoverTip = "";
     public string holdTip = "";
     public bool interactable = true;
     public bool oneHandedItemAllowed = true;
     public bool twoHandedItemAllowed;
     public bool holdInteraction;
-    public float timeToHold = 0.5f;
     public bool interactCooldown = true;
     public float cooldownTime = 1f;
     public float currentCooldownValue;
@@ -92,15 +90,12 @@ public class EntranceTeleport : NetworkBehaviour
 
 public class DoorLock : NetworkBehaviour
 {
-    public bool isLocked;
 }
 
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
-    public bool boolValue;
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
 {
-    public string objectCode = "";
 }

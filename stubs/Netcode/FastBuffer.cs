@@ -20,8 +20,6 @@ namespace Unity.Netcode
         }
 
         public int Length { get; private set; }
-        public int Capacity => _buffer.Length;
-        public int MaxCapacity => _maxSize;
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
@@ -136,19 +134,5 @@ namespace Unity.Netcode
         public bool IsWriter => _impl.IsWriter;
 
         public void SerializeValue<T>(ref T value) where T : unmanaged => _impl.SerializeValue(ref value);
-    }
-
-    public readonly struct BufferSerializerWriter(FastBufferWriter writer) : IReaderWriter
-    {
-        public bool IsReader => false;
-        public bool IsWriter => true;
-        public void SerializeValue<T>(ref T value) where T : unmanaged => writer.WriteValueSafe(in value);
-    }
-
-    public readonly struct BufferSerializerReader(FastBufferReader reader) : IReaderWriter
-    {
-        public bool IsReader => true;
-        public bool IsWriter => false;
-        public void SerializeValue<T>(ref T value) where T : unmanaged => reader.ReadValueSafe(out value);
     }
 }

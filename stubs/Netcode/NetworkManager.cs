@@ -89,8 +89,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             SendNamedMessage(messageName, new[] { clientId }, messageStream, networkDelivery);
@@ -109,9 +107,5 @@ namespace Unity.Netcode
                 handler(_manager.LocalClientId, reader);
             }
         }
-
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream,
-            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(messageName, _manager.ConnectedClientsIds, messageStream, networkDelivery);
     }
 }

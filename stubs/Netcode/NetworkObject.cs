@@ -67,12 +67,6 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            if (!IsSpawned) throw new InvalidOperationException($"{name} is not spawned");
-            OwnerClientId = newOwnerClientId;
-        }
-
         // Destroying a spawned object on the server despawns it.
         private void OnDestroy()
         {

@@ -11,20 +11,13 @@ namespace UnityEngine
     {
         internal static double _time, _unscaled;
         public static float time => (float)_time;
-        public static double timeAsDouble => _time;
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => (float)_unscaled;
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)_unscaled;
         public static double realtimeSinceStartupAsDouble => _unscaled;
-        public static float timeSinceLevelLoad => (float)_time;
         public static bool inFixedTimeStep { get; internal set; }
     }
 

@@ -172,9 +172,6 @@ namespace UnityEngine
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             EngineDriver.AllGameObjects.Where(g => g._tag == tag && g.activeInHierarchy).ToArray();
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
         public static GameObject Find(string name)
         {
             // A plain name matches any active object; a path "a/b" is resolved from a root.

@@ -25,14 +25,6 @@ namespace UnityEngine.AI
         internal Vector3[] _corners = System.Array.Empty<Vector3>();
         public Vector3[] corners => (Vector3[])_corners.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() => _corners = System.Array.Empty<Vector3>();
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = System.Math.Min(results.Length, _corners.Length);
-            System.Array.Copy(_corners, results, n);
-            return n;
-        }
     }
 
     public static class NavMesh
@@ -41,8 +33,6 @@ namespace UnityEngine.AI
 
         // What counts as walkable floor: level geometry layers (Default, Room, Colliders, NavigationSurface, MiscLevelGeometry, Terrain).
         internal const int FloorMask = (1 << 0) | (1 << 8) | (1 << 11) | (1 << 15) | (1 << 24) | (1 << 25);
-
-        public static int GetAreaFromName(string areaName) => areaName switch { "Walkable" => 0, "Not Walkable" => 1, "Jump" => 2, _ => -1 };
 
         // The floor point nearest the source within maxDistance: casts down through the sphere around it.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
@@ -95,14 +85,9 @@ namespace UnityEngine.AI
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool autoTraverseOffMeshLink { get; set; } = true;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public int agentTypeID { get; set; }
-        public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         bool _updatePosition = true;
 
@@ -120,18 +105,10 @@ namespace UnityEngine.AI
         }
 
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
-        public bool pathPending => false;
-        public bool isPathStale => false;
-        public bool isOnOffMeshLink => false;
         public bool hasPath => _hasPath;
         public bool isOnNavMesh => isActiveAndEnabled;
-        public NavMeshPathStatus pathStatus => _hasPath ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-        public Vector3 pathEndPosition => _hasPath ? _destination : Position;
-        public Vector3 steeringTarget => _hasPath ? _destination : Position;
-        public Vector3 desiredVelocity => _hasPath && !isStopped ? (_destination - Position).normalized * speed : Vector3.zero;
 
         public NavMeshPath path
         {
@@ -164,8 +141,6 @@ namespace UnityEngine.AI
             set => SetDestination(value);
         }
 
-        public float remainingDistance => _hasPath ? Vector3.Distance(Position, _destination) : 0f;
-
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh) return false;
@@ -192,7 +167,6 @@ namespace UnityEngine.AI
         }
 
         public void Stop() => isStopped = true;
-        public void Resume() => isStopped = false;
 
         public bool Warp(Vector3 newPosition)
         {
@@ -208,15 +182,6 @@ namespace UnityEngine.AI
         {
             if (!isOnNavMesh) return;
             nextPosition = Position + offset;
-        }
-
-        public bool SamplePathPosition(int mask, float maxDistance, out NavMeshHit hit) =>
-            NavMesh.SamplePosition(Position, out hit, maxDistance, mask);
-
-        public bool FindClosestEdge(out NavMeshHit hit)
-        {
-            hit = new NavMeshHit { position = Position };
-            return false;
         }
 
         void OnDisable() => ResetPath();
@@ -259,7 +224,6 @@ namespace UnityEngine.AI
 
     public class NavMeshObstacle : Behaviour
     {
-        public bool carving { get; set; }
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public float radius { get; set; } = 0.5f;

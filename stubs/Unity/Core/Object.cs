@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => _id;
-
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
@@ -164,8 +162,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> _coroutines = new();
         internal readonly List<(string method, float at, float repeat)> _invokes = new();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine is null) throw new NullReferenceException("routine is null");
@@ -212,7 +208,6 @@ namespace UnityEngine
         }
 
         public void Invoke(string methodName, float time) => _invokes.Add((methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => _invokes.Add((methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => _invokes.Clear();
         public void CancelInvoke(string methodName) => _invokes.RemoveAll(i => i.method == methodName);
         public bool IsInvoking() => _invokes.Count > 0;

@@ -26,11 +26,7 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider is null ? 0 : m_Collider.GetInstanceID();
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
 
         // As Unity: the rigidbody's transform when there is one, else the collider's.
@@ -47,7 +43,6 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
     }
 
     public class Collider : Component
@@ -59,8 +54,6 @@ namespace UnityEngine
 
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
         public PhysicMaterial material { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => _gameObject?.GetComponentInParent<Rigidbody>(true);
@@ -78,7 +71,6 @@ namespace UnityEngine
             PhysicsShapes.GenericSweep(this, o, d, maxDist, r, out t, out point, out normal, out startInside);
 
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -330,12 +322,9 @@ namespace UnityEngine
     // An upright capsule (center/radius/height) that Move slides along the world.
     public class CharacterController : CapsuleCollider
     {
-        public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
         public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
 
@@ -418,41 +407,21 @@ namespace UnityEngine
             velocity = Time.deltaTime > 0f ? (transform.position - start) / Time.deltaTime : Vector3.zero;
             return flags;
         }
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            Move(new Vector3(speed.x, 0f, speed.z) * Time.deltaTime + Physics.gravity * Time.deltaTime);
-            return isGrounded;
-        }
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public float maxAngularVelocity { get; set; } = 7f;
         bool _sleeping;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void Sleep() => _sleeping = true;
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -469,18 +438,6 @@ namespace UnityEngine
         }
 
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-
-        public void AddExplosionForce(float force, Vector3 position, float radius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var dir = transform.position - position + Vector3.up * upwardsModifier;
-            float dist = dir.magnitude;
-            if (radius > 0f && dist > radius) return;
-            float falloff = radius > 0f ? 1f - dist / radius : 1f;
-            AddForce(dir.normalized * force * falloff, mode);
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
 
         // Simple integration each fixed step: gravity, drag, and stopping on what it runs into.
         internal void Integrate(float dt)
@@ -520,9 +477,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
 
         public static bool autoSimulation { get; set; } = true;
 
@@ -649,64 +603,8 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Where(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, n);
-            return n;
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            if (orientation.x == 0 && orientation.y == 0 && orientation.z == 0 && orientation.w == 0) orientation = Quaternion.identity;
-            var inv = Quaternion.Inverse(orientation);
-            Vector3 BoxClosest(Vector3 p)
-            {
-                var l = inv * (p - center);
-                return center + orientation * new Vector3(Mathf.Clamp(l.x, -halfExtents.x, halfExtents.x),
-                    Mathf.Clamp(l.y, -halfExtents.y, halfExtents.y), Mathf.Clamp(l.z, -halfExtents.z, halfExtents.z));
-            }
-            return Candidates(layerMask, queryTriggerInteraction).Where(c => PhysicsShapes.ConvexOverlap(c.Closest, BoxClosest, center)).ToArray();
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            Vector3 CapsuleClosest(Vector3 p)
-            {
-                var s = PhysicsShapes.ClosestOnSegment(point0, point1, p);
-                var v = p - s;
-                return v.sqrMagnitude <= radius * radius ? p : s + v.normalized * radius;
-            }
-            return Candidates(layerMask, queryTriggerInteraction).Where(c => PhysicsShapes.ConvexOverlap(c.Closest, CapsuleClosest, (point0 + point1) * 0.5f)).ToArray();
-        }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.Closest(point);
 
-        // Collision callbacks are not simulated; these only record nothing.
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
-        public static void SyncTransforms() { }
         // Run by the frame loop each fixed step.
         public static void Simulate(float step)
         {
@@ -799,22 +697,6 @@ namespace UnityEngine
             var away = centre - point;
             normal = r > 0f && away.sqrMagnitude > 1e-10f ? away.normalized : c.NormalAt(point);
             return true;
-        }
-
-        // Alternating projections between two convex sets meet when they overlap.
-        public static bool ConvexOverlap(Func<Vector3, Vector3> closestA, Func<Vector3, Vector3> closestB, Vector3 start)
-        {
-            var p = start;
-            for (int i = 0; i < 64; i++)
-            {
-                var a = closestA(p);
-                var b = closestB(a);
-                if ((a - b).sqrMagnitude < 1e-8f) return true;
-                if ((b - p).sqrMagnitude < 1e-12f && i > 0) break;
-                p = b;
-            }
-            var fa = closestA(p);
-            return (fa - closestB(fa)).sqrMagnitude < 1e-6f;
         }
     }
 }

@@ -60,25 +60,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public int GetSiblingIndex() => _parent is null ? 0 : _parent._children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent is null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (var ch in _children.ToList()) ch.SetParent(null);
-        }
-
         // "a/b/c" walks direct children by name.
         public Transform Find(string n)
         {
@@ -91,8 +72,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public Transform FindChild(string n) => Find(n);
 
         public bool IsChildOf(Transform p)
         {
@@ -129,9 +108,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 p, out Quaternion r) { p = _localPosition; r = _localRotation; }
 
         Matrix4x4 LocalMatrix => Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
         public Matrix4x4 localToWorldMatrix => _parent is null ? LocalMatrix : _parent.localToWorldMatrix * LocalMatrix;
@@ -194,13 +170,6 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -225,12 +194,6 @@ namespace UnityEngine
         public Vector2 pivot { get => _pivot; set { _pivot = value; SyncLocal(); } }
         public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
         public Vector2 anchoredPosition { get => _anchoredPosition; set { _anchoredPosition = value; SyncLocal(); } }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new(_anchoredPosition.x, _anchoredPosition.y, _localPosition.z);
-            set { _localPosition.z = value.z; anchoredPosition = value; }
-        }
 
         // The pivot's place relative to the parent's pivot, from the anchors (as Unity lays it out).
         void SyncLocal()
@@ -276,32 +239,6 @@ namespace UnityEngine
                 _sizeDelta += offset;
                 anchoredPosition = _anchoredPosition + Vector2.Scale(offset, _pivot);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var s = _sizeDelta;
-            s[i] = size - ParentSize[i] * (_anchorMax[i] - _anchorMin[i]);
-            _sizeDelta = s;
-        }
-
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
-
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin);
-            corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax);
-            corners[3] = new Vector3(r.xMax, r.yMin);
         }
     }
 }

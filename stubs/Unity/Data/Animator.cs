@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         // State names per layer, so that Animator.HasState can answer.
         public readonly Dictionary<int, List<string>> states = new();
-        public AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
     }
 
     public class AnimatorOverrideController : RuntimeAnimatorController
@@ -18,37 +17,17 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
     }
 
-    public class AnimationClip : Object
-    {
-        public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public bool isLooping { get; set; }
-    }
-
     public struct AnimatorStateInfo
     {
-        internal int _name, _fullPath, _tag;
+        internal int _name;
         internal float _normalizedTime, _length, _speed;
         internal bool _loop;
 
         public int shortNameHash => _name;
-        public int fullPathHash => _fullPath;
-        public int nameHash => _fullPath;
-        public int tagHash => _tag;
         public float normalizedTime => _normalizedTime;
         public float length => _length;
         public float speed => _speed;
-        public float speedMultiplier => 1f;
         public bool loop => _loop;
-        public bool IsName(string name) => Animator.StringToHash(name) == _name || Animator.StringToHash(name) == _fullPath;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == _tag;
-    }
-
-    public struct AnimatorTransitionInfo
-    {
-        internal float _normalizedTime, _duration;
-        public float normalizedTime => _normalizedTime;
-        public float duration => _duration;
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
@@ -76,7 +55,6 @@ namespace UnityEngine
         {
             internal int Current, Next;
             internal float CurrentStart, NextStart, FadeStart, FadeDuration;
-            internal float Weight = 1f;
             internal bool Fading;
         }
 
@@ -94,16 +72,8 @@ namespace UnityEngine
         public readonly List<string> playedStates = new();
 
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public Avatar avatar { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
         public int layerCount => Math.Max(1, _layers.Count == 0 ? 1 : _layers.Keys.Max() + 1);
-        public bool isInitialized => true;
-        public bool hasBoundPlayables => runtimeAnimatorController != null;
 
         int Hash(string name)
         {
@@ -137,16 +107,6 @@ namespace UnityEngine
         public void ResetTrigger(int id) => _triggers.Remove(id);
         public bool IsTriggerSet(string name) => _triggers.Contains(StringToHash(name));
         public bool IsTriggerSet(int id) => _triggers.Contains(id);
-
-        public bool IsParameterControlledByCurve(string name) => false;
-
-        // Registers a state (optionally with its clip length in seconds) so HasState finds it.
-        public void AddState(int layerIndex, string stateName, float length = 1f)
-        {
-            int h = Hash(stateName);
-            Known(layerIndex).Add(h);
-            _lengths[h] = length;
-        }
 
         HashSet<int> Known(int layer) => _states.TryGetValue(layer, out var s) ? s : _states[layer] = new HashSet<int>();
 
@@ -234,7 +194,6 @@ namespace UnityEngine
             return new AnimatorStateInfo
             {
                 _name = state,
-                _fullPath = state,
                 _length = len,
                 _speed = speed,
                 _normalizedTime = state == 0 ? 0f : (Now - start) * speed / len,
@@ -254,38 +213,5 @@ namespace UnityEngine
             Settle(l);
             return l.Fading ? Info(l.Next, l.NextStart) : default;
         }
-
-        public bool IsInTransition(int layerIndex)
-        {
-            var l = L(layerIndex);
-            Settle(l);
-            return l.Fading;
-        }
-
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex)
-        {
-            var l = L(layerIndex);
-            Settle(l);
-            return l.Fading
-                ? new AnimatorTransitionInfo { _duration = l.FadeDuration, _normalizedTime = l.FadeDuration > 0 ? (Now - l.FadeStart) / l.FadeDuration : 1f }
-                : default;
-        }
-
-        public float GetLayerWeight(int layerIndex) => L(layerIndex).Weight;
-        public void SetLayerWeight(int layerIndex, float weight) => L(layerIndex).Weight = weight;
-        public int GetLayerIndex(string layerName) => -1;
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
-
-        public void Rebind()
-        {
-            _layers.Clear();
-            _triggers.Clear();
-        }
-
-        public void WriteDefaultValues() { }
-    }
-
-    public class Avatar : Object
-    {
     }
 }

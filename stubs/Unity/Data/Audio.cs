@@ -18,17 +18,10 @@ namespace UnityEngine
 
         public int samples => _samples;
         public int channels => _channels;
-        public int frequency => _frequency;
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, _samples = lengthSamples, _channels = channels, _frequency = frequency };
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 
     // One sound an AudioSource started.
@@ -56,23 +49,14 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float spread { get; set; }
-        public float panStereo { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float reverbZoneMix { get; set; } = 1f;
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool spatialize { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Playing until the clip has run its length at this pitch (forever when looping).
@@ -97,12 +81,6 @@ namespace UnityEngine
             set => _startedAt = Time.time - value / Mathf.Max(0.01f, Mathf.Abs(pitch));
         }
 
-        public int timeSamples
-        {
-            get => clip == null ? 0 : (int)(time * clip.frequency);
-            set => time = clip == null ? 0f : (float)value / clip.frequency;
-        }
-
         void Record(AudioClip c, float vol, bool oneShot)
         {
             played.Add(c);
@@ -123,8 +101,6 @@ namespace UnityEngine
         }
 
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
-        public void PlayScheduled(double time) => Play();
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
@@ -136,39 +112,11 @@ namespace UnityEngine
         }
 
         public void Stop() { _playing = false; _paused = false; }
-
-        public void Pause()
-        {
-            if (!_playing || _paused) return;
-            _paused = true;
-            _pausedAt = Time.time;
-        }
-
-        public void UnPause()
-        {
-            if (!_paused) return;
-            _paused = false;
-            _startedAt += Time.time - _pausedAt;
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var src = go.AddComponent<AudioSource>();
-            src.clip = clip;
-            src.spatialBlend = 1f;
-            src.volume = volume;
-            src.Play();
-            Destroy(go, clip.length);
-        }
     }
 
     public class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     public class AudioReverbZone : Behaviour
@@ -177,8 +125,6 @@ namespace UnityEngine
 
     public class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 }
 

@@ -20,11 +20,6 @@ namespace UnityEngine
             }
         }
 
-        internal static string NameOf(int id)
-        {
-            lock (Ids) return Ids.FirstOrDefault(kv => kv.Value == id).Key;
-        }
-
         // Any name resolves: there is no shader library to miss from.
         public static Shader Find(string name)
         {
@@ -35,7 +30,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
 
         // HDRP and URP name their main colour and texture differently from the built-in pipeline.
@@ -52,7 +46,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, Texture> Textures = new();
         internal readonly Dictionary<int, Matrix4x4> Matrices = new();
 
-        internal bool IsEmpty => Floats.Count + Vectors.Count + Textures.Count + Matrices.Count == 0;
         internal bool Has(int id) => Floats.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id) || Matrices.ContainsKey(id);
 
         internal void Clear()
@@ -77,7 +70,6 @@ namespace UnityEngine
     {
         internal readonly ShaderValues _values = new();
         readonly HashSet<string> _keywords = new();
-        readonly Dictionary<int, (Vector2 scale, Vector2 offset)> _st = new();
         int _renderQueue = -1;
 
         public Material(Shader shader) => this.shader = shader;
@@ -111,8 +103,6 @@ namespace UnityEngine
         }
 
         public Texture mainTexture { get => GetTexture(MainTextureName); set => SetTexture(MainTextureName, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(MainTextureName); set => SetTextureScale(MainTextureName, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTextureName); set => SetTextureOffset(MainTextureName, value); }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => _values.Has(nameID)
@@ -155,16 +145,7 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => _values.Textures.TryGetValue(nameID, out var t) ? t : null;
         public bool HasTexture(string name) => _values.Textures.ContainsKey(Shader.PropertyToID(name));
 
-        public string[] GetTexturePropertyNames() => _values.Textures.Keys.Select(Shader.NameOf).ToArray();
-
-        public void SetTextureScale(string name, Vector2 value) { var id = Shader.PropertyToID(name); _st[id] = (value, GetTextureOffset(name)); }
-        public void SetTextureOffset(string name, Vector2 value) { var id = Shader.PropertyToID(name); _st[id] = (GetTextureScale(name), value); }
-        public Vector2 GetTextureScale(string name) => _st.TryGetValue(Shader.PropertyToID(name), out var st) ? st.scale : Vector2.one;
-        public Vector2 GetTextureOffset(string name) => _st.TryGetValue(Shader.PropertyToID(name), out var st) ? st.offset : Vector2.zero;
-
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public string[] shaderKeywords
         {
@@ -172,18 +153,10 @@ namespace UnityEngine
             set { _keywords.Clear(); foreach (var k in value ?? Array.Empty<string>()) _keywords.Add(k); }
         }
 
-        public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        readonly Dictionary<string, string> _tags = new();
-
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             _values.CopyFrom(mat._values);
             shaderKeywords = mat.shaderKeywords;
-            _st.Clear();
-            foreach (var kv in mat._st) _st[kv.Key] = kv.Value;
             _renderQueue = mat._renderQueue;
             enableInstancing = mat.enableInstancing;
             doubleSidedGI = mat.doubleSidedGI;
@@ -198,7 +171,6 @@ namespace UnityEngine
     {
         internal readonly ShaderValues _values = new();
 
-        public bool isEmpty => _values.IsEmpty;
         public void Clear() => _values.Clear();
 
         public bool HasProperty(string name) => _values.Has(Shader.PropertyToID(name));

@@ -22,7 +22,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
         public bool isReadable => true;
-        public int vertexCount => _vertices.Length;
 
         // Unity hands out copies of the arrays, so callers may edit what they get.
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
@@ -39,7 +38,6 @@ namespace UnityEngine
         public Vector2[] uv { get => GetUv2(0); set => SetUv(0, value); }
         public Vector2[] uv2 { get => GetUv2(1); set => SetUv(1, value); }
         public Vector2[] uv3 { get => GetUv2(2); set => SetUv(2, value); }
-        public Vector2[] uv4 { get => GetUv2(3); set => SetUv(3, value); }
 
         Vector2[] GetUv2(int channel) => _uvs[channel].Select(v => new Vector2(v.x, v.y)).ToArray();
         void SetUv(int channel, IEnumerable<Vector2> uvs) => _uvs[channel] = (uvs ?? Array.Empty<Vector2>()).Select(v => new Vector4(v.x, v.y, 0, 0)).ToArray();
@@ -81,10 +79,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.Select(v => new Vector4(v.x, v.y, v.z, 0)).ToArray();
         public void SetUVs(int channel, List<Vector4> uvs) => _uvs[channel] = uvs.ToArray();
 
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(_normals); }
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); result.AddRange(GetUv2(channel)); }
-
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
@@ -96,7 +90,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) => _subMeshes[submesh].topology == MeshTopology.Triangles ? (int[])_subMeshes[submesh].indices.Clone() : Array.Empty<int>();
         public int[] GetIndices(int submesh) => (int[])_subMeshes[submesh].indices.Clone();
         public MeshTopology GetTopology(int submesh) => _subMeshes[submesh].topology;
 
@@ -120,21 +113,6 @@ namespace UnityEngine
             Vector3 min = _vertices[0], max = _vertices[0];
             foreach (var v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
-
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            var tris = triangles;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = _vertices[tris[i]], b = _vertices[tris[i + 1]], c = _vertices[tris[i + 2]];
-                var face = Vector3.Cross(b - a, c - a);
-                n[tris[i]] += face; n[tris[i + 1]] += face; n[tris[i + 2]] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
         }
 
         // Tangents along +u of the first UV channel, as the engine derives them.
@@ -170,11 +148,6 @@ namespace UnityEngine
             }
             _tangents = result;
         }
-
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
     }
 }
 

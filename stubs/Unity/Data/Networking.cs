@@ -12,7 +12,6 @@ namespace UnityEngine.Networking
         public UnityWebRequest webRequest { get; }
         public bool isDone => webRequest.isDone;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<UnityWebRequestAsyncOperation> completed;
         internal void Complete() => completed?.Invoke(this);
@@ -48,8 +47,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(Uri uri, AudioType audioType) => _type = audioType;
 
         public AudioClip audioClip { get; private set; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
 
@@ -102,10 +99,7 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public long responseCode { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
         public ulong downloadedBytes { get; private set; }
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
 
         public static UnityWebRequest Get(string uri) => new(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
@@ -160,13 +154,6 @@ namespace UnityEngine.Networking
             bool drive = rest.Length >= 2 && rest[1] == ':';
             if (drive || RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return rest;
             return "/" + rest;
-        }
-
-        public void Abort()
-        {
-            if (isDone) return;
-            isDone = true;
-            Fail(Result.ConnectionError, "Request aborted");
         }
 
         public void Dispose()

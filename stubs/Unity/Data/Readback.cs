@@ -36,7 +36,6 @@ namespace Unity.Collections
         public void CopyFrom(NativeArray<T> array) => Array.Copy(array._items, _items, _items.Length);
         public void CopyTo(T[] array) => Array.Copy(_items, array, _items.Length);
         public void CopyTo(NativeArray<T> array) => Array.Copy(_items, array._items, _items.Length);
-        public NativeArray<T> GetSubArray(int start, int length) => Wrap(new ArraySegment<T>(_items, start, length).ToArray());
 
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct =>
             NativeArray<U>.Wrap(MemoryMarshal.Cast<T, U>(_items).ToArray());
@@ -80,8 +79,6 @@ namespace UnityEngine.Rendering
         public int height => _state?.Height ?? 0;
         public int depth => _state?.Depth ?? 0;
         public int layerCount => 1;
-        public int layerDataSize => _state?.Data?.Length ?? 0;
-        public bool forcePlayerLoopUpdate { get; set; }
 
         void Finish()
         {
@@ -90,11 +87,6 @@ namespace UnityEngine.Rendering
         }
 
         public void Update() => _ = done;
-
-        public void WaitForCompletion()
-        {
-            if (_state != null && !_state.Done) Finish();
-        }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {

@@ -17,15 +17,9 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -63,9 +57,6 @@ namespace UnityEngine
             _owned[i] = true;
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-
         // The block's values are copied, as the engine does.
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
 
@@ -84,8 +75,6 @@ namespace UnityEngine
             dest.Clear();
             if (_blocks.TryGetValue(materialIndex, out var b)) dest._values.CopyFrom(b._values);
         }
-
-        public bool HasPropertyBlock() => _blocks.Values.Any(b => !b.isEmpty);
 
         public virtual Bounds localBounds
         {
@@ -154,15 +143,11 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = Array.Empty<Transform>();
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         public override Bounds localBounds { get => sharedMesh?.bounds ?? default; set { } }
     }
@@ -181,15 +166,9 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public bool generateLightingData { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
-        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
 
         // Unity's widthMultiplier scales the width curve; the curve here is just start/end.
         float _widthMultiplier = 1f;
@@ -201,18 +180,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < _positions.Length; i++) _positions[i] = positions[i];
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, _positions.Length);
-            Array.Copy(_positions, positions, n);
-            return n;
-        }
 
         public override Bounds bounds
         {
@@ -234,10 +201,6 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static bool supportsAsyncGPUReadback => true;
-        public static string graphicsDeviceName => "Null Device";
-        public static int processorCount => Environment.ProcessorCount;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceUniqueIdentifier => "stand-in";
     }
 }
 

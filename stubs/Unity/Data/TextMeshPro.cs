@@ -50,28 +50,11 @@ namespace TMPro
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
 
         public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
-        public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
-        public bool richText { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
-        public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
-        public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
-        public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; } = new(0, 0, 0, 255);
-        public Color32 faceColor { get; set; } = new(255, 255, 255, 255);
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
-        public bool autoSizeTextContainer { get; set; }
 
         // Wrapping: the older bool and the newer mode are one setting.
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
@@ -80,11 +63,6 @@ namespace TMPro
             get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace;
             set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
-
-        // The text as shown: rich-text tags removed.
-        public string GetParsedText() => richText ? Regex.Replace(_text, "<[^<>]+>", "") : _text;
-
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => BuildMesh();
     }
 
     public class TextMeshProUGUI : TMP_Text

@@ -28,11 +28,8 @@ namespace UnityEngine
         public virtual int height { get => _height; set => throw new NotSupportedException("height can't be set on this texture"); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new(_width > 0 ? 1f / _width : 0f, _height > 0 ? 1f / _height : 0f);
 
         internal void Allocate(int w, int h)
         {
@@ -85,9 +82,8 @@ namespace UnityEngine
         public TextureFormat format => _format;
         public override int mipmapCount => _mipCount;
 
-        static Texture2D _white, _black;
+        static Texture2D _white;
         public static Texture2D whiteTexture => _white ??= Solid(Color.white, "UnityWhite");
-        public static Texture2D blackTexture => _black ??= Solid(new Color(0, 0, 0, 1), "UnityBlack");
 
         static Texture2D Solid(Color c, string name)
         {
@@ -112,16 +108,6 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => ReadPixel(x, y);
         public Color GetPixel(int x, int y, int mipLevel) => ReadPixel(x, y);
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * _width - 0.5f, y = v * _height - 0.5f;
-            int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y);
-            float fx = x - x0, fy = y - y0;
-            var bottom = Color.Lerp(ReadPixel(x0, y0), ReadPixel(x0 + 1, y0), fx);
-            var top = Color.Lerp(ReadPixel(x0, y0 + 1), ReadPixel(x0 + 1, y0 + 1), fx);
-            return Color.Lerp(bottom, top, fy);
-        }
 
         public Color[] GetPixels() => (Color[])_pixels.Clone();
         public Color[] GetPixels(int miplevel) => GetPixels();
@@ -205,20 +191,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        // Copies from the active render texture (RenderTexture.active), as the engine does.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            var rt = RenderTexture.active;
-            if (rt == null) return;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int sx = (int)source.x + x, sy = (int)source.y + y;
-                    if (sx < 0 || sy < 0 || sx >= rt._width || sy >= rt._height) continue;
-                    SetPixel(destX + x, destY + y, rt._pixels[sy * rt._width + sx]);
-                }
-        }
     }
 
     public class RenderTexture : Texture
@@ -252,17 +224,11 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
 
         public static RenderTexture active { get; set; }
 
         public bool Create() => _created = true;
         public bool IsCreated() => _created;
-        public void Release() => _created = false;
-        public void DiscardContents() { }
 
         // What a camera stand-in (or a test) draws into the texture.
         public Color GetPixel(int x, int y) => ReadPixel(x, y);
@@ -270,18 +236,12 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public void Fill(Color color) => Array.Fill(_pixels, color);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
-            RenderTextureFormat format = RenderTextureFormat.Default) => new(width, height, depthBuffer, format);
-
-        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         // In pixels from the rect's bottom-left corner, as Unity reports it.
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }

@@ -16,51 +16,21 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public int targetDisplay { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-
-        // The outermost canvas above (or this one).
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                    if (t.GetComponent<Canvas>() is Canvas c && c != null) root = c;
-                return root;
-            }
-        }
-
-        public bool isRootCanvas => rootCanvas == this;
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
     {
-        Color _color = Color.white;
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public int materialCount { get; set; }
-        public void SetColor(Color color) => _color = color;
-        public Color GetColor() => _color;
-        public void SetAlpha(float alpha) => _color.a = alpha;
-        public float GetAlpha() => _color.a;
         public void Clear() { }
     }
 }
@@ -70,7 +40,6 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 }
 
@@ -100,7 +69,6 @@ namespace UnityEngine.UI
         public VertexHelper(Mesh m) { }
 
         public int currentVertCount => _verts.Count;
-        public int currentIndexCount => _indices.Count;
 
         public void Clear() { _verts.Clear(); _indices.Clear(); }
 
@@ -134,55 +102,7 @@ namespace UnityEngine.UI
             _indices.Add(idx2);
         }
 
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            int start = currentVertCount;
-            _verts.AddRange(verts);
-            foreach (var i in indices) _indices.Add(start + i);
-        }
-
-        public void AddUIVertexTriangleStream(List<UIVertex> verts)
-        {
-            int start = currentVertCount;
-            _verts.AddRange(verts);
-            for (int i = 0; i < verts.Count; i++) _indices.Add(start + i);
-        }
-
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => _verts[i] = vertex;
-
-        // One vertex per index, the way the UI hands triangles to mesh effects.
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (var i in _indices) stream.Add(_verts[i]);
-        }
-
-        public void FillMesh(Mesh mesh)
-        {
-            mesh.Clear();
-            var pos = new Vector3[_verts.Count];
-            var cols = new Color32[_verts.Count];
-            var uvs = new Vector2[_verts.Count];
-            for (int i = 0; i < _verts.Count; i++)
-            {
-                pos[i] = _verts[i].position;
-                cols[i] = _verts[i].color;
-                uvs[i] = new Vector2(_verts[i].uv0.x, _verts[i].uv0.y);
-            }
-            mesh.vertices = pos;
-            mesh.colors32 = cols;
-            mesh.uv = uvs;
-            mesh.triangles = _indices.ToArray();
-        }
 
         public void Dispose() => Clear();
     }
@@ -207,7 +127,6 @@ namespace UnityEngine.UI
         }
 
         public virtual bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
 
         public virtual Material material
         {
@@ -215,7 +134,6 @@ namespace UnityEngine.UI
             set { _material = value; SetMaterialDirty(); }
         }
 
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => Texture2D.whiteTexture;
 
         public RectTransform rectTransform => transform as RectTransform;
@@ -233,10 +151,6 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() => _verticesDirty = true;
         public virtual void SetMaterialDirty() { }
         public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
-
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => canvasRenderer.SetColor(targetColor);
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
 
@@ -250,13 +164,6 @@ namespace UnityEngine.UI
                 _verticesDirty = false;
             }
             return _built;
-        }
-
-        public bool isVerticesDirty => _verticesDirty;
-
-        public virtual void Rebuild(CanvasUpdate update)
-        {
-            if (update == CanvasUpdate.PreRender) BuildMesh();
         }
 
         // The default is one quad over the rect in the graphic's colour.
@@ -281,10 +188,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { }
     }
 
     public class Image : MaskableGraphic
@@ -293,7 +196,6 @@ namespace UnityEngine.UI
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         Sprite _sprite;
-        float _fillAmount = 1f;
 
         public Sprite sprite
         {
@@ -305,22 +207,7 @@ namespace UnityEngine.UI
         Sprite _override;
 
         public Type type { get; set; } = Type.Simple;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public bool fillCenter { get; set; } = true;
-        public bool preserveAspect { get; set; }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
 
-        public float fillAmount
-        {
-            get => _fillAmount;
-            set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); }
-        }
-
-        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
         public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : base.mainTexture;
     }
 
@@ -334,15 +221,12 @@ namespace UnityEngine.UI
             set { if (_texture == value) return; _texture = value; SetAllDirty(); }
         }
 
-        public Rect uvRect { get; set; } = new(0f, 0f, 1f, 1f);
         public override Texture mainTexture => _texture != null ? _texture : base.mainTexture;
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual bool IsInteractable() => interactable;
         public virtual void Select() { }
     }
@@ -369,15 +253,12 @@ namespace UnityEngine.UI
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
     }
 
     public class GraphicRaycaster : UIBehaviour
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
     }
 }

@@ -25,12 +25,6 @@ namespace UnityEngine.Rendering
 
         public virtual T value { get => m_Value; set => m_Value = value; }
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
         public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
         public override string ToString() => $"{value} ({overrideState})";
     }
@@ -57,30 +51,11 @@ namespace UnityEngine.Rendering
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    public class ClampedFloatParameter : FloatParameter
-    {
-        public float min, max;
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
-        public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
-    }
-
     public class MinFloatParameter : FloatParameter
     {
         public float min;
         public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) => this.min = min;
         public override float value { get => m_Value; set => m_Value = Mathf.Max(value, min); }
-    }
-
-    public class ColorParameter : VolumeParameter<Color>
-    {
-        public bool hdr, showAlpha = true, showEyeDropper = true;
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
-        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState)
-        {
-            this.hdr = hdr;
-            this.showAlpha = showAlpha;
-            this.showEyeDropper = showEyeDropper;
-        }
     }
 
     public class Vector2Parameter : VolumeParameter<Vector2>
@@ -153,7 +128,6 @@ namespace UnityEngine.Rendering
 
         public bool isGlobal = true;
         public float priority;
-        public float blendDistance;
         public float weight = 1f;
         public VolumeProfile sharedProfile;
 
@@ -178,8 +152,6 @@ namespace UnityEngine.Rendering
             set => _profile = value;
         }
 
-        public bool HasInstantiatedProfile() => _profile != null;
-
         static void CopyParameters(VolumeComponent from, VolumeComponent to)
         {
             foreach (var f in from.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -202,10 +174,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new(0f);
-        public ClampedFloatParameter contrast = new(0f, -100f, 100f);
-        public ColorParameter colorFilter = new(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new(0f, -180f, 180f);
-        public ClampedFloatParameter saturation = new(0f, -100f, 100f);
     }
 
     public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
@@ -223,12 +191,6 @@ namespace UnityEngine.Rendering.HighDefinition
             set { _intensity = value; var l = Light; if (l != null) l.intensity = value; }
         }
 
-        public float range
-        {
-            get { var l = Light; return l != null ? l.range : 10f; }
-            set { var l = Light; if (l != null) l.range = value; }
-        }
-
         public Color color
         {
             get { var l = Light; return l != null ? l.color : Color.white; }
@@ -236,21 +198,9 @@ namespace UnityEngine.Rendering.HighDefinition
         }
 
         public LightUnit lightUnit { get; set; } = LightUnit.Lumen;
-        public float lightDimmer { get; set; } = 1f;
-        public float volumetricDimmer { get; set; } = 1f;
-        public float shadowDimmer { get; set; } = 1f;
-        public bool affectDiffuse { get; set; } = true;
-        public bool affectSpecular { get; set; } = true;
-        public float fadeDistance { get; set; } = 10000f;
 
         public void SetIntensity(float intensity) => this.intensity = intensity;
         public void SetIntensity(float intensity, LightUnit unit) { lightUnit = unit; this.intensity = intensity; }
-        public void SetRange(float range) => this.range = range;
         public void SetColor(Color color, float colorTemperature = -1f) => this.color = color;
-        public void SetLightDimmer(float dimmer = 1f, float volumetricDimmer = 1f)
-        {
-            lightDimmer = dimmer;
-            this.volumetricDimmer = volumetricDimmer;
-        }
     }
 }
