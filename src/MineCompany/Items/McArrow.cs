@@ -93,11 +93,11 @@ public class McArrow : MonoBehaviour
                 if (MobShooter != null)
                 {
                     if (MobShooter.IsServer && detect.mainScript is McMob targetMob)
-                        targetMob.Hurt(Damage(), null, _velocity.normalized);
+                        targetMob.Hurt(Damage(), null, _velocity.normalized, projectile: true);
                 }
                 else if (DealsDamage && Shooter != null)
                 {
-                    Combat.HitEnemy(detect, Damage(), _velocity.normalized, Shooter);
+                    Combat.HitEnemy(detect, Damage(), _velocity.normalized, Shooter, projectile: true);
                     if (FireSeconds > 0f) Shooter.StartCoroutine(Combat.Burn(detect, FireSeconds, Shooter));
                     if (Punch > 0 && Weapon != null) Weapon.KnockEnemy(detect.mainScript, _velocity.normalized * Combat.BlocksToUnits(1.5f * Punch));
                 }
