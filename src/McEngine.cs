@@ -107,6 +107,7 @@ internal static class Combat
     /// <summary>1 MC burn damage per second until the timer ends or the enemy dies.</summary>
     internal static IEnumerator Burn(EnemyAICollisionDetect target, float seconds, PlayerControllerB attacker)
     {
+        if (target.mainScript is McMob mob) { mob.SetOnFire(seconds); yield break; } // a mob burns by its own fire ticks
         float end = Time.time + seconds;
         while (Time.time < end && target != null && target.mainScript != null && !target.mainScript.isEnemyDead)
         {

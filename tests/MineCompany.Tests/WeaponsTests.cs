@@ -149,7 +149,7 @@ public class WeaponsTests
         Assert.True(Vector3.Distance(before, sprinted.transform.position) > 2f, "a sprint hit knocks back 2 blocks");
         Assert.Equal(10f - 6f, sprinted.Health, 3);
         Host.Frames(2f); // burns once a second, past the mob's half second of immunity
-        Assert.True(burnt.Health < 10f - 6f, "Fire Aspect burns");
+        Assert.True(burnt.Burning && burnt.Health < 10f - 6f, "Fire Aspect sets the mob alight");
     }
 
     [Fact]
