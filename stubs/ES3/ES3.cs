@@ -24,9 +24,6 @@ public static class ES3
         return node.Deserialize<T>();
     }
 
-    public static T Load<T>(string key, string filePath, T defaultValue) =>
-        Read(filePath).TryGetPropertyValue(key, out var node) ? node.Deserialize<T>() : defaultValue;
-
     public static void Save<T>(string key, T value, string filePath)
     {
         var data = Read(filePath);

@@ -57,9 +57,6 @@ public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
     public int rarity;
-
-    public SpawnableItemWithRarity() { }
-    public SpawnableItemWithRarity(Item item, int rarity) { spawnableItem = item; this.rarity = rarity; }
 }
 
 public class ScanNodeProperties : MonoBehaviour

@@ -78,7 +78,6 @@ namespace GameNetcodeStuff
         public Coroutine grabObjectCoroutine;
         public float timeSinceSwitchingSlots = 1f;
         public float carryWeight = 1f;
-        public float grabDistance = 3f;
 
         public bool isInsideFactory;
         public bool isInHangarShipRoom;
@@ -308,17 +307,6 @@ namespace GameNetcodeStuff
         public void SwitchToSlotClientRpc(int slot)
         {
             if (!IsOwner) SwitchToItemSlot(slot);
-        }
-
-        // The game's interact ray: grabs the item the camera looks at.
-        public void BeginGrabObject()
-        {
-            if (gameplayCamera == null) return;
-            var cam = gameplayCamera.transform;
-            if (!Physics.Raycast(cam.position, cam.forward, out var hit, grabDistance, 1 << 6 | 1 << 9, QueryTriggerInteraction.Collide))
-                return;
-            var item = hit.collider.GetComponentInParent<GrabbableObject>();
-            if (item != null) StartGrabbing(item);
         }
 
         // What BeginGrabObject does once it has found an item.

@@ -33,9 +33,6 @@ public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
     public int rarity;
-
-    public SpawnableEnemyWithRarity() { }
-    public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity) { this.enemyType = enemyType; this.rarity = rarity; }
 }
 
 public class SelectableLevel : ScriptableObject

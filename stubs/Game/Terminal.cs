@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 

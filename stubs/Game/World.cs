@@ -1,6 +1,5 @@
 // Stand-in for Lethal Company (the game's own classes): interact triggers, entrances and the level's fixtures.
 using System;
-using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -66,26 +65,6 @@ public class EntranceTeleport : NetworkBehaviour
     public bool isEntranceToBuilding;
     public Transform entrancePoint;
     public int entranceId;
-    public Transform exitPoint;
-
-    public bool FindExitPoint()
-    {
-        var other = FindObjectsOfType<EntranceTeleport>()
-            .FirstOrDefault(e => e != this && e.entranceId == entranceId && e.isEntranceToBuilding != isEntranceToBuilding);
-        exitPoint = other != null ? (other.entrancePoint != null ? other.entrancePoint : other.transform) : null;
-        return exitPoint != null;
-    }
-
-    // Walks the local player through to the matching entrance on the other side.
-    public void TeleportPlayer()
-    {
-        var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        if (player == null || (exitPoint == null && !FindExitPoint())) return;
-        player.TeleportPlayer(exitPoint.position);
-        player.isInsideFactory = isEntranceToBuilding;
-        foreach (var item in player.ItemSlots.Append(player.ItemOnlySlot))
-            if (item != null) item.isInFactory = isEntranceToBuilding;
-    }
 }
 
 public class DoorLock : NetworkBehaviour

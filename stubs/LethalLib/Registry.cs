@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using static LethalLib.Modules.Levels;

@@ -50,9 +50,6 @@ namespace Unity.Netcode
 
         public FastBufferReader(byte[] buffer, Allocator allocator) => _buffer = (byte[])buffer.Clone();
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator) => _buffer = writer.ToArray();
-
-        public int Length => _buffer.Length;
         public int Position { get; private set; }
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
@@ -114,9 +111,6 @@ namespace Unity.Netcode
 
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
-        void SerializeValue<T>(ref T value) where T : unmanaged;
     }
 
     public interface INetworkSerializable
@@ -126,13 +120,7 @@ namespace Unity.Netcode
 
     public struct BufferSerializer<TReaderWriter> where TReaderWriter : IReaderWriter
     {
-        private TReaderWriter _impl;
-
-        public BufferSerializer(TReaderWriter impl) => _impl = impl;
-
-        public bool IsReader => _impl.IsReader;
-        public bool IsWriter => _impl.IsWriter;
-
-        public void SerializeValue<T>(ref T value) where T : unmanaged => _impl.SerializeValue(ref value);
+        // Nothing here builds one: RPCs run with their arguments as they are, so there is no buffer to serialize into.
+        public void SerializeValue<T>(ref T value) where T : unmanaged { }
     }
 }

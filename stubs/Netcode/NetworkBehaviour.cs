@@ -44,7 +44,6 @@ namespace Unity.Netcode
 
     public struct __RpcParams
     {
-        public ServerRpcParams Server;
         public ClientRpcParams Client;
     }
 
@@ -96,12 +95,9 @@ namespace Unity.Netcode
         }
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject is { } no && no != null && no.IsOwner;
         public bool IsSpawned => NetworkObject is { } no && no != null && no.IsSpawned;
         public ulong NetworkObjectId => NetworkObject is { } no && no != null ? no.NetworkObjectId : 0;
-        public ulong OwnerClientId => NetworkObject is { } no && no != null ? no.OwnerClientId : NetworkManager.ServerClientId;
 
         public virtual void OnNetworkSpawn() { }
 

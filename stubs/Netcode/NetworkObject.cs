@@ -108,9 +108,6 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : throw new ArgumentNullException(nameof(gameObject))) { }
-
         // Ids start at 1, so default(NetworkObjectReference) finds nothing.
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
@@ -121,7 +118,5 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new(networkObject);
-
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new(gameObject);
     }
 }

@@ -204,6 +204,7 @@ public class GearTests
         Assert.True(boots == null);
         Assert.Null(me.ItemOnlySlot);
         Assert.False(me.isHoldingObject || me.currentlyHeldObjectServer != null || HUDManager.Instance.itemOnlySlotIcon.enabled);
+        Assert.True(me.playerBodyAnimator.GetBool("cancelHolding"), "the hands stop holding");
     }
 
     [Fact]

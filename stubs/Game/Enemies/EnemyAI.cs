@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 
-public class EnemyAI : NetworkBehaviour, INoiseListener
+public class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
     public NavMeshAgent agent;

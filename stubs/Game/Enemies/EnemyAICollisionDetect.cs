@@ -1,15 +1,10 @@
-// Stand-in for Lethal Company (the game's own classes): an enemy's hit box and the hit/noise interfaces.
+// Stand-in for Lethal Company (the game's own classes): an enemy's hit box and the hit interface.
 using GameNetcodeStuff;
 using UnityEngine;
 
 public interface IHittable
 {
     bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1);
-}
-
-public interface INoiseListener
-{
-    void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0);
 }
 
 // Sits on the enemy's collider; hits on the collider reach the enemy script.

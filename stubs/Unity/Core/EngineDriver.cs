@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double _time, _unscaled;
+        internal static double _time;
         public static float time => (float)_time;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
@@ -17,7 +17,6 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => _unscaled;
         public static bool inFixedTimeStep { get; internal set; }
     }
 
@@ -289,10 +288,9 @@ namespace UnityEngine
             {
                 for (int i = 0; i < mb._invokes.Count; i++)
                 {
-                    var (method, at, repeat) = mb._invokes[i];
+                    var (method, at) = mb._invokes[i];
                     if (at > Time.time + 1e-5f) continue;
-                    if (repeat > 0f) mb._invokes[i] = (method, at + repeat, repeat);
-                    else mb._invokes.RemoveAt(i--);
+                    mb._invokes.RemoveAt(i--);
                     var m = FindMethod(mb.GetType(), method);
                     if (m is null) Debug.LogError($"Trying to Invoke method: {mb.GetType().Name}.{method} couldn't be called.");
                     else Call(mb, m);
@@ -309,7 +307,6 @@ namespace UnityEngine
             Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time._time += Time.deltaTime;
-            Time._unscaled += dt;
             Time.frameCount++;
 
             var comps = AllGameObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.Live).Where(c => c is not Transform)
@@ -367,10 +364,9 @@ namespace UnityEngine
             {
                 foreach (var co in mb._coroutines) { co._resumeAt -= shift; co._lastFrame = -1; }
                 for (int i = 0; i < mb._invokes.Count; i++)
-                    mb._invokes[i] = (mb._invokes[i].method, mb._invokes[i].at - (float)shift, mb._invokes[i].repeat);
+                    mb._invokes[i] = (mb._invokes[i].method, mb._invokes[i].at - (float)shift);
             }
             Time._time = 0;
-            Time._unscaled = 0;
             Time.deltaTime = 0;
             Time.unscaledDeltaTime = 0;
             Time.fixedTime = 0;

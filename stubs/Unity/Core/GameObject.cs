@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -39,7 +38,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public string tag { get => _tag; set => _tag = value ?? "Untagged"; }
@@ -69,8 +67,7 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (t is not null && GetComponent(t) is null) AddComponent(t);
+                if (req.m_Type0 is not null && GetComponent(req.m_Type0) is null) AddComponent(req.m_Type0);
             if (typeof(Transform).IsAssignableFrom(componentType))
                 return componentType == typeof(RectTransform) && _transform is not RectTransform ? ReplaceWithRectTransform() : _transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
@@ -101,23 +98,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
-        public Component GetComponent(string type) => Live.FirstOrDefault(c => c.GetType().Name == type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component is not null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component is not null;
-        }
-
-        public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(Live.OfType<T>()); }
-        public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
 
         // Depth-first over this object and its children; inactive ones only when asked.
         IEnumerable<GameObject> Descendants(bool includeInactive)
@@ -137,37 +117,11 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Live.OfType<T>()).FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) =>
-            Descendants(includeInactive).SelectMany(g => g.Live).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.Live.OfType<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> result) => GetComponentsInChildren(false, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
-            Descendants(includeInactive).SelectMany(g => g.Live).Where(type.IsInstanceOfType).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.Live.OfType<T>()).FirstOrDefault();
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) =>
-            Ancestors(includeInactive).SelectMany(g => g.Live).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.Live.OfType<T>()).ToArray();
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool found = false;
-            foreach (var c in Live.OfType<MonoBehaviour>().ToList())
-            {
-                var m = EngineDriver.FindMethod(c.GetType(), methodName);
-                if (m is null) continue;
-                found = true;
-                m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
-            if (!found && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError($"SendMessage {methodName} has no receiver!");
-        }
 
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             EngineDriver.AllGameObjects.Where(g => g._tag == tag && g.activeInHierarchy).ToArray();

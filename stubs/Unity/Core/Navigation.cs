@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine.AI): NavMeshAgent walking straight to its destination, NavMesh sampling the floor.
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.AI
@@ -9,8 +8,6 @@ namespace UnityEngine.AI
         NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance
     }
 
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
@@ -18,13 +15,6 @@ namespace UnityEngine.AI
         public float distance { get; set; }
         public int mask { get; set; }
         public bool hit { get; set; }
-    }
-
-    public sealed class NavMeshPath
-    {
-        internal Vector3[] _corners = System.Array.Empty<Vector3>();
-        public Vector3[] corners => (Vector3[])_corners.Clone();
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
     public static class NavMesh
@@ -52,25 +42,6 @@ namespace UnityEngine.AI
             if (d > maxDistance) return false;
             hit = new NavMeshHit { position = best.point, normal = best.normal, distance = d, mask = 1, hit = true };
             return true;
-        }
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
-        {
-            path._corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
-        }
-
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            var dir = targetPosition - sourcePosition;
-            if (Physics.Raycast(sourcePosition + Vector3.up * 0.3f, dir, out var h, dir.magnitude, FloorMask, QueryTriggerInteraction.Ignore))
-            {
-                hit = new NavMeshHit { position = h.point, normal = h.normal, distance = h.distance, hit = true };
-                return true;
-            }
-            hit = new NavMeshHit { position = targetPosition, distance = dir.magnitude };
-            return false;
         }
     }
 
@@ -110,17 +81,6 @@ namespace UnityEngine.AI
         public bool hasPath => _hasPath;
         public bool isOnNavMesh => isActiveAndEnabled;
 
-        public NavMeshPath path
-        {
-            get
-            {
-                var p = new NavMeshPath();
-                if (_hasPath) NavMesh.CalculatePath(Position, _destination, areaMask, p);
-                return p;
-            }
-            set => SetPath(value);
-        }
-
         // Where the agent is on the mesh; follows the transform unless updatePosition is off.
         Vector3 Position => updatePosition || !_positionSynced ? transform.position : _nextPosition;
 
@@ -135,12 +95,6 @@ namespace UnityEngine.AI
             }
         }
 
-        public Vector3 destination
-        {
-            get => _hasPath ? _destination : Position;
-            set => SetDestination(value);
-        }
-
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh) return false;
@@ -149,24 +103,12 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public bool SetPath(NavMeshPath p)
-        {
-            if (p is null || p._corners.Length == 0) { ResetPath(); return false; }
-            _destination = p._corners[^1];
-            _hasPath = true;
-            return true;
-        }
-
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(Position, targetPosition, areaMask, p);
-
         public void ResetPath()
         {
             _hasPath = false;
             _currentSpeed = 0f;
             velocity = Vector3.zero;
         }
-
-        public void Stop() => isStopped = true;
 
         public bool Warp(Vector3 newPosition)
         {
@@ -220,13 +162,5 @@ namespace UnityEngine.AI
             if (updateRotation && flat.sqrMagnitude > 1e-6f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
         }
-    }
-
-    public class NavMeshObstacle : Behaviour
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -59,41 +58,20 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => EngineDriver.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineDriver.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
             if (go is not null) go.transform.root.gameObject._dontDestroyOnLoad = true;
-            else if (target is not null) target._dontDestroyOnLoadAsset = true;
         }
 
-        internal bool _dontDestroyOnLoadAsset;
-
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Cloner.Clone(original, parent, false, default, default, instantiateInWorldSpace);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, false, default, default, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Cloner.Clone(original, parent, true, position, rotation);
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => EngineDriver.FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive) => EngineDriver.FindAll(type, includeInactive).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => EngineDriver.FindAll(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => EngineDriver.FindAll(type, includeInactive).ToArray();
     }
 
     public class Component : Object
@@ -104,35 +82,13 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string tag) => _gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public Component GetComponent(string type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => _gameObject.TryGetComponent(type, out component);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => _gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => _gameObject.GetComponentInChildren(type);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => _gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => _gameObject.GetComponentsInChildren(includeInactive, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => _gameObject.GetComponentInParent(type);
-        public Component GetComponentInParent(Type type, bool includeInactive) => _gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            _gameObject.SendMessage(methodName, value, options);
-        public void SendMessage(string methodName, SendMessageOptions options) => _gameObject.SendMessage(methodName, null, options);
 
         // Components without an "enabled" switch count as always enabled.
         internal virtual bool IsEnabledForLoop => true;
@@ -160,7 +116,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> _coroutines = new();
-        internal readonly List<(string method, float at, float repeat)> _invokes = new();
+        internal readonly List<(string method, float at)> _invokes = new();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -176,29 +132,11 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = EngineDriver.FindMethod(GetType(), methodName);
-            return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine is null) return;
             routine._done = true;
             _coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in _coroutines.Where(c => c._root == routine).ToList()) StopCoroutine(co);
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var co in _coroutines.Where(c => c._root?.GetType().Name.Contains("<" + methodName + ">") == true).ToList()) StopCoroutine(co);
         }
 
         public void StopAllCoroutines()
@@ -207,13 +145,7 @@ namespace UnityEngine
             _coroutines.Clear();
         }
 
-        public void Invoke(string methodName, float time) => _invokes.Add((methodName, Time.time + time, -1f));
-        public void CancelInvoke() => _invokes.Clear();
-        public void CancelInvoke(string methodName) => _invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => _invokes.Count > 0;
-        public bool IsInvoking(string methodName) => _invokes.Any(i => i.method == methodName);
-
-        public static void print(object message) => Debug.Log(message);
+        public void Invoke(string methodName, float time) => _invokes.Add((methodName, Time.time + time));
     }
 
     public class ScriptableObject : Object
@@ -238,7 +170,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour _owner;
-        internal readonly IEnumerator _root;
         internal readonly Stack<IEnumerator> _stack = new();
         internal object _wait;
         internal double _resumeAt;
@@ -248,7 +179,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator root)
         {
             _owner = owner;
-            _root = root;
             _stack.Push(root);
         }
     }
@@ -259,43 +189,7 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => _seconds = seconds;
     }
 
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly double _until;
-        public WaitForSecondsRealtime(float time) => _until = Time.realtimeSinceStartupAsDouble + time;
-        public override bool keepWaiting => Time.realtimeSinceStartupAsDouble < _until;
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    // Runs as a nested enumerator: MoveNext keeps the coroutine waiting a frame at a time.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => _predicate();
-    }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 }

@@ -6,16 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
-        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
 
     [Flags]
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
@@ -41,10 +31,6 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicMaterial : Object
-    {
-    }
-
     public class Collider : Component
     {
         internal static readonly List<Collider> All = new();
@@ -54,8 +40,6 @@ namespace UnityEngine
 
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
-        public PhysicMaterial material { get; set; }
-        public PhysicMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody => _gameObject?.GetComponentInParent<Rigidbody>(true);
 
         internal bool Live => !_destroyed && _enabled && _gameObject is not null && _gameObject.activeInHierarchy;
@@ -69,16 +53,6 @@ namespace UnityEngine
         // First hit of a ray (radius 0) or a swept sphere; startInside when it overlaps at the origin.
         internal virtual bool Sweep(Vector3 o, Vector3 d, float maxDist, float r, out float t, out Vector3 point, out Vector3 normal, out bool startInside) =>
             PhysicsShapes.GenericSweep(this, o, d, maxDist, r, out t, out point, out normal, out startInside);
-
-        public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Live || !Sweep(ray.origin, ray.direction, maxDistance, 0f, out var t, out var p, out var n, out var inside) || inside) return false;
-            hitInfo = new RaycastHit { m_Collider = this, point = p, normal = n, distance = t };
-            return true;
-        }
     }
 
     public class BoxCollider : Collider
@@ -153,55 +127,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        Vector3 WorldCenter => transform.TransformPoint(center);
-        float WorldRadius
-        {
-            get
-            {
-                var s = transform.lossyScale;
-                return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        public override Bounds bounds => new(WorldCenter, Vector3.one * WorldRadius * 2f);
-
-        internal override Vector3 Closest(Vector3 p)
-        {
-            var c = WorldCenter;
-            var v = p - c;
-            float rr = WorldRadius;
-            return v.sqrMagnitude <= rr * rr ? p : c + v.normalized * rr;
-        }
-
-        internal override Vector3 NormalAt(Vector3 surfacePoint) => (surfacePoint - WorldCenter).normalized;
-
-        internal override bool Sweep(Vector3 o, Vector3 d, float maxDist, float r, out float t, out Vector3 point, out Vector3 normal, out bool startInside)
-        {
-            var c = WorldCenter;
-            float R = WorldRadius + r;
-            point = normal = default;
-            startInside = false;
-            t = 0f;
-            var m = o - c;
-            float b = Vector3.Dot(m, d), cc = m.sqrMagnitude - R * R;
-            if (cc <= 0f) { startInside = true; point = r > 0f ? Vector3.zero : o; normal = -d; return true; }
-            if (b > 0f) return false;
-            float disc = b * b - cc;
-            if (disc < 0f) return false;
-            t = -b - (float)Math.Sqrt(disc);
-            if (t > maxDist) return false;
-            var at = o + d * t;
-            normal = (at - c).normalized;
-            point = c + normal * WorldRadius;
-            return true;
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -255,34 +180,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-
-        // Approximated by the mesh's bounding box in the object's frame.
-        Bounds Local => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-
-        public override Bounds bounds
-        {
-            get
-            {
-                var l = Local;
-                var b = new Bounds(transform.TransformPoint(l.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
-
-        internal override Vector3 Closest(Vector3 p)
-        {
-            var l = Local;
-            var lp = transform.InverseTransformPoint(p);
-            return transform.TransformPoint(l.ClosestPoint(lp));
-        }
-    }
-
     // Flat ground: a horizontal half-space whose top is at the transform's height.
     public class TerrainCollider : Collider
     {
@@ -328,8 +225,6 @@ namespace UnityEngine
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
 
-        // Set by a game stand-in to force the grounded state; otherwise a probe under the feet decides.
-        internal bool? _groundedOverride;
         int _movedFrame = -1;
         bool _groundedAfterMove;
 
@@ -349,7 +244,6 @@ namespace UnityEngine
         {
             get
             {
-                if (_groundedOverride is { } g) return g;
                 if (_movedFrame == Time.frameCount) return _groundedAfterMove;
                 return Probe(skinWidth + 0.05f, out _);
             }
@@ -412,37 +306,15 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        bool _sleeping;
-
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            _sleeping = false;
-            float dt = Time.fixedDeltaTime;
-            velocity += mode switch
-            {
-                ForceMode.Force => force / mass * dt,
-                ForceMode.Acceleration => force * dt,
-                ForceMode.Impulse => force / mass,
-                _ => force
-            };
-        }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
 
         // Simple integration each fixed step: gravity, drag, and stopping on what it runs into.
         internal void Integrate(float dt)
         {
-            if (isKinematic || _sleeping || _destroyed || _gameObject is null || !_gameObject.activeInHierarchy) return;
+            if (isKinematic || _destroyed || _gameObject is null || !_gameObject.activeInHierarchy) return;
             var v = velocity;
             if (useGravity) v += Physics.gravity * dt;
             if (drag > 0f) v *= Math.Max(0f, 1f - drag * dt);
@@ -529,36 +401,9 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        static int Fill(List<RaycastHit> hits, RaycastHit[] results)
-        {
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
-            return n;
-        }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -571,39 +416,9 @@ namespace UnityEngine
             return Raycast(start, dir, out hitInfo, dir.magnitude, layerMask, queryTriggerInteraction);
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true), results);
-
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.Closest(point);
 
         // Run by the frame loop each fixed step.
         public static void Simulate(float step)

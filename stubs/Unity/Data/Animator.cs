@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Animator remembering its parameters, triggers and the state of each layer.
+// Stand-in for the Unity engine (UnityEngine): Animator remembering the state of each layer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,26 +12,14 @@ namespace UnityEngine
         public readonly Dictionary<int, List<string>> states = new();
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-    }
-
     public struct AnimatorStateInfo
     {
         internal int _name;
-        internal float _normalizedTime, _length, _speed;
-        internal bool _loop;
+        internal float _normalizedTime;
 
         public int shortNameHash => _name;
         public float normalizedTime => _normalizedTime;
-        public float length => _length;
-        public float speed => _speed;
-        public bool loop => _loop;
     }
-
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 
     public class Animator : Behaviour
     {
@@ -58,55 +46,21 @@ namespace UnityEngine
             internal bool Fading;
         }
 
-        readonly Dictionary<int, bool> _bools = new();
-        readonly Dictionary<int, float> _floats = new();
-        readonly Dictionary<int, int> _ints = new();
-        readonly HashSet<int> _triggers = new();
-        readonly Dictionary<int, string> _names = new();
         readonly Dictionary<int, Layer> _layers = new();
         // State names known per layer (added by whoever builds the animator, or by playing them).
         readonly Dictionary<int, HashSet<int>> _states = new();
-        readonly Dictionary<int, float> _lengths = new();
-
-        // Every Play/CrossFade, in order, by state name when known: what the code asked the animator to do.
-        public readonly List<string> playedStates = new();
 
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public int layerCount => Math.Max(1, _layers.Count == 0 ? 1 : _layers.Keys.Max() + 1);
 
-        int Hash(string name)
-        {
-            int h = StringToHash(name);
-            _names[h] = name;
-            return h;
-        }
+        // Parameters and triggers are remembered; a trigger stays set until reset.
+        readonly Dictionary<string, bool> _bools = new();
+        readonly HashSet<string> _triggers = new();
 
-        public string NameOf(int hash) => _names.TryGetValue(hash, out var n) ? n : hash.ToString();
-
-        public void SetBool(string name, bool value) => _bools[Hash(name)] = value;
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public bool GetBool(string name) => GetBool(Hash(name));
-        public bool GetBool(int id) => _bools.TryGetValue(id, out var v) && v;
-
-        public void SetFloat(string name, float value) => _floats[Hash(name)] = value;
-        public void SetFloat(int id, float value) => _floats[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public float GetFloat(string name) => GetFloat(Hash(name));
-        public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
-
-        public void SetInteger(string name, int value) => _ints[Hash(name)] = value;
-        public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(string name) => GetInteger(Hash(name));
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
-
-        // A trigger stays set until something consumes or resets it.
-        public void SetTrigger(string name) => _triggers.Add(Hash(name));
-        public void SetTrigger(int id) => _triggers.Add(id);
-        public void ResetTrigger(string name) => _triggers.Remove(Hash(name));
-        public void ResetTrigger(int id) => _triggers.Remove(id);
-        public bool IsTriggerSet(string name) => _triggers.Contains(StringToHash(name));
-        public bool IsTriggerSet(int id) => _triggers.Contains(id);
+        public void SetBool(string name, bool value) => _bools[name] = value;
+        public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
+        public void SetTrigger(string name) => _triggers.Add(name);
+        public void ResetTrigger(string name) => _triggers.Remove(name);
 
         HashSet<int> Known(int layer) => _states.TryGetValue(layer, out var s) ? s : _states[layer] = new HashSet<int>();
 
@@ -121,7 +75,8 @@ namespace UnityEngine
 
         static float Now => Time.time;
 
-        float Length(int state) => _lengths.TryGetValue(state, out var len) && len > 0 ? len : 1f;
+        // No clip lengths are known here: every state lasts a second.
+        float Length(int state) => 1f;
 
         // A finished cross-fade hands over to the next state.
         void Settle(Layer l)
@@ -135,33 +90,6 @@ namespace UnityEngine
             }
         }
 
-        void Record(int state)
-        {
-            playedStates.Add(NameOf(state));
-        }
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(Hash(stateName), layer, normalizedTime);
-
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            var l = L(Math.Max(0, layer));
-            float t = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
-            l.Current = stateNameHash;
-            l.CurrentStart = Now - t * Length(stateNameHash) / Math.Max(1e-6f, speed);
-            l.Fading = false;
-            Known(Math.Max(0, layer)).Add(stateNameHash);
-            Record(stateNameHash);
-        }
-
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) =>
-            PlayInFixedTime(Hash(stateName), layer, fixedTime);
-
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity) =>
-            Play(stateNameHash, layer, float.IsNegativeInfinity(fixedTime) ? 0f : fixedTime / Length(stateNameHash));
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) =>
-            CrossFadeInFixedTime(Hash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
-
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
             var l = L(Math.Max(0, layer));
@@ -172,20 +100,7 @@ namespace UnityEngine
             l.FadeDuration = Math.Max(0f, fixedTransitionDuration);
             l.Fading = true;
             Known(Math.Max(0, layer)).Add(stateHashName);
-            Record(stateHashName);
             Settle(l);
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            CrossFade(Hash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            var l = L(Math.Max(0, layer));
-            Settle(l);
-            float duration = normalizedTransitionDuration * Length(l.Current);
-            float offset = float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset * Length(stateHashName);
-            CrossFadeInFixedTime(stateHashName, duration, layer, offset);
         }
 
         AnimatorStateInfo Info(int state, float start)
@@ -194,8 +109,6 @@ namespace UnityEngine
             return new AnimatorStateInfo
             {
                 _name = state,
-                _length = len,
-                _speed = speed,
                 _normalizedTime = state == 0 ? 0f : (Now - start) * speed / len,
             };
         }

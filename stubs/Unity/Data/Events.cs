@@ -6,13 +6,10 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
     public abstract class UnityEventBase
     {
-        public abstract void RemoveAllListeners();
     }
 
     // Listeners are called in the order added; a listener added during Invoke runs from the next Invoke on.
@@ -21,8 +18,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public override void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 
@@ -31,28 +26,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> _listeners = new();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public override void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in _listeners.ToArray()) l(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _listeners = new();
-        public void AddListener(UnityAction<T0, T1> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => _listeners.Remove(call);
-        public override void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var l in _listeners.ToArray()) l(arg0, arg1); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1, T2>> _listeners = new();
-        public void AddListener(UnityAction<T0, T1, T2> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => _listeners.Remove(call);
-        public override void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (var l in _listeners.ToArray()) l(arg0, arg1, arg2); }
     }
 }

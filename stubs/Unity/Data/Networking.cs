@@ -11,8 +11,6 @@ namespace UnityEngine.Networking
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) => webRequest = request;
         public UnityWebRequest webRequest { get; }
         public bool isDone => webRequest.isDone;
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
         public event Action<UnityWebRequestAsyncOperation> completed;
         internal void Complete() => completed?.Invoke(this);
     }
@@ -20,7 +18,6 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler : IDisposable
     {
         public byte[] data { get; internal set; }
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
         public bool isDone { get; internal set; }
         public string error { get; internal set; }
 
@@ -34,17 +31,11 @@ namespace UnityEngine.Networking
         public virtual void Dispose() { }
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
-    }
-
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         readonly AudioType _type;
 
         public DownloadHandlerAudioClip(string url, AudioType audioType) => _type = audioType;
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) => _type = audioType;
 
         public AudioClip audioClip { get; private set; }
 
@@ -90,18 +81,14 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.OriginalString; }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public long responseCode { get; private set; }
         public ulong downloadedBytes { get; private set; }
-
-        public static UnityWebRequest Get(string uri) => new(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
 
         // There is no network: the request runs at once, reading local files only.
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -166,7 +153,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
             new(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.OriginalString, audioType);
     }
 }

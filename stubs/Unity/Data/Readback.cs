@@ -8,16 +8,11 @@ using Unity.Collections;
 namespace Unity.Collections
 {
     public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5, Domain = 6 }
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
 
     // A managed array behind the native-array surface.
     public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
     {
         T[] _items;
-
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) => _items = new T[length];
-        public NativeArray(T[] array, Allocator allocator) => _items = (T[])array.Clone();
-        public NativeArray(NativeArray<T> array, Allocator allocator) => _items = array.ToArray();
 
         internal static NativeArray<T> Wrap(T[] items) => new() { _items = items };
 
@@ -27,18 +22,7 @@ namespace Unity.Collections
             set => _items[index] = value;
         }
 
-        public int Length => _items?.Length ?? 0;
-        public bool IsCreated => _items != null;
-
         public void Dispose() => _items = null;
-        public T[] ToArray() => _items == null ? Array.Empty<T>() : (T[])_items.Clone();
-        public void CopyFrom(T[] array) => Array.Copy(array, _items, _items.Length);
-        public void CopyFrom(NativeArray<T> array) => Array.Copy(array._items, _items, _items.Length);
-        public void CopyTo(T[] array) => Array.Copy(_items, array, _items.Length);
-        public void CopyTo(NativeArray<T> array) => Array.Copy(_items, array._items, _items.Length);
-
-        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct =>
-            NativeArray<U>.Wrap(MemoryMarshal.Cast<T, U>(_items).ToArray());
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(_items ?? Array.Empty<T>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -57,7 +41,7 @@ namespace UnityEngine.Rendering
         internal sealed class State
         {
             internal byte[] Data;
-            internal int Width, Height, Depth, RequestFrame;
+            internal int RequestFrame;
             internal bool Error, Done;
             internal Action<AsyncGPUReadbackRequest> Callback;
         }
@@ -75,10 +59,6 @@ namespace UnityEngine.Rendering
         }
 
         public bool hasError => _state == null || (done && _state.Error);
-        public int width => _state?.Width ?? 0;
-        public int height => _state?.Height ?? 0;
-        public int depth => _state?.Depth ?? 0;
-        public int layerCount => 1;
 
         void Finish()
         {
@@ -97,42 +77,18 @@ namespace UnityEngine.Rendering
 
     public static class AsyncGPUReadback
     {
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Request(src, mipIndex, 0, src?.width ?? 0, 0, src?.height ?? 0, 0, 1, FormatOf(src), callback);
-
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Request(src, mipIndex, 0, src?.width ?? 0, 0, src?.height ?? 0, 0, 1, dstFormat, callback);
-
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
-            Action<AsyncGPUReadbackRequest> callback = null) =>
-            Request(src, mipIndex, x, width, y, height, z, depth, FormatOf(src), callback);
-
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
             TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null)
         {
             var state = new AsyncGPUReadbackRequest.State
             {
-                Width = width, Height = height, Depth = depth, RequestFrame = Time.frameCount, Callback = callback,
+                RequestFrame = Time.frameCount, Callback = callback,
             };
             if (src == null || x < 0 || y < 0 || width <= 0 || height <= 0 || x + width > src.width || y + height > src.height
                 || !TryEncode(src, x, y, width, height, dstFormat, out state.Data))
                 state.Error = true;
             return new AsyncGPUReadbackRequest { _state = state };
         }
-
-        static TextureFormat FormatOf(Texture t) => t switch
-        {
-            Texture2D t2 => t2.format,
-            RenderTexture rt => rt.format switch
-            {
-                RenderTextureFormat.ARGBHalf or RenderTextureFormat.DefaultHDR => TextureFormat.RGBAHalf,
-                RenderTextureFormat.ARGBFloat => TextureFormat.RGBAFloat,
-                RenderTextureFormat.BGRA32 => TextureFormat.BGRA32,
-                RenderTextureFormat.ARGB32 => TextureFormat.ARGB32,
-                _ => TextureFormat.RGBA32,
-            },
-            _ => TextureFormat.RGBA32,
-        };
 
         // Rows bottom-up from (x, y), packed in the destination format.
         static bool TryEncode(Texture src, int x, int y, int w, int h, TextureFormat format, out byte[] data)

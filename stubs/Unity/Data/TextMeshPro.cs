@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (TMPro): TextMeshPro text components and font assets as data holders.
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -16,15 +15,6 @@ namespace TMPro
         Converted = 65535
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-
-    [System.Flags]
-    public enum FontStyles
-    {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
-        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
-    }
-
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
 
     public abstract class TMP_Asset : ScriptableObject
@@ -33,7 +23,6 @@ namespace TMPro
 
     public class TMP_FontAsset : TMP_Asset
     {
-        public Material material { get; set; }
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -46,15 +35,11 @@ namespace TMPro
             set { _text = value ?? ""; SetVerticesDirty(); }
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; } = new(0, 0, 0, 255);
-        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         // Wrapping: the older bool and the newer mode are one setting.
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
@@ -67,10 +52,5 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text
     {
-    }
-
-    public class TextMeshPro : TMP_Text
-    {
-        public int sortingOrder { get; set; }
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9, R8 = 16, BGRA32 = 20 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -28,8 +27,6 @@ namespace UnityEngine
         public virtual int height { get => _height; set => throw new NotSupportedException("height can't be set on this texture"); }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => true;
 
         internal void Allocate(int w, int h)
         {
@@ -65,7 +62,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         TextureFormat _format;
-        int _mipCount;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -74,22 +70,6 @@ namespace UnityEngine
         {
             _format = textureFormat;
             Allocate(width, height);
-            _mipCount = mipChain ? MipsFor(width, height) : 1;
-        }
-
-        static int MipsFor(int w, int h) => 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(w, h))));
-
-        public TextureFormat format => _format;
-        public override int mipmapCount => _mipCount;
-
-        static Texture2D _white;
-        public static Texture2D whiteTexture => _white ??= Solid(Color.white, "UnityWhite");
-
-        static Texture2D Solid(Color c, string name)
-        {
-            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
-            Array.Fill(t._pixels, c);
-            return t;
         }
 
         // 8-bit formats keep what fits in a byte per channel; float formats keep the value.
@@ -107,10 +87,8 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => ReadPixel(x, y);
-        public Color GetPixel(int x, int y, int mipLevel) => ReadPixel(x, y);
 
         public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
 
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel = 0)
         {
@@ -123,15 +101,12 @@ namespace UnityEngine
         }
 
         public Color32[] GetPixels32() => _pixels.Select(c => (Color32)c).ToArray();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= _width || y >= _height) return;
             _pixels[y * _width + x] = Store(color);
         }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
 
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
 
@@ -141,35 +116,14 @@ namespace UnityEngine
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = Store(colors[i]);
         }
 
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
-        {
-            if (x < 0 || y < 0 || x + blockWidth > _width || y + blockHeight > _height)
-                throw new ArgumentException("Texture rectangle is out of bounds");
-            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least blockWidth*blockHeight");
-            for (int row = 0; row < blockHeight; row++)
-                for (int col = 0; col < blockWidth; col++)
-                    _pixels[(y + row) * _width + x + col] = Store(colors[row * blockWidth + col]);
-        }
-
-        public void SetPixels32(Color32[] colors, int miplevel = 0) => SetPixels(colors.Select(c => (Color)c).ToArray());
-
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel = 0) =>
-            SetPixels(x, y, blockWidth, blockHeight, colors.Select(c => (Color)c).ToArray());
-
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, _format, _mipCount > 1);
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             _format = format;
             Allocate(width, height);
-            _mipCount = hasMipMap ? MipsFor(width, height) : 1;
             return true;
         }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         // Decodes PNG/JPG/etc. into RGBA; the file's top row becomes the last row here.
         public bool LoadImage(byte[] data, bool markNonReadable = false)
@@ -178,7 +132,7 @@ namespace UnityEngine
             try { img = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
             if (img == null) return false;
-            Reinitialize(img.Width, img.Height, TextureFormat.RGBA32, _mipCount > 1);
+            Reinitialize(img.Width, img.Height, TextureFormat.RGBA32, false);
             var src = img.Data;
             for (int y = 0; y < img.Height; y++)
             {
@@ -195,8 +149,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        bool _created;
-
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
@@ -205,9 +157,6 @@ namespace UnityEngine
             this.depth = depth;
             this.format = format;
         }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(width, height, depth, format) { }
 
         public override int width { get => _width; set => Resize(value, _height); }
         public override int height { get => _height; set => Resize(_width, value); }
@@ -225,17 +174,7 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 
-        public static RenderTexture active { get; set; }
-
-        public bool Create() => _created = true;
-        public bool IsCreated() => _created;
-
-        // What a camera stand-in (or a test) draws into the texture.
-        public Color GetPixel(int x, int y) => ReadPixel(x, y);
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _width && y < _height) _pixels[y * _width + x] = color; }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public void Fill(Color color) => Array.Fill(_pixels, color);
     }
 
     public sealed class Sprite : Object
@@ -247,10 +186,6 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
         public SpriteMeshType meshType { get; private set; }
-
-        public Bounds bounds => new(
-            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default, bool generateFallbackPhysicsShape = false) =>

@@ -8,30 +8,16 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
     }
 
     public sealed class CanvasRenderer : Component
     {
         public bool cull { get; set; }
-        public void Clear() { }
     }
 }
 
@@ -51,7 +37,7 @@ namespace UnityEngine.UI
         public Vector3 normal;
         public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
+        public Vector4 uv0;
 
         public static UIVertex simpleVert = new()
         {
@@ -63,16 +49,10 @@ namespace UnityEngine.UI
     public class VertexHelper : IDisposable
     {
         readonly List<UIVertex> _verts = new();
-        readonly List<int> _indices = new();
-
-        public VertexHelper() { }
-        public VertexHelper(Mesh m) { }
 
         public int currentVertCount => _verts.Count;
 
-        public void Clear() { _verts.Clear(); _indices.Clear(); }
-
-        public void AddVert(UIVertex v) => _verts.Add(v);
+        public void Clear() => _verts.Clear();
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
         {
@@ -83,24 +63,8 @@ namespace UnityEngine.UI
             _verts.Add(v);
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
-        {
-            var v = UIVertex.simpleVert;
-            v.position = position;
-            v.color = color;
-            v.uv0 = uv0;
-            _verts.Add(v);
-        }
-
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) =>
-            _verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, normal = normal, tangent = tangent });
-
-        public void AddTriangle(int idx0, int idx1, int idx2)
-        {
-            _indices.Add(idx0);
-            _indices.Add(idx1);
-            _indices.Add(idx2);
-        }
+        // Only the vertices are read back here, so the triangles are not kept.
+        public void AddTriangle(int idx0, int idx1, int idx2) { }
 
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = _verts[i];
 
@@ -111,14 +75,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
-        static Material _defaultMaterial;
-        Material _material;
         Color _color = Color.white;
         bool _verticesDirty = true;
         VertexHelper _built;
-
-        public static Material defaultGraphicMaterial => _defaultMaterial ??= new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
 
         public virtual Color color
         {
@@ -128,18 +87,8 @@ namespace UnityEngine.UI
 
         public virtual bool raycastTarget { get; set; } = true;
 
-        public virtual Material material
-        {
-            get => _material != null ? _material : defaultMaterial;
-            set { _material = value; SetMaterialDirty(); }
-        }
-
-        public virtual Texture mainTexture => Texture2D.whiteTexture;
-
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
-        public int depth => -1;
 
         public virtual void SetAllDirty()
         {
@@ -184,17 +133,12 @@ namespace UnityEngine.UI
         protected virtual void OnDisable() { }
     }
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
-
     public abstract class MaskableGraphic : Graphic
     {
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-
         Sprite _sprite;
 
         public Sprite sprite
@@ -202,13 +146,6 @@ namespace UnityEngine.UI
             get => _sprite;
             set { if (_sprite == value) return; _sprite = value; SetAllDirty(); }
         }
-
-        public Sprite overrideSprite { get => _override ?? _sprite; set { _override = value; SetAllDirty(); } }
-        Sprite _override;
-
-        public Type type { get; set; } = Type.Simple;
-
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : base.mainTexture;
     }
 
     public class RawImage : MaskableGraphic
@@ -220,15 +157,12 @@ namespace UnityEngine.UI
             get => _texture;
             set { if (_texture == value) return; _texture = value; SetAllDirty(); }
         }
-
-        public override Texture mainTexture => _texture != null ? _texture : base.mainTexture;
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public virtual bool IsInteractable() => interactable;
-        public virtual void Select() { }
     }
 
     public class Button : Selectable
@@ -249,16 +183,9 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
         public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-    }
-
-    public class GraphicRaycaster : UIBehaviour
-    {
     }
 }
