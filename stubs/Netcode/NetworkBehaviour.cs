@@ -177,7 +177,7 @@ namespace Unity.Netcode
             catch (Exception e)
             {
                 // as the message loop does: a failing handler is logged, the sender goes on
-                Debug.LogException(e);
+                EngineDriver.Report(e);
             }
         }
     }

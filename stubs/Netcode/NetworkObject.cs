@@ -56,7 +56,7 @@ namespace Unity.Netcode
             {
                 // as Netcode does: one failing behaviour is logged and the others still spawn
                 try { b.OnNetworkSpawn(); }
-                catch (Exception e) { Debug.LogException(e); }
+                catch (Exception e) { EngineDriver.Report(e); }
             }
         }
 
@@ -82,7 +82,7 @@ namespace Unity.Netcode
                 foreach (var b in Behaviours())
                 {
                     try { b.OnNetworkDespawn(); }
-                    catch (Exception e) { Debug.LogException(e); }
+                    catch (Exception e) { EngineDriver.Report(e); }
                 }
             }
             finally

@@ -106,7 +106,7 @@ namespace UnityEngine
 
         internal static void CallHook(object target, string name) => Call(target, FindHook(target.GetType(), name));
 
-        static void Report(Exception e)
+        internal static void Report(Exception e)
         {
             Exceptions.Add(e);
             Debug.LogException(e);
