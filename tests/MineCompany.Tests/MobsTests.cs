@@ -161,6 +161,22 @@ public class MobsTests
     }
 
     [Fact]
+    public void WitherBlastsWhenItsChargeEndsThenSkullsWitherThePlayer()
+    {
+        Start(false);
+        Host.Me.TeleportPlayer(Outside(4));
+        // The player beyond the blast's 14 blocks but in the skulls' range, a cow next to the wither.
+        var wither = Spawn("wither", Outside(4) + Vector3.right * 16f * Block);
+        var cow = Spawn("cow", wither.transform.position + Vector3.forward * 3f * Block);
+        Host.Frames(10.5f);
+        Assert.Equal(cow.Def.Health, cow.Health);
+        Assert.True(Until(() => cow.Health < cow.Def.Health, 1f), "no blast at the end of the charge");
+        Assert.Equal(100, Host.Me.health);
+        Assert.True(Until(() => McEffects.Has(McEffect.Wither), 3f), "no skull withered the player");
+        Assert.True(Host.Me.health < 100);
+    }
+
+    [Fact]
     public void PillagerPatrolComesWithACaptainAndOnlyHeDropsTheOminousBottle()
     {
         Start();
