@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GameNetcodeStuff;
+using MineCompany.Effects;
 using MineCompany.Mobs;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -40,7 +40,7 @@ internal static class McArmorModel
 
     internal static void Refresh(int playerId)
     {
-        var p = Player(playerId);
+        var p = McNet.PlayerById(playerId);
         if (p == null) return;
         var body = p.thisPlayerBody != null ? p.thisPlayerBody : p.transform;
         if (!ByPlayer.TryGetValue(playerId, out var shown) || shown.Root == null || shown.Root.parent != body)
@@ -58,18 +58,9 @@ internal static class McArmorModel
             var key = texture == null ? null : texture + (local ? "|own" : "");
             if (key == shown.Keys[slot] && (key == null) == (shown.Pieces[slot] == null)) continue;
             if (shown.Pieces[slot] != null) Discard(shown.Pieces[slot]);
-            shown.Pieces[slot] = key == null ? null : Build(shown.Root, playerId, slot, texture, local);
+            shown.Pieces[slot] = key == null ? null : Build(shown.Root, slot, texture, local);
             shown.Keys[slot] = key;
         }
-    }
-
-    private static PlayerControllerB Player(int playerId)
-    {
-        var sor = StartOfRound.Instance;
-        if (sor == null || sor.allPlayerScripts == null) return null;
-        foreach (var p in sor.allPlayerScripts)
-            if (p != null && (int)p.playerClientId == playerId) return p;
-        return playerId >= 0 && playerId < sor.allPlayerScripts.Length ? sor.allPlayerScripts[playerId] : null;
     }
 
     // Equipment names the worn texture: a texture key, or Minecraft's equipment asset name
@@ -89,7 +80,7 @@ internal static class McArmorModel
         return root.transform;
     }
 
-    private static GameObject Build(Transform root, int playerId, int slot, string texture, bool local)
+    private static GameObject Build(Transform root, int slot, string texture, bool local)
     {
         var go = new GameObject("armor_" + SlotNames[slot]) { layer = root.gameObject.layer };
         go.transform.SetParent(root, false);
@@ -97,9 +88,7 @@ internal static class McArmorModel
         McMobModel.Build(ModelFor(slot, texture), go.transform, go.layer, renderers);
         foreach (var r in renderers)
         {
-            var part = r.gameObject.AddComponent<McArmorPart>();
-            part.PlayerId = playerId;
-            part.Slot = slot;
+            r.gameObject.AddComponent<McArmorPart>().Slot = slot;
             r.shadowCastingMode = local ? ShadowCastingMode.ShadowsOnly : ShadowCastingMode.On;
         }
         return go;

@@ -8,6 +8,5 @@ namespace MineCompany.Armor;
 /// </summary>
 public class McArmorPart : MonoBehaviour
 {
-    public int PlayerId;
     public int Slot;    // 0 helmet .. 3 boots
 }

@@ -22,20 +22,20 @@ public static class GameSession
     static GameObject _level;
     static Sprite _icon;
 
-    // Planet name, asset name (LethalLib's LevelTypes), scene, risk, scrap min/max, enemy power inside/outside/daytime.
-    static readonly (string planet, string asset, string scene, string risk, int minScrap, int maxScrap, int inside, int outside, int day)[] Moons =
+    // Planet name, asset name (LethalLib's LevelTypes), scrap min/max, enemy power inside/outside/daytime.
+    static readonly (string planet, string asset, int minScrap, int maxScrap, int inside, int outside, int day)[] Moons =
     {
-        ("41 Experimentation", "ExperimentationLevel", "Level1Experimentation", "B", 8, 11, 4, 8, 5),
-        ("220 Assurance", "AssuranceLevel", "Level2Assurance", "D", 13, 15, 6, 8, 5),
-        ("56 Vow", "VowLevel", "Level3Vow", "C", 12, 14, 7, 6, 8),
-        ("21 Offense", "OffenseLevel", "Level7Offense", "B", 14, 17, 12, 8, 5),
-        ("61 March", "MarchLevel", "Level4March", "B", 13, 16, 14, 12, 8),
-        ("20 Adamance", "AdamanceLevel", "Level10Adamance", "B", 16, 18, 13, 13, 8),
-        ("85 Rend", "RendLevel", "Level5Rend", "A", 18, 25, 10, 6, 0),
-        ("7 Dine", "DineLevel", "Level6Dine", "S", 22, 26, 15, 6, 0),
-        ("8 Titan", "TitanLevel", "Level8Titan", "S+", 28, 32, 20, 7, 0),
-        ("68 Artifice", "ArtificeLevel", "Level9Artifice", "S+", 31, 37, 13, 13, 0),
-        ("5 Embrion", "EmbrionLevel", "Level11Embrion", "S", 15, 20, 14, 12, 0),
+        ("41 Experimentation", "ExperimentationLevel", 8, 11, 4, 8, 5),
+        ("220 Assurance", "AssuranceLevel", 13, 15, 6, 8, 5),
+        ("56 Vow", "VowLevel", 12, 14, 7, 6, 8),
+        ("21 Offense", "OffenseLevel", 14, 17, 12, 8, 5),
+        ("61 March", "MarchLevel", 13, 16, 14, 12, 8),
+        ("20 Adamance", "AdamanceLevel", 16, 18, 13, 13, 8),
+        ("85 Rend", "RendLevel", 18, 25, 10, 6, 0),
+        ("7 Dine", "DineLevel", 22, 26, 15, 6, 0),
+        ("8 Titan", "TitanLevel", 28, 32, 20, 7, 0),
+        ("68 Artifice", "ArtificeLevel", 31, 37, 13, 13, 0),
+        ("5 Embrion", "EmbrionLevel", 15, 20, 14, 12, 0),
     };
 
     // Stock shop items: name, price, weight.
@@ -76,7 +76,7 @@ public static class GameSession
         var prefabs = Inactive("StockItemPrefabs");
         var allItems = ScriptableObject.CreateInstance<AllItemsList>();
         allItems.name = "AllItemsList";
-        var stock = StockItems.Select((s, i) => MakeStockItem(s.name, s.price, s.weight, i, prefabs.transform)).ToArray();
+        var stock = StockItems.Select(s => MakeStockItem(s.name, s.price, s.weight, prefabs.transform)).ToArray();
         allItems.itemsList.AddRange(stock);
 
         // The ship, with its floor, the bounds that tell who is aboard, and the seats.
@@ -102,9 +102,7 @@ public static class GameSession
         var sorGo = Inactive("StartOfRound");
         sorGo.AddComponent<NetworkObject>();
         var sor = sorGo.AddComponent<StartOfRound>();
-        sor.localPlayerController = players[0];
         sor.allPlayerScripts = players;
-        sor.allPlayerObjects = players.Select(p => p.gameObject).ToArray();
         sor.playerSpawnPositions = spawns;
         sor.elevatorTransform = ship;
         sor.propsContainer = props.transform;
@@ -113,7 +111,6 @@ public static class GameSession
         sor.allItemsList = allItems;
         sor.levels = MakeMoons();
         sor.currentLevel = sor.levels[0];
-        sor.currentLevelID = 0;
 
         var rmGo = Inactive("RoundManager");
         rmGo.AddComponent<NetworkObject>();
@@ -140,7 +137,6 @@ public static class GameSession
         foreach (var netObj in new[] { sorGo, rmGo, todGo, hud.gameObject, terminal.gameObject }.Concat(players.Select(p => p.gameObject))
                      .Select(go => go.GetComponent<NetworkObject>()))
             netObj.Spawn();
-        gnm.gameHasStarted = true;
         EngineDriver.Step(FrameTime);
         return players[0];
     }
@@ -158,10 +154,7 @@ public static class GameSession
         _level = BuildLevel(level);
 
         sor.currentLevel = level;
-        sor.currentLevelID = level.levelID;
         sor.randomMapSeed = seed ?? Random.Range(1, 100000000);
-        sor.inShipPhase = false;
-        sor.shipHasLanded = true;
         sor.hangarDoorsClosed = false;
         rm.currentLevel = level;
         rm.InitializeRandomNumberGenerators();
@@ -190,8 +183,6 @@ public static class GameSession
         rm.UnloadSceneObjectsEarly();
         if (_level != null) Object.Destroy(_level);
         _level = null;
-        sor.inShipPhase = true;
-        sor.shipHasLanded = false;
         sor.hangarDoorsClosed = true;
         TimeOfDay.Instance.EndDay();
         ReviveDeadPlayers();
@@ -322,7 +313,6 @@ public static class GameSession
 
         var cameraGo = Child(go.transform, "MainCamera", new Vector3(0f, 2.2f, 0f));
         var camera = cameraGo.AddComponent<Camera>();
-        var eye = Child(cameraGo.transform, "PlayerEye");
         var localHolder = Child(cameraGo.transform, "LocalItemHolder", new Vector3(0.35f, -0.35f, 0.6f));
         var lightGo = Child(cameraGo.transform, "NightVision");
         var nightVision = lightGo.AddComponent<Light>();
@@ -348,7 +338,6 @@ public static class GameSession
         player.thisPlayerBody = go.transform;
         player.playerBodyAnimator = animator;
         player.gameplayCamera = camera;
-        player.playerEye = eye.transform;
         player.localItemHolder = localHolder.transform;
         player.serverItemHolder = serverHolder.transform;
         player.nightVision = nightVision;
@@ -401,7 +390,7 @@ public static class GameSession
         health.text = local.health.ToString();
 
         var screen = UiChild(go.transform, "PlayerScreen", new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1920, 1080)).AddComponent<RawImage>();
-        screen.texture = new RenderTexture(860, 520, 24);
+        screen.texture = new RenderTexture(860, 520);
 
         var hud = go.AddComponent<HUDManager>();
         hud.HUDContainer = container;
@@ -415,7 +404,7 @@ public static class GameSession
         return hud;
     }
 
-    static Item MakeStockItem(string name, int price, float weight, int id, Transform holder)
+    static Item MakeStockItem(string name, int price, float weight, Transform holder)
     {
         var prefab = Child(holder, name, default, PropsLayer);
         prefab.tag = "PhysicsProp";
@@ -436,7 +425,6 @@ public static class GameSession
 
         var item = ScriptableObject.CreateInstance<Item>();
         item.name = name;
-        item.itemId = id;
         item.itemName = name;
         item.creditsWorth = price;
         item.weight = weight;
@@ -455,14 +443,11 @@ public static class GameSession
         return item;
     }
 
-    static SelectableLevel[] MakeMoons() => Moons.Select((m, i) =>
+    static SelectableLevel[] MakeMoons() => Moons.Select(m =>
     {
         var level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.name = m.asset;
         level.PlanetName = m.planet;
-        level.sceneName = m.scene;
-        level.levelID = i;
-        level.riskLevel = m.risk;
         level.minScrap = m.minScrap;
         level.maxScrap = m.maxScrap;
         level.maxEnemyPowerCount = m.inside;
@@ -486,13 +471,11 @@ public static class GameSession
         trigger.hoverIcon = _icon;
         trigger.hoverTip = "Access terminal : [E]";
 
-        var nodes = new List<TerminalNode>();
         TerminalNode Node(string name, string text)
         {
             var node = ScriptableObject.CreateInstance<TerminalNode>();
             node.name = name;
             node.displayText = text;
-            nodes.Add(node);
             return node;
         }
         var keywords = new List<TerminalKeyword>();
@@ -552,7 +535,6 @@ public static class GameSession
         var list = ScriptableObject.CreateInstance<TerminalNodesList>();
         list.name = "TerminalNodesList";
         list.specialNodes = special;
-        list.terminalNodes = nodes;
         list.allKeywords = keywords.ToArray();
 
         var terminal = go.AddComponent<Terminal>();
@@ -589,18 +571,14 @@ public static class GameSession
             for (int z = -2; z <= 2; z++)
                 Child(facility, $"AINode{x + 2}{z + 2}", new Vector3(8f * x, 0f, 8f * z)).tag = "AINode";
 
-        Entrance(root.transform, "EntranceTeleportA", MainEntrancePosition, true);
-        Entrance(facility, "EntranceTeleportA (inside)", new Vector3(0f, 0f, -20f), false);
+        Entrance(root.transform, "EntranceTeleportA", MainEntrancePosition);
+        Entrance(facility, "EntranceTeleportA (inside)", new Vector3(0f, 0f, -20f));
         return root;
     }
 
-    static void Entrance(Transform parent, string name, Vector3 localPosition, bool toBuilding)
+    static void Entrance(Transform parent, string name, Vector3 localPosition)
     {
         var go = Child(parent, name, localPosition);
-        var point = Child(go.transform, "EntrancePoint", toBuilding ? new Vector3(0f, 0f, -2f) : new Vector3(0f, 0f, 2f));
-        var entrance = go.AddComponent<EntranceTeleport>();
-        entrance.entranceId = 0;
-        entrance.isEntranceToBuilding = toBuilding;
-        entrance.entrancePoint = point.transform;
+        go.AddComponent<EntranceTeleport>();
     }
 }

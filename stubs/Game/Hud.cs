@@ -17,8 +17,6 @@ public class HUDManager : NetworkBehaviour
     public Image holdingTwoHandedItem;
     public RawImage playerScreenTexture;
     public TextMeshProUGUI healthCounter;
-    // How cracked the helmet visor is: 0 none, 1 cracked, 2 badly cracked.
-    public int visorCracks;
 
     private static readonly Color SlotFrame = new(0.9f, 0.4f, 0.1f, 0.5f);
     private static readonly Color SelectedSlotFrame = new(0.9f, 0.4f, 0.1f, 1f);
@@ -68,10 +66,7 @@ public class HUDManager : NetworkBehaviour
         if (healthCounter != null) healthCounter.text = hideHealthNumber ? "" : health.ToString();
     }
 
-    public void SetCracksOnVisor(float health)
-    {
-        visorCracks = health >= 45 ? 0 : health >= 20 ? 1 : 2;
-    }
+    public void SetCracksOnVisor(float health) { }
 
     internal void HighlightSlot(int slot)
     {

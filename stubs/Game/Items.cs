@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class Item : ScriptableObject
 {
-    public int itemId;
     public string itemName = "";
     public List<ItemGroup> spawnPositionTypes = new();
     public bool twoHanded;
@@ -66,7 +65,6 @@ public class ScanNodeProperties : MonoBehaviour
     public bool requiresLineOfSight = true;
     public string headerText = "";
     public string subText = "";
-    public int scrapValue;
     public int creatureScanID = -1;
     public int nodeType;
 }
@@ -83,7 +81,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool heldByPlayerOnServer;
     public bool isPocketed;
     public bool deactivated;
-    public bool hasBeenHeld;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
     public Item itemProperties;
@@ -229,7 +226,6 @@ public class GrabbableObject : NetworkBehaviour
         var node = GetComponentInChildren<ScanNodeProperties>();
         if (node == null) return;
         node.subText = $"Value: ${setValueTo}";
-        node.scrapValue = setValueTo;
     }
 
     public bool RequireCooldown()
@@ -293,7 +289,6 @@ public class GrabbableObject : NetworkBehaviour
         }
         EnableItemMeshes(true);
         isPocketed = false;
-        hasBeenHeld = true;
     }
 
     public virtual void PocketItem()

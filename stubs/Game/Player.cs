@@ -47,11 +47,8 @@ namespace GameNetcodeStuff
         public bool isPlayerDead;
         public int health = 100;
         public bool criticallyInjured;
-        public bool bleeding;
-        public CauseOfDeath causeOfDeath;
 
         public Camera gameplayCamera;
-        public Transform playerEye;
         public Transform thisPlayerBody;
         public CharacterController thisController;
         public Animator playerBodyAnimator;
@@ -165,7 +162,6 @@ namespace GameNetcodeStuff
             if (!IsOwner || isPlayerDead) return;
             isPlayerDead = true;
             isPlayerControlled = false;
-            this.causeOfDeath = causeOfDeath;
             health = 0;
             isInsideFactory = false;
             inTerminalMenu = false;
@@ -186,7 +182,6 @@ namespace GameNetcodeStuff
         public void MakeCriticallyInjured(bool enable)
         {
             criticallyInjured = enable;
-            bleeding = enable;
             if (playerBodyAnimator != null) playerBodyAnimator.SetBool("Limp", enable);
         }
 

@@ -38,9 +38,6 @@ public class SpawnableEnemyWithRarity
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName = "";
-    public string sceneName = "";
-    public int levelID;
-    public string riskLevel = "";
     public bool planetHasTime = true;
     public bool spawnEnemiesAndScrap = true;
     public float DaySpeedMultiplier = 1f;
@@ -63,7 +60,6 @@ public class GameNetworkManager : MonoBehaviour
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
-    public bool gameHasStarted;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -120,9 +116,7 @@ public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
 
-    public PlayerControllerB localPlayerController;
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
-    public GameObject[] allPlayerObjects = new GameObject[0];
     public Transform[] playerSpawnPositions = new Transform[0];
 
     public Transform elevatorTransform;
@@ -132,11 +126,8 @@ public class StartOfRound : NetworkBehaviour
     public AllItemsList allItemsList;
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
-    public int currentLevelID;
     public int randomMapSeed;
 
-    public bool inShipPhase = true;
-    public bool shipHasLanded;
     public bool hangarDoorsClosed = true;
     public bool isChallengeFile;
     public float drowningTimer = 1f;
@@ -228,7 +219,6 @@ public class RoundManager : NetworkBehaviour
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
 
-    public System.Random LevelRandom = new(0);
     public System.Random AnomalyRandom = new(5);
     public System.Random EnemySpawnRandom = new(40);
 
@@ -257,7 +247,6 @@ public class RoundManager : NetworkBehaviour
     public void InitializeRandomNumberGenerators()
     {
         int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
-        LevelRandom = new System.Random(seed);
         AnomalyRandom = new System.Random(seed + 5);
         EnemySpawnRandom = new System.Random(seed + 40);
     }
@@ -449,9 +438,6 @@ public class TimeOfDay : NetworkBehaviour
     public int hour;
     public DayMode dayMode = DayMode.Dawn;
     public int daysUntilDeadline = 3;
-    public int profitQuota = 130;
-    public int quotaFulfilled;
-    public int timesFulfilledQuota;
 
     private DayMode _lastPhase = DayMode.Dawn;
 
@@ -512,8 +498,5 @@ public class TimeOfDay : NetworkBehaviour
     public void ResetQuota()
     {
         daysUntilDeadline = 3;
-        profitQuota = 130;
-        quotaFulfilled = 0;
-        timesFulfilledQuota = 0;
     }
 }

@@ -43,7 +43,6 @@ public class TerminalNodesList : ScriptableObject
 {
     // By index: 0 start screen, 1 help, 2 cannot afford, 3 dropship full, 4 word not understood, 5 nothing to do with the word.
     public List<TerminalNode> specialNodes = new();
-    public List<TerminalNode> terminalNodes = new();
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
 }
 
@@ -60,7 +59,6 @@ public class Terminal : NetworkBehaviour
     public int groupCredits = StartingCredits;
     public int totalCostOfItems;
     public int playerDefinedAmount = 1;
-    public bool terminalInUse;
     public InteractTrigger terminalTrigger;
 
     // The screen: what it shows, and how many of its last characters the player typed.
@@ -93,7 +91,6 @@ public class Terminal : NetworkBehaviour
 
     public void BeginUsingTerminal()
     {
-        terminalInUse = true;
         var me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
         if (me != null) me.inTerminalMenu = true;
     }

@@ -62,9 +62,6 @@ public class InteractTrigger : NetworkBehaviour
 
 public class EntranceTeleport : NetworkBehaviour
 {
-    public bool isEntranceToBuilding;
-    public Transform entrancePoint;
-    public int entranceId;
 }
 
 public class DoorLock : NetworkBehaviour

@@ -139,7 +139,7 @@ namespace LethalLib.StandIn
             var cancel = buy.compatibleNouns
                 .SelectMany(n => n.result?.terminalOptions ?? new CompatibleNoun[0])
                 .FirstOrDefault(o => o.noun == deny && deny != null)?.result
-                ?? NewNode(nodesList, "CancelPurchase", "Cancelled order.\n\n");
+                ?? NewNode("CancelPurchase", "Cancelled order.\n\n");
 
             var items = __instance.buyableItemsList.ToList();
             var nouns = buy.compatibleNouns.ToList();
@@ -158,11 +158,11 @@ namespace LethalLib.StandIn
                 keyword.defaultVerb = buy;
                 keywords.Add(keyword);
 
-                var ordered = NewNode(nodesList, $"Buy{item.itemName}Confirm",
+                var ordered = NewNode($"Buy{item.itemName}Confirm",
                     $"Ordered [variableAmount] {item.itemName}s. Your new balance is $[playerCredits].\n\n");
                 ordered.buyItemIndex = index;
                 ordered.itemCost = shop.Price;
-                var request = NewNode(nodesList, $"Buy{item.itemName}",
+                var request = NewNode($"Buy{item.itemName}",
                     $"You have requested to order {item.itemName}s. Amount: [variableAmount].\nTotal cost of items: $[totalCost].\n\nPlease CONFIRM or DENY.\n\n");
                 request.buyItemIndex = index;
                 request.itemCost = shop.Price;
@@ -180,12 +180,11 @@ namespace LethalLib.StandIn
                     .Concat(Enumerable.Repeat(100, items.Count - __instance.itemSalesPercentages.Length)).ToArray();
         }
 
-        private static TerminalNode NewNode(TerminalNodesList list, string name, string text)
+        private static TerminalNode NewNode(string name, string text)
         {
             var node = ScriptableObject.CreateInstance<TerminalNode>();
             node.name = name;
             node.displayText = text;
-            list.terminalNodes.Add(node);
             return node;
         }
     }

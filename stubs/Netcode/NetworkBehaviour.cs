@@ -44,7 +44,6 @@ namespace Unity.Netcode
 
     public struct __RpcParams
     {
-        public ClientRpcParams Client;
     }
 
     public enum __RpcExecStage
@@ -169,7 +168,7 @@ namespace Unity.Netcode
             if (!RpcHandlers().TryGetValue(rpcMethodId, out var handler))
                 throw new InvalidOperationException($"{__getTypeName()}: no RPC handler registered for {rpcMethodId}");
             using var reader = new FastBufferReader(payload, Allocator.Temp);
-            var parameters = new __RpcParams { Client = clientRpcParams };   // sent by the server, client id 0
+            var parameters = new __RpcParams();
             try
             {
                 handler(this, reader, parameters);

@@ -15,7 +15,6 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
-        public bool DestroyWithScene { get; set; }
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
@@ -39,7 +38,7 @@ namespace Unity.Netcode
             }
         }
 
-        public void Spawn(bool destroyWithScene = false)
+        public void Spawn()
         {
             var manager = NetworkManager;
             if (manager == null || !manager.IsListening)
@@ -48,7 +47,6 @@ namespace Unity.Netcode
             if (IsSpawned) throw new InvalidOperationException($"{name} is already spawned");
             NetworkObjectId = manager.SpawnManager.NextId();
             OwnerClientId = NetworkManager.ServerClientId;
-            DestroyWithScene = destroyWithScene;
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             var behaviours = Behaviours();
             foreach (var b in behaviours) b.SetUpForSpawn();

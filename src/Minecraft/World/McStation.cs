@@ -136,7 +136,7 @@ public abstract class McStation : NetworkBehaviour
         return player;
     }
 
-    protected bool InReach(PlayerControllerB p) =>
+    internal bool InReach(PlayerControllerB p) =>
         Vector3.Distance(p.transform.position, transform.position) < 3f + Size;
 
     /// <summary>

@@ -59,7 +59,7 @@ internal static class McNet
     }
 
     /// <summary>Bounds-checked, null-safe lookup of a player by index.</summary>
-    private static PlayerControllerB PlayerById(int id)
+    internal static PlayerControllerB PlayerById(int id)
     {
         PlayerControllerB[] players = StartOfRound.Instance?.allPlayerScripts;
         return players == null || id < 0 || id >= players.Length ? null : players[id];

@@ -12,12 +12,10 @@ namespace UnityEngine
         internal static double _time;
         public static float time => (float)_time;
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep { get; internal set; }
     }
 
     // Runs the world a frame at a time the way the engine's player loop does.
@@ -304,7 +302,6 @@ namespace UnityEngine
 
         public static void Step(float dt)
         {
-            Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time._time += Time.deltaTime;
             Time.frameCount++;
@@ -317,11 +314,9 @@ namespace UnityEngine
             {
                 _fixedAccumulator -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
-                Time.inFixedTimeStep = true;
                 foreach (var c in comps)
                     if (c._started && Runs(c) && HooksOf(c.GetType()).FixedUpdate is { } fu) Call(c, fu);
                 if (Physics.autoSimulation) Physics.Simulate(Time.fixedDeltaTime);
-                Time.inFixedTimeStep = false;
             }
 
             foreach (var c in comps)
@@ -368,7 +363,6 @@ namespace UnityEngine
             }
             Time._time = 0;
             Time.deltaTime = 0;
-            Time.unscaledDeltaTime = 0;
             Time.fixedTime = 0;
             Time.frameCount = 0;
             Time.timeScale = 1f;

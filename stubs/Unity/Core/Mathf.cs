@@ -109,22 +109,16 @@ namespace UnityEngine
     }
 
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-    public enum WeightedMode { None, In, Out, Both }
 
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
-        public WeightedMode weightedMode;
-        public int tangentMode;
+        public float time, value, inTangent, outTangent;
 
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
 
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-            inWeight = outWeight = 1f / 3f;
-            weightedMode = WeightedMode.None;
-            tangentMode = 0;
         }
     }
 
@@ -134,12 +128,10 @@ namespace UnityEngine
         readonly List<Keyframe> _keys = new();
 
         public AnimationCurve() { }
-        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
-
-        public Keyframe[] keys
+        public AnimationCurve(params Keyframe[] keys)
         {
-            get => _keys.ToArray();
-            set { _keys.Clear(); _keys.AddRange(value ?? Array.Empty<Keyframe>()); _keys.Sort((a, b) => a.time.CompareTo(b.time)); }
+            _keys.AddRange(keys ?? Array.Empty<Keyframe>());
+            _keys.Sort((a, b) => a.time.CompareTo(b.time));
         }
 
         public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;

@@ -11,10 +11,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
@@ -27,7 +23,7 @@ namespace UnityEngine.AI
         // The floor point nearest the source within maxDistance: casts down through the sphere around it.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity };
+            hit = new NavMeshHit { position = sourcePosition };
             var top = sourcePosition + Vector3.up * maxDistance;
             var best = Physics.RaycastAll(top, Vector3.down, maxDistance * 2f, FloorMask, QueryTriggerInteraction.Ignore)
                 .Where(h => h.normal.y > 0.5f)
@@ -40,7 +36,7 @@ namespace UnityEngine.AI
             }
             float d = Vector3.Distance(best.point, sourcePosition);
             if (d > maxDistance) return false;
-            hit = new NavMeshHit { position = best.point, normal = best.normal, distance = d, mask = 1, hit = true };
+            hit = new NavMeshHit { position = best.point };
             return true;
         }
     }
@@ -84,17 +80,6 @@ namespace UnityEngine.AI
         // Where the agent is on the mesh; follows the transform unless updatePosition is off.
         Vector3 Position => updatePosition || !_positionSynced ? transform.position : _nextPosition;
 
-        public Vector3 nextPosition
-        {
-            get => Position;
-            set
-            {
-                _nextPosition = value;
-                _positionSynced = true;
-                if (updatePosition) transform.position = value;
-            }
-        }
-
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh) return false;
@@ -123,7 +108,9 @@ namespace UnityEngine.AI
         public void Move(Vector3 offset)
         {
             if (!isOnNavMesh) return;
-            nextPosition = Position + offset;
+            _nextPosition = Position + offset;
+            _positionSynced = true;
+            if (updatePosition) transform.position = _nextPosition;
         }
 
         void OnDisable() => ResetPath();

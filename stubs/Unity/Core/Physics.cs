@@ -223,7 +223,6 @@ namespace UnityEngine
         public float skinWidth { get; set; } = 0.08f;
         public bool detectCollisions { get; set; } = true;
         public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         int _movedFrame = -1;
         bool _groundedAfterMove;
@@ -297,7 +296,6 @@ namespace UnityEngine
             else transform.position += Vector3.up * motion.y;
             _movedFrame = Time.frameCount;
             _groundedAfterMove = grounded;
-            collisionFlags = flags;
             velocity = Time.deltaTime > 0f ? (transform.position - start) / Time.deltaTime : Vector3.zero;
             return flags;
         }

@@ -17,8 +17,6 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public bool hasChanged { get; set; }
-
         public Transform parent
         {
             get => _parent;
@@ -42,7 +40,6 @@ namespace UnityEngine
                 var ps = p is null ? Vector3.one : p.lossyScale;
                 _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            hasChanged = true;
             EngineDriver.RefreshTree(_gameObject);
         }
 
@@ -80,9 +77,9 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = value.Normalized(); hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.Normalized(); }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
         public Vector3 position
         {

@@ -29,16 +29,6 @@ namespace UnityEngine
         Vector2[] GetUv2(int channel) => _uvs[channel].Select(v => new Vector2(v.x, v.y)).ToArray();
         void SetUv(int channel, IEnumerable<Vector2> uvs) => _uvs[channel] = (uvs ?? Array.Empty<Vector2>()).Select(v => new Vector4(v.x, v.y, 0, 0)).ToArray();
 
-        public int subMeshCount
-        {
-            get => _subMeshes.Count;
-            set
-            {
-                while (_subMeshes.Count < value) _subMeshes.Add((Array.Empty<int>(), MeshTopology.Triangles));
-                if (value >= 0 && _subMeshes.Count > value) _subMeshes.RemoveRange(value, _subMeshes.Count - value);
-            }
-        }
-
         // All triangle sub-meshes, one after the other.
         public int[] triangles
         {
@@ -59,7 +49,7 @@ namespace UnityEngine
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
-            if (submesh >= _subMeshes.Count) subMeshCount = submesh + 1;
+            while (_subMeshes.Count <= submesh) _subMeshes.Add((Array.Empty<int>(), MeshTopology.Triangles));
             _subMeshes[submesh] = ((int[])indices.Clone(), topology);
             if (calculateBounds) RecalculateBounds();
         }

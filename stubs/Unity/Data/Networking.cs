@@ -17,14 +17,11 @@ namespace UnityEngine.Networking
 
     public abstract class DownloadHandler : IDisposable
     {
-        public byte[] data { get; internal set; }
         public bool isDone { get; internal set; }
-        public string error { get; internal set; }
 
         // Turns the fetched bytes into the handler's result; returns an error text on failure.
         internal virtual string Receive(byte[] bytes)
         {
-            data = bytes;
             return null;
         }
 
@@ -43,7 +40,6 @@ namespace UnityEngine.Networking
 
         internal override string Receive(byte[] bytes)
         {
-            data = bytes;
             if (_type != AudioType.OGGVORBIS && _type != AudioType.UNKNOWN)
                 return "Only Ogg Vorbis is decoded by this stand-in (asked for " + _type + ")";
             try
@@ -65,30 +61,24 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public const string kHttpVerbGET = "GET";
-
         public UnityWebRequest() { }
 
-        public UnityWebRequest(string url, string method = kHttpVerbGET)
+        public UnityWebRequest(string url)
         {
             this.url = url;
-            this.method = method;
         }
 
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler) : this(url, method)
+        public UnityWebRequest(string url, DownloadHandler downloadHandler, object uploadHandler) : this(url)
         {
             this.downloadHandler = downloadHandler;
         }
 
         public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
-        public ulong downloadedBytes { get; private set; }
 
         // There is no network: the request runs at once, reading local files only.
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -97,7 +87,7 @@ namespace UnityEngine.Networking
             if (isDone) return op;
             Perform();
             isDone = true;
-            if (downloadHandler != null) { downloadHandler.isDone = true; downloadHandler.error = error; }
+            if (downloadHandler != null) downloadHandler.isDone = true;
             op.Complete();
             return op;
         }
@@ -118,8 +108,6 @@ namespace UnityEngine.Networking
             byte[] bytes;
             try { bytes = File.ReadAllBytes(path); }
             catch (Exception e) { Fail(Result.ConnectionError, e.Message); return; }
-            downloadedBytes = (ulong)bytes.Length;
-            responseCode = 200;
             string problem = downloadHandler?.Receive(bytes);
             if (problem != null) { Fail(Result.DataProcessingError, problem); return; }
             result = Result.Success;
@@ -152,6 +140,6 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
-            new(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
+            new(uri, new DownloadHandlerAudioClip(uri, audioType), null);
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
 
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9, R8 = 16, BGRA32 = 20 }
-    public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
     {
@@ -149,13 +147,9 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        public RenderTexture(int width, int height)
         {
             Allocate(width, height);
-            this.depth = depth;
-            this.format = format;
         }
 
         public override int width { get => _width; set => Resize(value, _height); }
@@ -171,32 +165,11 @@ namespace UnityEngine
                     _pixels[y * w + x] = old[y * ow + x];
         }
 
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        // In pixels from the rect's bottom-left corner, as Unity reports it.
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
-        public SpriteMeshType meshType { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default, bool generateFallbackPhysicsShape = false) =>
-            new()
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
-                meshType = meshType,
-                border = border,
-            };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new();
     }
 }

@@ -33,15 +33,10 @@ namespace UnityEngine.UI
 {
     public struct UIVertex
     {
-        public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0;
 
         public static UIVertex simpleVert = new()
         {
-            position = Vector3.zero, normal = Vector3.back, tangent = new Vector4(1f, 0f, 0f, -1f),
             color = new Color32(255, 255, 255, 255),
         };
     }
@@ -57,9 +52,7 @@ namespace UnityEngine.UI
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
         {
             var v = UIVertex.simpleVert;
-            v.position = position;
             v.color = color;
-            v.uv0 = new Vector4(uv0.x, uv0.y, 0, 0);
             _verts.Add(v);
         }
 

@@ -50,7 +50,6 @@ namespace UnityEngine.Rendering
     public class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new();
-        public bool isDirty { get; set; }
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Add(typeof(T), overrides);
 
@@ -61,7 +60,6 @@ namespace UnityEngine.Rendering
             c.name = type.Name;
             c.SetAllOverridesTo(overrides);
             components.Add(c);
-            isDirty = true;
             return c;
         }
 

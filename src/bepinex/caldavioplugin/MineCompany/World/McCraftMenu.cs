@@ -64,9 +64,7 @@ namespace MineCompany.World
         private void Update()
         {
             var me = Me;
-            if (_table == null || me == null || me.isPlayerDead
-                || Vector3.Distance(me.transform.position, _table.transform.position) >= 3f + McConfig.BlockSize.Value)
-                Close();
+            if (_table == null || me == null || me.isPlayerDead || !_table.InReach(me)) Close();
         }
 
         private void Draw()
