@@ -31,6 +31,7 @@ internal enum Ench
 /// The item table: Minecraft's own figures (damage, attack speed, durability, armour, nutrition),
 /// the mod's prices in credits, loot weights and scrap values. Append only: indexes into All (worn
 /// armour) and Materials (furnace and crafting-table saves) are saved.
+/// Loot weights are 0 (never) or at least 2: LootWeightMultiplier's default halves them, and 0.5 rounds to 0.
 /// </summary>
 internal static class McItemDefs
 {
@@ -50,7 +51,7 @@ internal static class McItemDefs
         (McTier.Iron, "iron", 250, 2, 9, 0.9f, 150, 8, 24, 48),
         (McTier.Gold, "golden", 32, 0, 7, 1f, 100, 6, 30, 60),
         (McTier.Diamond, "diamond", 1561, 3, 9, 1f, 300, 3, 55, 100),
-        (McTier.Netherite, "netherite", 2031, 4, 10, 1f, 500, 1, 90, 160),
+        (McTier.Netherite, "netherite", 2031, 4, 10, 1f, 500, 2, 90, 160),
     ];
 
     // Per armour tier: id prefix, worn texture (entity/equipment/humanoid/<name>), durability factor,
@@ -63,8 +64,8 @@ internal static class McItemDefs
         (McTier.Copper, "copper", "copper", 11, [2, 4, 3, 1], 0, 0, 70, 8, 15, 32),
         (McTier.Iron, "iron", "iron", 15, [2, 6, 5, 2], 0, 0, 120, 6, 24, 48),
         (McTier.Gold, "golden", "gold", 7, [2, 5, 3, 1], 0, 0, 90, 5, 30, 60),
-        (McTier.Diamond, "diamond", "diamond", 33, [3, 8, 6, 3], 2, 0, 280, 2, 55, 100),
-        (McTier.Netherite, "netherite", "netherite", 37, [3, 8, 6, 3], 3, 0.1f, 450, 1, 90, 160),
+        (McTier.Diamond, "diamond", "diamond", 33, [3, 8, 6, 3], 2, 0, 280, 3, 55, 100),
+        (McTier.Netherite, "netherite", "netherite", 37, [3, 8, 6, 3], 3, 0.1f, 450, 2, 90, 160),
     ];
 
     private static readonly string[] Pieces = ["helmet", "chestplate", "leggings", "boots"];
@@ -113,7 +114,7 @@ internal static class McItemDefs
 
         Item("golden_apple", "Golden Apple", McKind.Food, "item/golden_apple", 150, 3, 40, 80).Nutrition = 4;
         // Minecraft draws it with the golden apple's texture and the glint (McConsumable.HasGlint).
-        Item("enchanted_golden_apple", "Enchanted Golden Apple", McKind.Food, "item/golden_apple", -1, 1, 150, 250).Nutrition = 4;
+        Item("enchanted_golden_apple", "Enchanted Golden Apple", McKind.Food, "item/golden_apple", -1, 2, 150, 250).Nutrition = 4;
         Item("milk_bucket", "Milk Bucket", McKind.MilkBucket, "item/milk_bucket", 60, 3, 15, 30, weight: 1.08f);
         Item("bucket", "Bucket", McKind.Bucket, "item/bucket", 30, 4, 8, 18);
 
@@ -122,12 +123,12 @@ internal static class McItemDefs
         Mat("raw_copper", "Raw Copper", 3, smelts: "copper_ingot", metal: true);
         Mat("raw_iron", "Raw Iron", 4, smelts: "iron_ingot", metal: true);
         Mat("raw_gold", "Raw Gold", 6, smelts: "gold_ingot", metal: true);
-        Mat("diamond", "Diamond", 25, rarity: 2);
+        Mat("diamond", "Diamond", 25, rarity: 3);
         Mat("ancient_debris", "Ancient Debris", 30, "block/ancient_debris_side", smelts: "netherite_scrap");
         Mat("copper_ingot", "Copper Ingot", 4, metal: true);
         Mat("iron_ingot", "Iron Ingot", 6, metal: true, rarity: 4);
         Mat("gold_ingot", "Gold Ingot", 9, metal: true, rarity: 3);
-        Mat("netherite_scrap", "Netherite Scrap", 40, metal: true, rarity: 1);
+        Mat("netherite_scrap", "Netherite Scrap", 40, metal: true, rarity: 2);
         Mat("netherite_ingot", "Netherite Ingot", 180, metal: true);
         // Mob drops.
         Mat("rotten_flesh", "Rotten Flesh", 1, nutrition: 4);
@@ -154,10 +155,10 @@ internal static class McItemDefs
         // One egg per mob of McMobs (which fills its own ById only when it registers, after the items).
         foreach (var (mob, name, rarity, min, max) in new[]
                  {
-                     ("zombie", "Zombie", 2, 15, 30), ("skeleton", "Skeleton", 2, 15, 30), ("spider", "Spider", 2, 15, 30),
-                     ("creeper", "Creeper", 1, 20, 40), ("witch", "Witch", 1, 25, 45), ("enderman", "Enderman", 1, 30, 55),
-                     ("wither_skeleton", "Wither Skeleton", 1, 35, 60), ("warden", "Warden", 0, 80, 140),
-                     ("wither", "Wither", 0, 100, 160), ("pillager", "Pillager", 1, 25, 45), ("cow", "Cow", 3, 10, 20),
+                     ("zombie", "Zombie", 3, 15, 30), ("skeleton", "Skeleton", 3, 15, 30), ("spider", "Spider", 3, 15, 30),
+                     ("creeper", "Creeper", 2, 20, 40), ("witch", "Witch", 2, 25, 45), ("enderman", "Enderman", 2, 30, 55),
+                     ("wither_skeleton", "Wither Skeleton", 2, 35, 60), ("warden", "Warden", 0, 80, 140),
+                     ("wither", "Wither", 0, 100, 160), ("pillager", "Pillager", 2, 25, 45), ("cow", "Cow", 3, 10, 20),
                  })
             Item(mob + "_spawn_egg", name + " Spawn Egg", McKind.SpawnEgg, $"item/{mob}_spawn_egg", -1, rarity, min, max)
                 .MobId = mob;

@@ -32,6 +32,7 @@ public class SetupTests
             string edited = Regex.Replace(original, "(?m)^DisabledMobs = .*$", "DisabledMobs = Zombie , witch");
             edited = Regex.Replace(edited, "(?m)^PriceMultiplier = .*$", "PriceMultiplier = 2");
             edited = Regex.Replace(edited, "(?m)^SpawnMultiplier = .*$", "SpawnMultiplier = 2");
+            edited = Regex.Replace(edited, "(?m)^LootWeightMultiplier = .*$", "LootWeightMultiplier = 0");
             File.WriteAllText(path, edited);
             Host.Start();
             Host.Session();
@@ -39,6 +40,7 @@ public class SetupTests
             var exp = Moon("Experimentation");
             Assert.Equal(0, Weight(exp.Enemies, "zombie") + Weight(exp.OutsideEnemies, "zombie") + Weight(exp.Enemies, "witch"));
             Assert.Equal(2 * 30, Weight(exp.Enemies, "skeleton"));
+            Assert.DoesNotContain(exp.spawnableScrap, s => McContent.Items.ContainsValue(s.spawnableItem));
             Assert.Contains("DisabledMobs = Zombie , witch", File.ReadAllText(path)); // the user's edit is kept
         }
         finally
@@ -58,8 +60,8 @@ public class SetupTests
         Assert.All(McItemDefs.All.Where(d => d.Price >= 0), d => Assert.Equal(d.Price, Price(d.Id)));
         var exp = Moon("Experimentation");
         static int Loot(McItemDef d) => UnityEngine.Mathf.RoundToInt(d.Rarity * 0.5f); // LootWeightMultiplier's default
-        Assert.All(McItemDefs.All.Where(d => Loot(d) > 0), d =>
-            Assert.Contains(exp.spawnableScrap, s => s.spawnableItem == McContent.Items[d.Id] && s.rarity == Loot(d)));
+        Assert.All(McItemDefs.All.Where(d => d.Rarity > 0), d =>
+            Assert.Contains(exp.spawnableScrap, s => s.spawnableItem == McContent.Items[d.Id] && s.rarity == Loot(d) && s.rarity >= 1));
         Assert.Equal((35, 25, 0), (Weight(exp.Enemies, "zombie"), Weight(exp.OutsideEnemies, "zombie"), Weight(exp.DaytimeEnemies, "zombie")));
         Assert.Equal((0, 30), (Weight(exp.Enemies, "cow"), Weight(exp.DaytimeEnemies, "cow")));
         var debris = McConfig.DebrisMoons.Value.Split(',');
