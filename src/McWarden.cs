@@ -299,7 +299,8 @@ public class McWarden : McMob
         // The aura: a darkness pulse every 120 ticks.
         if (++_darkTicks % 120 == 0) DarknessClientRpc();
         var angriest = AngriestTarget();
-        if (angriest != null && angriest != Target && _state is not (State.Roaring or State.SonicBoom))
+        // A hit has already made the striker its Target (McMob.Hurt): it still roars before it fights.
+        if (angriest != null && (angriest != Target || _state != State.Fighting) && _state is not (State.Roaring or State.SonicBoom))
         {
             SetTarget(angriest);
             SetState(State.Roaring);

@@ -147,6 +147,7 @@ internal static class McArmor
             }
         }
         McArmorModel.Refresh(playerId);
+        McCraftMenu.Refresh(); // its armour row reads the worn set
     }
 
     // -- armour sounds -------------------------------------------------------------------

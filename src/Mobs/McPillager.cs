@@ -117,14 +117,14 @@ public class McPillager : McMob
         if (_leader != null && !_leader.isEnemyDead)
         {
             if (_leader.Target != null && PlayerIsTargetable(_leader.Target)) SetTarget(_leader.Target);
-            agent.speed = SpeedFor(0.595f);
+            agent.speed = SpeedFor(0.7f);
             var hold = _leader.transform.position + _leader.transform.rotation * _formation;
             if (Vector3.Distance(transform.position, hold) > 1.5f * Block) SetDestinationToPosition(hold);
             return;
         }
 
         if (!_captain.Value) return;
-        agent.speed = SpeedFor(0.7f);
+        agent.speed = SpeedFor(0.595f);
         if (_patrolTarget == null ||
             Vector3.Distance(transform.position, _patrolTarget.Value) < 3f * Block)
         {

@@ -141,6 +141,7 @@ public class McWither : McMob
             if (_velocity.y < 0) _velocity.y = 0;
         }
         transform.position = next;
+        _velocity.y -= 0.08f; // a mob's fall each tick, which the lift above outweighs while it climbs
         _velocity.x *= 0.91f; _velocity.z *= 0.91f; _velocity.y *= 0.98f;
     }
 

@@ -151,6 +151,47 @@ public class MobsTests
     }
 
     [Fact]
+    public void WardenHitByThePlayerRoarsThenFightsHim()
+    {
+        Start();
+        var warden = Spawn("warden", Inside + Vector3.right * 8f * Block);
+        Host.Frames(7f); // rising out of the floor
+        Hit(warden, 1, Host.Me);
+        Host.Frames(3f); // the roar
+        Assert.Equal(100, Host.Me.health);
+        Assert.True(Until(() => Host.Me.health < 100, 6f), "the warden never fought back");
+    }
+
+    [Fact]
+    public void WitherHoversAboveItsTargetUntilPoweredThenComesDownToTheSword()
+    {
+        Start(false);
+        Host.Me.TeleportPlayer(Outside(4));
+        McEffects.Give(new McEffectStack(McEffect.Invulnerable, 0, 2000)); // out of the skulls' harm
+        var wither = Spawn("wither", Outside(4) + Vector3.right * 10f * Block);
+        float Above() => (wither.transform.position.y - Host.Me.transform.position.y) / Block;
+        Host.Frames(14f); // the charge, then up over the player
+        Assert.InRange(Above(), 4f, 6.5f);
+        for (int i = 0; i < 3; i++, Host.Frames(0.6f)) Hit(wither, 20, Host.Me);
+        Assert.True(wither.Health <= wither.Def.Health / 2f);
+        Assert.True(Until(() => Above() < 1f, 5f), "the powered wither stayed up");
+
+        // The player steps up to it and swings until it dies.
+        var sword = Host.Hold<McMeleeWeapon>("netherite_sword");
+        for (float t = 0f; t < 15f && !wither.isEnemyDead; t += 0.7f)
+        {
+            Host.Frames(0.7f);
+            var (w, me) = (wither.transform.position, Host.Me.transform.position);
+            var away = new Vector3(me.x - w.x, 0f, me.z - w.z).normalized;
+            Host.Me.TeleportPlayer(new Vector3(w.x, me.y, w.z) + away * 1.2f);
+            Host.Me.transform.rotation = Quaternion.LookRotation(-away);
+            sword.UseItemOnClient(true);
+        }
+        Assert.True(wither.isEnemyDead, "the sword never killed it");
+        Assert.Equal(1, Dropped("nether_star"));
+    }
+
+    [Fact]
     public void WitherCannotBeHurtWhileItCharges()
     {
         Start(false);
@@ -189,6 +230,10 @@ public class MobsTests
         var followers = RoundManager.Instance.SpawnedEnemies.OfType<McPillager>()
             .Where(p => p != captain && Vector3.Distance(p.transform.position, captain.transform.position) < 5f * Block).ToList();
         Assert.NotEmpty(followers);
+        var from = captain.transform.position;
+        Host.Frames(8f); // on the march: the followers keep their places behind the captain
+        Assert.True(Vector3.Distance(captain.transform.position, from) > 8f * Block, "the captain did not march");
+        Assert.All(followers, f => Assert.True(Vector3.Distance(f.transform.position, captain.transform.position) < 7f * Block, "a follower fell behind"));
         Hit(followers[0], 20, Host.Me);
         Assert.Equal(0, Dropped("ominous_bottle"));
         Hit(captain, 20, Host.Me);

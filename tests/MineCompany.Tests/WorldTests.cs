@@ -162,12 +162,14 @@ public class WorldTests
         {
             Host.Session(null);
             AtStations();
-            McConfig.FurnaceSecondsPerItem.Value = 0.5f;
+            McConfig.FurnaceSecondsPerItem.Value = 2f;
             McConfig.MaterialValueMultiplier.Value = 2f;
             Host.Hold<McStack>("raw_iron", (3, 0, 0));
             Use(McStations.Furnace);
             Assert.Null(Host.Me.currentlyHeldObjectServer);
-            Host.Frames(2f);
+            Host.Frames(0.5f);
+            Assert.Equal("Smelting Raw Iron x3 (5 s)", McStations.Furnace.trigger.hoverTip); // 1.1 s of 6 gone
+            Host.Frames(5.5f);
             Use(McStations.Furnace);
             var ingots = Assert.IsType<McStack>(Host.Me.currentlyHeldObjectServer);
             Assert.Equal(("iron_ingot", 3), (ingots.mcId, ingots.Count));
@@ -208,6 +210,7 @@ public class WorldTests
         Host.Frames(0.6f);
         Assert.Equal("iron_helmet", (Host.Me.currentlyHeldObjectServer as McItemBase)?.mcId);
         Assert.False(McArmor.Any(0));
+        Assert.False(Row("Take off armour").craftable); // greyed as soon as nothing is worn
         Row("Close").button.Press();
 
         // Netherite upgrade keeps the enchantments and wear.

@@ -113,7 +113,7 @@ public class McFurnace : McStation
             return ($"Take {Output.Name} x{_outCount} : [E]", true);
         if (CanSmelt)
         {
-            var left = Mathf.Max(0f, Seconds - (_progress + Time.time - _progressAt)) + (_inCount - 1) * Seconds;
+            var left = Mathf.Max(0f, Seconds - (_progress + (IsServer ? 0f : Time.time - _progressAt))) + (_inCount - 1) * Seconds;
             return ($"Smelting {Input.Name} x{_inCount} ({Mathf.CeilToInt(left)} s)", false);
         }
         if (_inCount > 0) return ($"{Input.Name} x{_inCount} waiting: take the {Output?.Name} out", false);
