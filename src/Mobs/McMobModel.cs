@@ -235,9 +235,10 @@ internal static class McMobModel
             var child = MeshFor(def, part);
             if (child == null) continue;
             var at = new Vector3(-part.Pivot.x, -part.Pivot.y, -part.Pivot.z) * pixel;
+            var rotation = Rotation(part.Rotation); // as the built part's localRotation
             var start = vertices.Count;
-            foreach (var v in child.vertices) vertices.Add(flip.MultiplyPoint3x4(at + v));
-            foreach (var n in child.normals) normals.Add(flip.MultiplyVector(n).normalized);
+            foreach (var v in child.vertices) vertices.Add(flip.MultiplyPoint3x4(at + rotation * v));
+            foreach (var n in child.normals) normals.Add(flip.MultiplyVector(rotation * n).normalized);
             uvs.AddRange(child.uv);
             var childTris = child.triangles;
             for (var i = 0; i < childTris.Length; i += 3)

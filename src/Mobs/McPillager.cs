@@ -106,6 +106,7 @@ public class McPillager : McMob
 
         if (_chargeTicks >= 0f)
         {
+            _cb = Crossbow.Uncharged;
             SetCharging(false); // a charge dropped by a lost target reads as uncharged again
         }
 

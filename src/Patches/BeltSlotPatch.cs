@@ -17,11 +17,11 @@ static class BeltSlotPatch
         var player = __instance;
         if (GameNetworkManager.Instance.localPlayerController == null || NetworkManager.Singleton == null || NetworkManager.Singleton.ShutdownInProgress) return false;
         var obj = player.ItemOnlySlot;
+        if (obj != null) player.carryWeight = Mathf.Clamp(player.carryWeight - (obj.itemProperties.weight - 1f), 1f, 10f); // held or stowed, it weighed
         if (player.isHoldingObject)
         {
             if (player.currentItemSlot == itemSlot && player.currentlyHeldObjectServer != null)
             {
-                player.carryWeight = Mathf.Clamp(player.carryWeight - (player.currentlyHeldObjectServer.itemProperties.weight - 1f), 1f, 10f);
                 player.isHoldingObject = false;
                 player.twoHanded = false;
                 if (player.IsOwner)

@@ -78,7 +78,7 @@ public class McWither : McMob
     public override void Update()
     {
         base.Update();
-        if (_charge > 0f) _charge -= Time.deltaTime * 20f;
+        if (_charge > 0f) _charge = Mathf.Max(_charge - Time.deltaTime * 20f, IsServer ? 1f : 0f); // the host's AiTick ends the charge with its blast
     }
 
     protected override bool OnHurt(ref float amount, bool projectile, bool fire, bool magic)

@@ -205,6 +205,15 @@ public class GearTests
         Assert.Null(me.ItemOnlySlot);
         Assert.False(me.isHoldingObject || me.currentlyHeldObjectServer != null || HUDManager.Instance.itemOnlySlotIcon.enabled);
         Assert.True(me.playerBodyAnimator.GetBool("cancelHolding"), "the hands stop holding");
+
+        var stowed = Host.Hold<McArmorItem>("iron_boots"); // on the belt, the hand empty
+        Assert.True(me.carryWeight > 1f);
+        me.ItemSlots[0] = null;
+        me.SwitchToItemSlot(PlayerControllerB.BeltSlot, stowed);
+        me.SwitchToItemSlot(0);
+        me.DestroyItemInSlotAndSync(PlayerControllerB.BeltSlot);
+        Assert.Null(me.ItemOnlySlot);
+        Assert.Equal(1f, me.carryWeight);
     }
 
     [Fact]

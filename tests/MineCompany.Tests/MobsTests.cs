@@ -242,6 +242,29 @@ public class MobsTests
     }
 
     [Fact]
+    public void PillagerThatLosesItsTargetMidChargeChargesAgainAndShoots()
+    {
+        Start();
+        var pillager = Spawn("pillager", Inside + Vector3.right * 6f * Block);
+        Assert.True(Until(() => pillager.targetPlayer != null, 3f), "never saw the player");
+        Host.Frames(0.6f); // charging
+        Host.Me.TeleportPlayer(Outside(0));
+        Assert.True(Until(() => pillager.targetPlayer == null, 1f), "kept its target");
+        Host.Me.TeleportPlayer(Inside);
+        Assert.True(Until(() => UnityEngine.Object.FindObjectsOfType<McArrow>().Any(), 6f), "never shot again");
+    }
+
+    [Fact]
+    public void BakedModelKeepsItsRootPartsRotation()
+    {
+        Host.Session(null);
+        var def = new McModelDef("block/deepslate_iron_ore", 16, 16,
+            new McPart("pole", Vector3.zero, [new McBox(-1, -5, -1, 2, 10, 2, 0, 0)], rotation: new Vector3(0f, 0f, Mathf.PI / 2f)));
+        var size = McMobModel.BakedModelMesh(def, Matrix4x4.identity, "test").bounds.size;
+        Assert.True(size.x > size.y, "baked upright: " + size);
+    }
+
+    [Fact]
     public void CowRunsFromAHitInsteadOfTurningOnThePlayer()
     {
         Start();

@@ -40,7 +40,10 @@ namespace MineCompany.Items
             var players = StartOfRound.Instance.allPlayerScripts;
             self._thrower = t.Thrower >= 0 && t.Thrower < players.Length ? players[t.Thrower] : null;
 
-            var src = go.AddComponent<AudioSource>();
+            var sound = new GameObject("mc_throw_sound"); // the potion breaks on impact; the throw sound stays where it was thrown
+            sound.transform.position = t.Origin;
+            Destroy(sound, 3f);
+            var src = sound.AddComponent<AudioSource>();
             src.spatialBlend = 1f;
             src.maxDistance = 30f;
             src.outputAudioMixerGroup = McContent.SfxMixer();

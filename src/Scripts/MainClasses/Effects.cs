@@ -160,7 +160,11 @@ namespace MineCompany.Effects
             if (hud == null || player == null || hud.itemSlotIcons == null) return;
 
             var images = hud.itemSlotIcons;
-            if (_labels.Length != images.Length) _labels = new TMPro.TextMeshProUGUI[images.Length]; 
+            if (_labels.Length != images.Length)
+            {
+                foreach (var old in _labels) if (old != null) Destroy(old.gameObject); // else their counts stay on screen
+                _labels = new TMPro.TextMeshProUGUI[images.Length];
+            }
             for (int i = 0; i < images.Length; i++) if (images[i] != null)
                 {
                     var label = _labels[i] ??= MakeLabel(hud, images[i].rectTransform);

@@ -265,8 +265,9 @@ public class McEnderman : McMob
 
     private bool TeleportTo(Vector3 p)
     {
+        var from = transform.position;
         if (!agent.enabled || !agent.Warp(p)) return false;   // Make him move between the places.
-        TeleportClientRpc(transform.position, p);
+        TeleportClientRpc(from, p);
         return true;
     }
 
