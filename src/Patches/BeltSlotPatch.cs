@@ -17,7 +17,7 @@ static class BeltSlotPatch
         var player = __instance;
         if (GameNetworkManager.Instance.localPlayerController == null || NetworkManager.Singleton == null || NetworkManager.Singleton.ShutdownInProgress) return false;
         var obj = player.ItemOnlySlot;
-        if (obj != null) player.carryWeight = Mathf.Clamp(player.carryWeight - (obj.itemProperties.weight - 1f), 1f, 10f); // held or stowed, it weighed
+        if (obj != null) player.carryWeight = Mathf.Clamp(player.carryWeight - (obj.itemProperties.weight - 1f), 1f, 10f); // held or stowed, its weight comes off
         if (player.isHoldingObject)
         {
             if (player.currentItemSlot == itemSlot && player.currentlyHeldObjectServer != null)

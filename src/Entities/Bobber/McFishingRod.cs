@@ -68,7 +68,7 @@ public partial class McFishingRod : McItemBase
     {
         if (playerHeldBy == null || !Combat.IsFinite(from) || !Combat.IsFinite(velocity)) return;
         if (Vector3.Distance(from, playerHeldBy.gameplayCamera.transform.position) > 3f) return; // thrown from near the head
-        CastClientRpc(from, Vector3.ClampMagnitude(velocity, 3.21f)); // no one throws harder than a cast straight up or down (0.6 + 0.51 * |(1, 5)|)
+        CastClientRpc(from, Vector3.ClampMagnitude(velocity, 3.21f)); // no cast is faster than one straight up or down (about 3.2)
     }
 
     [ClientRpc]
