@@ -46,29 +46,29 @@ internal static class McContent
 
     internal static void RegisterAll()
     {
-        float whole = Mathf.Max(0, McConfig.LootWeightMultiplier.Value);
-        float sell = Mathf.Max(0f, McConfig.PriceMultiplier.Value);
+        float lootMultiplier = Mathf.Max(0, McConfig.LootWeightMultiplier.Value);
+        float priceMultiplier = Mathf.Max(0f, McConfig.PriceMultiplier.Value);
 
         foreach (McItemDef def in McItemDefs.All)
         {
             Item item = Create(def);
             Items[def.Id] = item;
 
-            bool inShop = false;
+            bool registered = false;
             if (def.Price >= 0)
             {
-                LethalLib.Modules.Items.RegisterShopItem(item, Mathf.RoundToInt(def.Price * sell));
-                inShop = true;
+                LethalLib.Modules.Items.RegisterShopItem(item, Mathf.RoundToInt(def.Price * priceMultiplier));
+                registered = true;
             }
 
-            int loot = Mathf.RoundToInt(def.Rarity * whole);
-            if (loot > 0)
+            int scrapRarity = Mathf.RoundToInt(def.Rarity * lootMultiplier);
+            if (scrapRarity > 0)
             {
-                LethalLib.Modules.Items.RegisterScrap(item, loot, LethalLib.Modules.Levels.LevelTypes.All);
-                inShop = true;
+                LethalLib.Modules.Items.RegisterScrap(item, scrapRarity, LethalLib.Modules.Levels.LevelTypes.All);
+                registered = true;
             }
 
-            if (!inShop)
+            if (!registered)
                 LethalLib.Modules.Items.RegisterItem(item);
         }
 
@@ -82,9 +82,9 @@ internal static class McContent
     {
         var prefab = NetworkPrefabs.CreateNetworkPrefab($"MC_{def.Id}");
 
-        var nob = prefab.GetComponent<Unity.Netcode.NetworkObject>();
-        nob.AutoObjectParentSync = false;
-        nob.DontDestroyWithOwner = true;
+        var netObject = prefab.GetComponent<Unity.Netcode.NetworkObject>();
+        netObject.AutoObjectParentSync = false;
+        netObject.DontDestroyWithOwner = true;
 
         prefab.layer = 6; // Props
         prefab.tag = "PhysicsProp";
@@ -99,10 +99,10 @@ internal static class McContent
         Vector2 textureCentre = def.IsMelee || def.Kind == McKind.FishingRod
             ? new Vector2(5.5f, 5.5f)          // the tool is laid out along the texture
             : Vector2.zero;
-        model.transform.localPosition = new Vector3(textureCentre.x, textureCentre.y, 0) * 0.04f;
+        model.transform.localPosition = new Vector3(textureCentre.x, textureCentre.y, 0) * McModels.PixelSize;
         if (def.Kind == McKind.FishingRod)
             model.transform.localRotation = Quaternion.AngleAxis(180, new Vector3(1f, 1f, 0).normalized);
-        float modelScale = (int)def.Kind >= (int)McKind.Potion && def.Kind != McKind.FishingRod ? 0.55f : 1.0f;
+        float modelScale = def.Kind >= McKind.Potion && def.Kind != McKind.FishingRod ? 0.55f : 1.0f;
         model.transform.localScale = Vector3.one * modelScale;
 
         Bounds bounds = mf.sharedMesh != null
@@ -237,10 +237,10 @@ internal static class McContent
                 break;
         }
 
-        var palm = Placement[def.Kind];
-        item.rotationOffset = palm.rotation;
-        item.positionOffset = palm.position;
-        item.restingRotation = palm.resting;
+        var placement = Placement[def.Kind];
+        item.rotationOffset = placement.rotation;
+        item.positionOffset = placement.position;
+        item.restingRotation = placement.resting;
 
         item.verticalOffset = 0.05f;
         item.floorYOffset = 0;
