@@ -157,10 +157,10 @@ internal readonly struct EnchSet
     internal static EnchSet From(McKind kind, IDictionary<Ench, int> levels)
     {
         int packed = 0, shift = 0;
-        foreach ((Ench kind2, int max) in Enchantments.Slots(kind))
+        foreach ((Ench ench, int max) in Enchantments.Slots(kind))
         {
             int bits = Enchantments.Bits(max);
-            if (levels.TryGetValue(kind2, out int lvl)) packed |= Math.Min(lvl, max) << shift;
+            if (levels.TryGetValue(ench, out int lvl)) packed |= Math.Min(lvl, max) << shift;
             shift += bits;
         }
         return new EnchSet(kind, packed);

@@ -66,10 +66,10 @@ namespace MineCompany
             if (key.StartsWith("gen/frame/"))
                 return Frame(key);
 
-            var bits = key.Split('/');
-            if (bits.Length != 3 || !ColorUtility.TryParseHtmlString("#" + bits[2], out var color))
+            var parts = key.Split('/');
+            if (parts.Length != 3 || !ColorUtility.TryParseHtmlString("#" + parts[2], out var color))
                 return null;
-            var baseTex = Texture("item/" + bits[1]);
+            var baseTex = Texture("item/" + parts[1]);
             var overlayTex = Texture("item/potion_overlay");
             if (baseTex == null || overlayTex == null || baseTex.width != overlayTex.width || baseTex.height != overlayTex.height)
                 return baseTex;
@@ -159,10 +159,10 @@ namespace MineCompany
         }
         private static Texture2D Frame(string key)
         {
-            var bits = key.Substring("gen/frame/".Length);
-            int slash = bits.LastIndexOf('/');
-            if (slash < 0 || !int.TryParse(bits.Substring(slash + 1), out var frame)) return null;
-            var atlas = Texture(bits.Substring(0, slash));
+            var atlasAndFrame = key.Substring("gen/frame/".Length);
+            int slash = atlasAndFrame.LastIndexOf('/');
+            if (slash < 0 || !int.TryParse(atlasAndFrame.Substring(slash + 1), out var frame)) return null;
+            var atlas = Texture(atlasAndFrame.Substring(0, slash));
             if (atlas == null) return null;
             int n = atlas.width;
             int frames = Mathf.Max(1, atlas.height / n);

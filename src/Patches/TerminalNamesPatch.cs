@@ -9,12 +9,12 @@ namespace MineCompany.Patches;
 [HarmonyPatch(typeof(Terminal), nameof(Terminal.RemovePunctuation))]
 static class TerminalNamesPatch
 {
-    static (string key, string spaced, string hyphen)[] _names;
+    static (string name, string spaced, string hyphen)[] _names;
 
     static void Postfix(ref string __result)
     {
         _names ??= McItemDefs.All.Select(d => d.Name.ToLowerInvariant()).Where(n => n.Contains(' ')).OrderByDescending(n => n.Length)
-            .Select(n => (key: n, spaced: n.Replace(" ", ""), hyphen: n.Replace(" ", "-"))).ToArray();
+            .Select(n => (name: n, spaced: n.Replace(" ", ""), hyphen: n.Replace(" ", "-"))).ToArray();
         foreach (var (name, spaced, hyphen) in _names)
         {
             __result = __result.Replace(name, hyphen);
