@@ -91,7 +91,7 @@ internal static class Combat
     }
 
     /// <summary>Eases an enemy backwards over a quarter second when struck.</summary>
-    internal static System.Collections.IEnumerator PushEnemy(EnemyAI enemy, Vector3 push)
+    internal static IEnumerator PushEnemy(EnemyAI enemy, Vector3 push)
     {
         float t = 0f;
         push.y = 0f;
