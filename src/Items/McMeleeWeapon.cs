@@ -118,15 +118,15 @@ namespace MineCompany.Items
         IEnumerator Stab(PlayerControllerB player)
         {
             Animator anim = player.playerBodyAnimator;
-            if (!anim.HasState(2, StabState)) yield break;
+            if (!anim.HasState(ArmLayer, StabState)) yield break;
 
-            anim.CrossFadeInFixedTime(StabState, StabFadeIn, 2);
+            anim.CrossFadeInFixedTime(StabState, StabFadeIn, ArmLayer);
             float timeout = Time.time + 2f;
 
             yield return null;
             while (Time.time < timeout && player == playerHeldBy && isHeld && !isPocketed)
             {
-                AnimatorStateInfo st = anim.GetCurrentAnimatorStateInfo(2);
+                AnimatorStateInfo st = anim.GetCurrentAnimatorStateInfo(ArmLayer);
                 if ((st.shortNameHash == StabState && st.normalizedTime >= StabEnd) ||
                     st.shortNameHash == WindUpState)
                     break;
@@ -143,11 +143,11 @@ namespace MineCompany.Items
             if (_stab != null) { StopCoroutine(_stab); _stab = null; }
             if (player == null || player.currentlyHeldObjectServer != this) return;
             Animator anim = player.playerBodyAnimator;
-            AnimatorStateInfo st  = anim.GetCurrentAnimatorStateInfo(2);
-            AnimatorStateInfo nxt = anim.GetNextAnimatorStateInfo(2);
+            AnimatorStateInfo st  = anim.GetCurrentAnimatorStateInfo(ArmLayer);
+            AnimatorStateInfo nxt = anim.GetNextAnimatorStateInfo(ArmLayer);
             if (st.shortNameHash == StabState || st.shortNameHash == WindUpState ||
                 nxt.shortNameHash == StabState || nxt.shortNameHash == WindUpState)
-                anim.CrossFadeInFixedTime(HoldState, StabFadeOut, 2);
+                anim.CrossFadeInFixedTime(HoldState, StabFadeOut, ArmLayer);
         }
 
         public override void DiscardItem()
