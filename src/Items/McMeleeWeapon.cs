@@ -236,7 +236,7 @@ namespace MineCompany.Items
             HitFx fx = HitFx.None;
             Vector3 push     = cam.forward;
             int   kb         = ench.Level(Ench.Knockback) + (sprintHit ? 1 : 0);
-            float knockDist  = 0.5f + Reach * kb;       // blocks
+            float knockDist  = 0.5f + 1.5f * kb;        // blocks
             float burnTime   = 4f * ench.Level(Ench.FireAspect);
             bool  did        = false;
             if (struck.Count > 0)
@@ -282,7 +282,7 @@ namespace MineCompany.Items
                 PlayHitFx(fx);
                 HitFxServerRpc((byte)fx);
                 RoundManager.Instance.PlayAudibleNoise(
-                    transform.position, 17f, Radius, 0, false, 0);
+                    transform.position, 17f, 0.8f, 0, false, 0);
             }
 
             // Attack damage scaled by charge, plus the enchantment bonus;
@@ -290,9 +290,9 @@ namespace MineCompany.Items
             float Damage(EnemyAI enemy)
             {
                 float attack = Mathf.Max(0f, Def.McDamage + McEffects.AttackBonus);
-                float full = attack * (0.2f + charge * charge * Radius)
+                float full = attack * (0.2f + charge * charge * 0.8f)
                            + Combat.EnchantBonus(ench, enemy) * charge;
-                return crit ? full * Reach : full;
+                return crit ? full * 1.5f : full;
             }
         }
 
