@@ -201,7 +201,7 @@ public class McConsumable : McItemBase
         float t = Time.time - _useStart;
         Vector3 offset = MouthOffset;
         if (_using && t > 0.35f) // gulping bob
-            offset.y += Mathf.Abs(Mathf.Cos(t * 20f / 4f * 3.1415927f)) * 0.025f;
+            offset.y += Mathf.Abs(Mathf.Cos(t * 20f / 4f * Mathf.PI)) * 0.025f;
         Vector3 pos = cam.TransformPoint(offset);
         Quaternion raised = cam.rotation * Quaternion.Euler(MouthTilt);
         float w = Mathf.SmoothStep(0f, 1f, _pose);

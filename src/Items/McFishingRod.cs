@@ -124,7 +124,7 @@ public partial class McFishingRod : McItemBase
 
     /// Sent by the one holding this rod, with a point the line can reach.
     private bool InReach(Vector3 at) => playerHeldBy != null && playerHeldBy.currentlyHeldObjectServer == this
-        && Combat.IsFinite(at) && Vector3.Distance(at, playerHeldBy.transform.position) <= 32 * Block;
+        && Combat.IsFinite(at) && Vector3.Distance(at, playerHeldBy.transform.position) <= McFishingHook.MaxRangeBlocks * Block;
 
     private static NetworkObjectReference RefOf(NetworkObject? obj) => obj is not null ? new NetworkObjectReference(obj) : default;
 
@@ -302,7 +302,7 @@ public partial class McFishingRod : McItemBase
         base.Update();
         SetModel(_hook is not null ? "item/fishing_rod_cast" : Def.Texture);
         if (!IsOwner || _hook is null || playerHeldBy is null) return;
-        if (playerHeldBy.isPlayerDead || Vector3.Distance(_hook.transform.position, playerHeldBy.transform.position) > 32 * Block) Snap();
+        if (playerHeldBy.isPlayerDead || Vector3.Distance(_hook.transform.position, playerHeldBy.transform.position) > McFishingHook.MaxRangeBlocks * Block) Snap();
     }
 
     /// Where the line leaves the rod, from a point on its sprite.
