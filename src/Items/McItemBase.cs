@@ -134,7 +134,7 @@ namespace MineCompany.Items
             base.Update();
             if (_glintMaterial != null)
             {
-                float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 2.6f + (float)NetworkObjectId);
+                float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 2.6f + NetworkObjectId);
                 _glintMaterial.SetColor("_EmissiveColor", new Color(0.5f, 0.2f, 1f) * (0.04f + 0.12f * pulse));
             }
         }

@@ -89,16 +89,14 @@ namespace MineCompany.Items
         [ServerRpc]
         void MiningServerRpc(bool mining)
         {
-            NetworkManager nm = NetworkManager;
-            if (nm == null || !nm.IsListening) return;
+            if (NetworkManager == null || !NetworkManager.IsListening) return;
             MiningClientRpc(mining);
         }
 
         [ClientRpc]
         void MiningClientRpc(bool mining)
         {
-            NetworkManager nm = NetworkManager;
-            if (nm == null || !nm.IsListening) return;
+            if (NetworkManager == null || !NetworkManager.IsListening) return;
             if (!IsOwner) _remoteMining = mining;
         }
 
@@ -317,16 +315,14 @@ namespace MineCompany.Items
         [ServerRpc]
         void HitFxServerRpc(byte fx)
         {
-            NetworkManager nm = NetworkManager;
-            if (nm == null || !nm.IsListening) return;
+            if (NetworkManager == null || !NetworkManager.IsListening) return;
             HitFxClientRpc(fx);
         }
 
         [ClientRpc]
         void HitFxClientRpc(byte fx)
         {
-            NetworkManager nm = NetworkManager;
-            if (nm == null || !nm.IsListening) return;
+            if (NetworkManager == null || !NetworkManager.IsListening) return;
             if (!IsOwner) PlayHitFx((HitFx)fx);
         }
 

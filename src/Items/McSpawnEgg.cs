@@ -25,7 +25,7 @@ namespace MineCompany.Items
         void HatchServerRpc(Vector3 at, Vector3 facing)
         {
             var shooter = playerHeldBy;
-            if ((Object)shooter == null || !Combat.IsFinite(at)
+            if (shooter == null || !Combat.IsFinite(at)
                 || Vector3.Distance(at, shooter.transform.position) > 8f * McConfig.BlockSize.Value) return;
             facing.y = 0f;
             if (!McMobs.SpawnAt(Def.MobId, at, facing.sqrMagnitude > 0.001f

@@ -77,18 +77,17 @@ namespace MineCompany.Items
         {
             Destroy(gameObject);
             enabled = false;
-            var t = _thrower;
-            if (t == null || t.isPlayerDead || t != GameNetworkManager.Instance.localPlayerController) return;
-            Play(t.transform.position, "mob/endermen/portal");   // the portal cue at the origin as the player vanishes
+            if (_thrower == null || _thrower.isPlayerDead || _thrower != GameNetworkManager.Instance.localPlayerController) return;
+            Play(_thrower.transform.position, "mob/endermen/portal");   // the portal cue at the origin as the player vanishes
             // Where it came to rest: the nearest ground beneath the hit, or the hit
             // itself where there is none close enough.
             var to = Physics.Raycast(at + Vector3.up * 0.2f, Vector3.down, out var down, 3f,
                          StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)
                 ? down.point : at;
-            t.TeleportPlayer(to);
-            t.ResetFallGravity();
+            _thrower.TeleportPlayer(to);
+            _thrower.ResetFallGravity();
             Play(to, "mob/endermen/portal");
-            t.DamagePlayer(Mathf.RoundToInt(5f * McConfig.PlayerHpPerMcDamage.Value), true, true, CauseOfDeath.Gravity);
+            _thrower.DamagePlayer(Mathf.RoundToInt(5f * McConfig.PlayerHpPerMcDamage.Value), true, true, CauseOfDeath.Gravity);
         }
 
         /// <summary>A one-shot sound on its own object, so it outlives the ball.</summary>
