@@ -102,7 +102,7 @@ internal static class McArmor
             if (!worn[i].IsEmpty)
             {
                 var g = McSpawn.Item(worn[i].Item.Id, at + Random.insideUnitSphere * 0.3f, inShip,
-                    (Val: 0, Ench: worn[i].Ench, Damage: worn[i].Damage));
+                    (Ammo: 0, Ench: worn[i].Ench, Damage: worn[i].Damage));
                 if (g != null) dropped.Add(g);
             }
         if (dropped.Count > 0 || Any(playerId))
@@ -131,8 +131,8 @@ internal static class McArmor
     {
         var old = Of(playerId);
         Worn[playerId] = pieces;
-        var a = StartOfRound.Instance?.allPlayerScripts;
-        var p = a != null && playerId >= 0 && playerId < a.Length ? a[playerId] : null;
+        var players = StartOfRound.Instance?.allPlayerScripts;
+        var p = players != null && playerId >= 0 && playerId < players.Length ? players[playerId] : null;
         if (p != null)
         {
             for (int i = 0; i < Slots; i++)
@@ -179,8 +179,8 @@ internal static class McArmor
         int id = (int)me.playerClientId;
         if (mcDamage <= 0f || BypassesArmor(cause, fall) || !Any(id)) return mcDamage;
         Wear(id, mcDamage);
-        float salary = Points(id), tough = Toughness(id);
-        float def = Mathf.Clamp(salary - mcDamage / (2f + tough / 4f), salary * 0.2f, 20f);
+        float armor = Points(id), tough = Toughness(id);
+        float def = Mathf.Clamp(armor - mcDamage / (2f + tough / 4f), armor * 0.2f, 20f);
         return mcDamage * (1f - def / 25f);
     }
 

@@ -193,10 +193,10 @@ public class McConsumable : McItemBase
         Transform root = Model;
         root.localPosition = ModelHomePosition;
         root.localRotation = ModelHomeRotation;
-        bool bodyVisible = isHeld && !isPocketed && playerHeldBy != null
+        bool heldLocally = isHeld && !isPocketed && playerHeldBy != null
                            && playerHeldBy == GameNetworkManager.Instance.localPlayerController;
-        _pose = Mathf.MoveTowards(_pose, _using && bodyVisible ? 1f : 0f, Time.deltaTime / 0.15f);
-        if (_pose <= 0f || !bodyVisible) return;
+        _pose = Mathf.MoveTowards(_pose, _using && heldLocally ? 1f : 0f, Time.deltaTime / 0.15f);
+        if (_pose <= 0f || !heldLocally) return;
         Transform cam = playerHeldBy.gameplayCamera.transform;
         float t = Time.time - _useStart;
         Vector3 offset = MouthOffset;

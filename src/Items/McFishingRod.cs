@@ -170,10 +170,10 @@ public partial class McFishingRod : McItemBase
     private Vector3 Landing(Vector3 from)
     {
         Vector3 at = playerHeldBy.transform.position;
-        Vector3 out_ = from - at;
-        out_.y = 0; // a thing above or below you still lands on your level
-        if (out_.sqrMagnitude < 0.01f) out_ = playerHeldBy.transform.forward; // hooked right where you stand
-        return at + out_.normalized * (1.2f * Block);
+        Vector3 away = from - at;
+        away.y = 0; // a thing above or below you still lands on your level
+        if (away.sqrMagnitude < 0.01f) away = playerHeldBy.transform.forward; // hooked right where you stand
+        return at + away.normalized * (1.2f * Block);
     }
 
     private void Reeled()

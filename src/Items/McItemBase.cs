@@ -34,7 +34,7 @@ namespace MineCompany.Items
         internal static bool SpawningLoot;
 
         // Ammo, enchantments and damage to apply on spawn instead of rolling them.
-        internal (int tx, int ty, int rx)? SpawnState;
+        internal (int ammo, int ench, int damage)? SpawnState;
 
         private bool _loadedFromSave;
         protected Transform Model => modelFilter.transform;
@@ -62,11 +62,11 @@ namespace MineCompany.Items
         // Spawn overrides first; then save data; then random loot rolls.
         private void InitState()
         {
-            if (SpawnState is var (tx, ty, rx))
+            if (SpawnState is var (ammo, ench, damage))
             {
-                _ammo.Value = tx;
-                _ench.Value = ty;
-                _damage.Value = rx;
+                _ammo.Value = ammo;
+                _ench.Value = ench;
+                _damage.Value = damage;
                 return;
             }
             if (_loadedFromSave)

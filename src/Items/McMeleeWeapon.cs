@@ -236,7 +236,7 @@ namespace MineCompany.Items
             int   kb         = ench.Level(Ench.Knockback) + (sprintHit ? 1 : 0);
             float knockDist  = 0.5f + 1.5f * kb;        // blocks
             float burnTime   = 4f * ench.Level(Ench.FireAspect);
-            bool  did        = false;
+            bool  landed     = false;
             if (struck.Count > 0)
             {
                 // Only the nearest enemy takes the full hit.
@@ -244,28 +244,28 @@ namespace MineCompany.Items
                 Combat.HitEnemy(target, Damage(target.mainScript), push, player);
                 KnockEnemy(target.mainScript, push * Combat.BlocksToUnits(knockDist));
                 if (burnTime > 0f) player.StartCoroutine(Combat.Burn(target, burnTime, player));
-                did = true;
+                landed = true;
                 // Sweep also hits the rest, with a share set by Sweeping Edge.
                 if (sweep)
                 {
                     int lvl = ench.Level(Ench.SweepingEdge);
-                    float back = lvl > 0 ? (lvl / (lvl + 1f)) : 0f; // Damage of the edge
+                    float share = lvl > 0 ? (lvl / (lvl + 1f)) : 0f; // Damage of the edge
                     foreach (var e in struck.Skip(1))
                     {
-                        Combat.HitEnemy(e, 1f + Def.McDamage * back, push, player);
+                        Combat.HitEnemy(e, 1f + Def.McDamage * share, push, player);
                         KnockEnemy(e.mainScript, push * Combat.BlocksToUnits(0.4f));
                     }
                 }
             }
             else if (others.Count > 0)
             {
-                var hit = others[0];
-                Combat.HitPlayer(hit, Damage(null), push, player);
-                KnockPlayer(hit, push * Combat.BlocksToUnits(knockDist));
-                did = true;
+                var victim = others[0];
+                Combat.HitPlayer(victim, Damage(null), push, player);
+                KnockPlayer(victim, push * Combat.BlocksToUnits(knockDist));
+                landed = true;
             }
 
-            if (did)
+            if (landed)
             {
                 fx = crit ? HitFx.Crit
                    : sprintHit ? HitFx.Knockback

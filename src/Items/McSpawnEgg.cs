@@ -24,13 +24,13 @@ namespace MineCompany.Items
         [ServerRpc(RequireOwnership = true)]
         void HatchServerRpc(Vector3 at, Vector3 facing)
         {
-            var shooter = playerHeldBy;
-            if (shooter == null || !Combat.IsFinite(at)
-                || Vector3.Distance(at, shooter.transform.position) > 8f * McConfig.BlockSize.Value) return;
+            var player = playerHeldBy;
+            if (player == null || !Combat.IsFinite(at)
+                || Vector3.Distance(at, player.transform.position) > 8f * McConfig.BlockSize.Value) return;
             facing.y = 0f;
             if (!McMobs.SpawnAt(Def.MobId, at, facing.sqrMagnitude > 0.001f
                                                ? Quaternion.LookRotation(-facing).eulerAngles.y : 0f)) return;
-            McSpawn.Hand(shooter, NetworkObject, -1);
+            McSpawn.Hand(player, NetworkObject, -1);
         }
     }
 }

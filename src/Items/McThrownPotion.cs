@@ -14,7 +14,7 @@ namespace MineCompany.Items
     {
         internal static float MaxSpeed => 0.5f * McConfig.BlockSize.Value * 20f;
 
-        private Throw _t;
+        private Throw _throw;
         private bool _real;
         private Vector3 _velocity;
         private float _life;
@@ -34,7 +34,7 @@ namespace MineCompany.Items
             mr.sharedMaterial = McModels.MaterialFor(model);
             mr.shadowCastingMode = ShadowCastingMode.Off;
             var self = go.AddComponent<McThrownPotion>();
-            self._t = t;
+            self._throw = t;
             self._real = real;
             self._velocity = t.Velocity;
             var players = StartOfRound.Instance.allPlayerScripts;
@@ -105,8 +105,8 @@ namespace MineCompany.Items
             enabled = false;
             if (!_real) return;
 
-            var s = new Splash { Thrower = _t.Thrower, Potion = _t.Potion,
-                Variant = _t.Variant, DirectHit = directHit, DirectEnemy = directEnemy, Position = at };
+            var s = new Splash { Thrower = _throw.Thrower, Potion = _throw.Potion,
+                Variant = _throw.Variant, DirectHit = directHit, DirectEnemy = directEnemy, Position = at };
             if (MobBreak != null) MobBreak(s); else { McNet.SendSplash(s); OnSplash(s); }
         }
 
