@@ -39,20 +39,20 @@ internal class McEffectHud : MonoBehaviour
         scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
         scaler.referenceResolution = new Vector2(1920, 1080);
         scaler.matchWidthOrHeight = 1f;
-        var hudcomp = go.AddComponent<McEffectHud>();
+        var effectHud = go.AddComponent<McEffectHud>();
         var vanillaText = hud.controlTipLines?.FirstOrDefault(t => t != null);
-        hudcomp._font = vanillaText != null ? vanillaText.font : null;
-        if (vanillaText != null) hudcomp._textColor = vanillaText.color;
-        hudcomp._frame = McAssets.Sprite("gui/sprites/hud/effect_background");
-        hudcomp._full = McAssets.Sprite("gui/sprites/hud/heart/absorbing_full");
-        hudcomp._half = McAssets.Sprite("gui/sprites/hud/heart/absorbing_half");
-        hudcomp._container = McAssets.Sprite("gui/sprites/hud/heart/container");
-        hudcomp._list = Rect("Effects", go.transform, new(1, 1));
-        hudcomp._heartRow = Rect("Absorption", go.transform, new(0, 1));
-        hudcomp._armorRow = Rect("Armor", go.transform, new(0, 1));
-        hudcomp._armorFull = McAssets.Sprite("gui/sprites/hud/armor_full");
-        hudcomp._armorHalf = McAssets.Sprite("gui/sprites/hud/armor_half");
-        hudcomp._armorEmpty = McAssets.Sprite("gui/sprites/hud/armor_empty");
+        effectHud._font = vanillaText != null ? vanillaText.font : null;
+        if (vanillaText != null) effectHud._textColor = vanillaText.color;
+        effectHud._frame = McAssets.Sprite("gui/sprites/hud/effect_background");
+        effectHud._full = McAssets.Sprite("gui/sprites/hud/heart/absorbing_full");
+        effectHud._half = McAssets.Sprite("gui/sprites/hud/heart/absorbing_half");
+        effectHud._container = McAssets.Sprite("gui/sprites/hud/heart/container");
+        effectHud._list = Rect("Effects", go.transform, new(1, 1));
+        effectHud._heartRow = Rect("Absorption", go.transform, new(0, 1));
+        effectHud._armorRow = Rect("Armor", go.transform, new(0, 1));
+        effectHud._armorFull = McAssets.Sprite("gui/sprites/hud/armor_full");
+        effectHud._armorHalf = McAssets.Sprite("gui/sprites/hud/armor_half");
+        effectHud._armorEmpty = McAssets.Sprite("gui/sprites/hud/armor_empty");
     }
 
     private static RectTransform Rect(string name, Transform parent, Vector2 anchor)
@@ -149,9 +149,9 @@ internal class McEffectHud : MonoBehaviour
 
     private void UpdateHearts()
     {
-        int hearts = Mathf.CeilToInt(McEffects.AbsorptionHp / Mathf.Max(0.01f, McEffects.HpPerMc));
-        int pades = (hearts + 1) / 2;
-        while (_hearts.Count < pades * 2)
+        int halves = Mathf.CeilToInt(McEffects.AbsorptionHp / Mathf.Max(0.01f, McEffects.HpPerMc));
+        int hearts = (halves + 1) / 2;
+        while (_hearts.Count < hearts * 2)
         {
             var img = new GameObject("Heart", typeof(RectTransform)).AddComponent<Image>();
             img.transform.SetParent(_heartRow, false);
@@ -162,15 +162,15 @@ internal class McEffectHud : MonoBehaviour
         }
         for (int i = 0; i < _hearts.Count; i++)
         {
-            int pade = i / 2;
+            int heart = i / 2;
             bool container = i % 2 == 0;
             var img = _hearts[i];
-            img.gameObject.SetActive(pade < pades);
-            if (pade >= pades) continue;
+            img.gameObject.SetActive(heart < hearts);
+            if (heart >= hearts) continue;
             var rt = img.transform as RectTransform;
             rt.sizeDelta = new(HeartSize, HeartSize);
-            rt.anchoredPosition = new(pade * HeartSize * 8 / 9, 0);
-            img.sprite = container ? _container : pade * 2 + 1 == hearts ? _half : _full;
+            rt.anchoredPosition = new(heart * HeartSize * 8 / 9, 0);
+            img.sprite = container ? _container : heart * 2 + 1 == halves ? _half : _full;
         }
     }
 
