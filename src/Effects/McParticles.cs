@@ -12,9 +12,9 @@ namespace MineCompany.Effects;
 /// </summary>
 internal class McParticles : MonoBehaviour
 {
-    private class P
+    private class Particle
     {
-        public Transform T;
+        public Transform Transform;
         public MeshFilter Filter;
         public MeshRenderer Renderer;
         public Vector3 Velocity;
@@ -27,7 +27,7 @@ internal class McParticles : MonoBehaviour
         public bool Solid;
         public bool Ascending;
     }
-    private readonly List<P> _pool = [];
+    private readonly List<Particle> _pool = [];
     private readonly MaterialPropertyBlock _mpb = new();
     private static McParticles _instance;
     private const int MaxParticles = 400;
@@ -176,9 +176,9 @@ internal class McParticles : MonoBehaviour
         }
     }
 
-    private P Spawn(Vector3 pos, Vector3 velocity, Color color, string frames, float lifetimeTicks, float size)
+    private Particle Spawn(Vector3 pos, Vector3 velocity, Color color, string frames, float lifetimeTicks, float size)
     {
-        P p = null;
+        Particle p = null;
         foreach (var q in _pool)
             if (!q.Alive)
             {
@@ -190,15 +190,15 @@ internal class McParticles : MonoBehaviour
             if (_pool.Count >= MaxParticles) return null;
             var obj = new GameObject("mc_particle");
             obj.transform.SetParent(transform, false);
-            p = new P { T = obj.transform, Filter = obj.AddComponent<MeshFilter>(), Renderer = obj.AddComponent<MeshRenderer>() };
+            p = new Particle { Transform = obj.transform, Filter = obj.AddComponent<MeshFilter>(), Renderer = obj.AddComponent<MeshRenderer>() };
             p.Renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             p.Renderer.receiveShadows = false;
             _pool.Add(p);
         }
 
         p.Alive = true;
-        p.T.gameObject.SetActive(true);
-        p.T.position = pos;
+        p.Transform.gameObject.SetActive(true);
+        p.Transform.position = pos;
         p.Velocity = velocity;
         p.Age = 0f;
         p.Lifetime = lifetimeTicks;
@@ -230,12 +230,12 @@ internal class McParticles : MonoBehaviour
             if (p.Age >= p.Lifetime)
             {
                 p.Alive = false;
-                p.T.gameObject.SetActive(false);
+                p.Transform.gameObject.SetActive(false);
                 continue;
             }
 
             // per-tick decay
-            p.T.position += p.Velocity * dt;
+            p.Transform.position += p.Velocity * dt;
             p.Velocity *= Mathf.Pow(p.Solid ? 0.98f : 0.96f, dt);
             p.Velocity.y -= p.Gravity * dt;
 
@@ -248,8 +248,8 @@ internal class McParticles : MonoBehaviour
                     p.Filter.sharedMesh = McBlocks.Cube;
                     p.Renderer.sharedMaterial = White;
                 }
-                p.T.localScale = Vector3.one * p.Size;
-                if (cam != null) p.T.rotation = cam.transform.rotation;
+                p.Transform.localScale = Vector3.one * p.Size;
+                if (cam != null) p.Transform.rotation = cam.transform.rotation;
             }
             else
             {
@@ -262,8 +262,8 @@ internal class McParticles : MonoBehaviour
                     p.Filter.sharedMesh = McModels.MeshFor(key);
                     p.Renderer.sharedMaterial = McModels.MaterialFor(key);
                 }
-                if (cam != null) p.T.rotation = cam.transform.rotation;      // billboard, full xyz
-                p.T.localScale = Vector3.one * (p.Size / 0.32f);
+                if (cam != null) p.Transform.rotation = cam.transform.rotation;      // billboard, full xyz
+                p.Transform.localScale = Vector3.one * (p.Size / 0.32f);
             }
         }
     }
