@@ -169,7 +169,7 @@ namespace MineCompany.Effects
                 {
                     var label = _labels[i] ??= MakeLabel(hud, images[i].rectTransform);
                     var item = i < player.ItemSlots.Length ? player.ItemSlots[i] : null;
-                    int stack = item is McStack mm ? mm.Count : item is McAmmo mga ? mga.Ammo : 0;
+                    int stack = item is McStack stacked ? stacked.Count : item is McAmmo ammo ? ammo.Ammo : 0;
                     label.text = stack > 1 ? stack.ToString() : "";
                 }
         }

@@ -143,9 +143,9 @@ internal static class McPotions
             [E(McEffect.SlowFalling, 0, 4800)], null);
     }
 
-    private static void Add(string id, string title, McEffectStack[] b, McEffectStack[] l, McEffectStack[] s)
+    private static void Add(string id, string title, McEffectStack[] baseStacks, McEffectStack[] longStacks, McEffectStack[] strongStacks)
     {
-        var t = new McPotionType { Id = id, Title = title, Base = b, Long = l, Strong = s };
+        var t = new McPotionType { Id = id, Title = title, Base = baseStacks, Long = longStacks, Strong = strongStacks };
         All.Add(t);
         ById[id] = t;
     }
