@@ -128,20 +128,19 @@ namespace MineCompany.Effects
         /// running one if it is stronger or longer, minecraft style.</summary>
         private static void GiveSeconds(McEffect effect, int amplifier, float seconds)
         {
-            McEffectStack s = new McEffectStack(effect, amplifier, 0);
             if (seconds < 1) return;
-            if (Local.TryGetValue(s.Effect, out ActiveEffect cur))
+            if (Local.TryGetValue(effect, out ActiveEffect cur))
             {
-                if (s.Amplifier > cur.Amplifier || (s.Amplifier == cur.Amplifier && seconds > cur.Remaining))
+                if (amplifier > cur.Amplifier || (amplifier == cur.Amplifier && seconds > cur.Remaining))
                 {
-                    cur.Amplifier = s.Amplifier;
+                    cur.Amplifier = amplifier;
                     cur.Remaining = cur.Total = seconds;
                 }
                 else return;
             }
-            else Local[s.Effect] = new ActiveEffect { Id = s.Effect, Amplifier = s.Amplifier, Remaining = seconds, Total = seconds };
-            if (s.Effect == McEffect.Absorption)
-                AbsorptionHp = Mathf.Max(AbsorptionHp, 4f * (s.Amplifier + 1) * HpPerMc);
+            else Local[effect] = new ActiveEffect { Id = effect, Amplifier = amplifier, Remaining = seconds, Total = seconds };
+            if (effect == McEffect.Absorption)
+                AbsorptionHp = Mathf.Max(AbsorptionHp, 4f * (amplifier + 1) * HpPerMc);
             MarkDirty();
         }
 

@@ -106,8 +106,7 @@ internal static class McNet
             w.WriteValueSafe(in b);
             b = (byte)Mathf.Clamp(amp, 0, 255);
             w.WriteValueSafe(in b);
-            float r = rem;
-            w.WriteValueSafe(in r);
+            w.WriteValueSafe(in rem);
         }
     }
 
@@ -225,8 +224,7 @@ internal static class McNet
         w.WriteValueSafe(in b);
         b = (byte)(s.DirectHit < 0 ? 255 : s.DirectHit);
         w.WriteValueSafe(in b);
-        ulong enemy = s.DirectEnemy;
-        w.WriteValueSafe(in enemy);
+        w.WriteValueSafe(in s.DirectEnemy);
         w.WriteValueSafe(in s.Position);
     }
 
