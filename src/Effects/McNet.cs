@@ -120,7 +120,7 @@ internal static class McNet
             r.ReadValueSafe(out byte id);
             r.ReadValueSafe(out byte amp);
             r.ReadValueSafe(out float rem);
-            if (id > 16 || float.IsNaN(rem) || rem <= 0f) continue;
+            if (id > (byte)McEffect.SlowFalling || float.IsNaN(rem) || rem <= 0f) continue;
             // Clamped: a hostile client cannot wedge a remote player into permanent poison.
             list.Add(((McEffect)id, Mathf.Min(amp, 9), Mathf.Min(rem, 3600f)));
         }
@@ -176,7 +176,7 @@ internal static class McNet
         r.ReadValueSafe(out Vector3 origin);
         r.ReadValueSafe(out Vector3 velocity);
         var t = new Throw { Thrower = thrower, Potion = potion, Variant = variant, Origin = origin, Velocity = velocity };
-        if (potion >= McPotions.All.Count || variant > 2 || !Combat.IsFinite(origin) || !Combat.IsFinite(velocity)) return;
+        if (potion >= McPotions.All.Count || variant > (byte)PotionVariant.Strong || !Combat.IsFinite(origin) || !Combat.IsFinite(velocity)) return;
 
         var thrownBy = PlayerById(thrower);
         if (thrownBy == null) return;
@@ -241,7 +241,7 @@ internal static class McNet
             Thrower = thrower, Potion = potion, Variant = variant,
             DirectHit = directHit == 255 ? -1 : directHit, DirectEnemy = directEnemy, Position = position
         };
-        if (potion >= McPotions.All.Count || variant > 2 || !Combat.IsFinite(position)) return;
+        if (potion >= McPotions.All.Count || variant > (byte)PotionVariant.Strong || !Combat.IsFinite(position)) return;
         var thrownBy = PlayerById(thrower);
         if (thrownBy == null) return;
 
