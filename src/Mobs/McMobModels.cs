@@ -257,7 +257,7 @@ internal static class McMobModels
         ];
     }
 
-    internal static readonly McModelDef Zombie = new("entity/zombie/zombie", 64, 64, Humanoid());
+    internal static readonly McModelDef ZombieModel = new("entity/zombie/zombie", 64, 64, Humanoid());
 
     internal static readonly McModelDef SkeletonModel =
         new("entity/skeleton/skeleton", 64, 32, Skeleton());

@@ -29,7 +29,7 @@ internal static class McMobs
             Id = "zombie",
             Name = "Zombie",
             Behaviour = typeof(McZombie),
-            Model = McMobModels.Zombie,
+            Model = McMobModels.ZombieModel,
             Health = 20,
             Armor = 2,
             AttackDamage = 3,
@@ -287,10 +287,10 @@ internal static class McMobs
             int inside = Mathf.RoundToInt(mob.InsideWeight * mult),
                 outside = Mathf.RoundToInt(mob.OutsideWeight * mult),
                 day = Mathf.RoundToInt(mob.DaytimeWeight * mult);
-            foreach ((int weight, SpawnType type2) in new[]
+            foreach ((int weight, SpawnType spawnType) in new[]
                      { (inside, SpawnType.Inside), (outside, SpawnType.Outside), (day, SpawnType.Daytime) })
                 if (weight > 0)
-                    Register(type, weight, type2, mob.Moons);
+                    Register(type, weight, spawnType, mob.Moons);
         }
 
         MineCompany.Logger.LogInfo($"Registered {ById.Count} Minecraft mobs");
@@ -303,7 +303,7 @@ internal static class McMobs
             Enemies.RegisterEnemy(type, weight, LevelTypes.All, spawnType, (string[])null);
             return;
         }
-        var vanilla = new List<string>();
+        var custom = new List<string>();
         foreach (string m in moons)
         {
             string name = m.Trim();
@@ -311,10 +311,10 @@ internal static class McMobs
             if (System.Enum.TryParse(name + "Level", true, out LevelTypes lvl))
                 Enemies.RegisterEnemy(type, weight, lvl, spawnType, (string[])null);
             else
-                vanilla.Add(name);  // custom levels by planet name
+                custom.Add(name);  // custom levels by planet name
         }
-        if (vanilla.Count > 0)
-            Enemies.RegisterEnemy(type, weight, LevelTypes.None, spawnType, vanilla.ToArray());
+        if (custom.Count > 0)
+            Enemies.RegisterEnemy(type, weight, LevelTypes.None, spawnType, custom.ToArray());
     }
 
     static EnemyType Create(McMobDef def)
@@ -323,12 +323,12 @@ internal static class McMobs
         prefab.layer = LayerMask.NameToLayer("Enemies");
 
         var agent = prefab.AddComponent<NavMeshAgent>();
-        float blk = McConfig.BlockSize.Value;
-        agent.speed = def.BlocksPerSecond * blk;
+        float block = McConfig.BlockSize.Value;
+        agent.speed = def.BlocksPerSecond * block;
         agent.acceleration = 40;
         agent.angularSpeed = 540;
-        agent.radius = def.Width * 0.5f * blk;
-        agent.height = def.Height * blk;
+        agent.radius = def.Width * 0.5f * block;
+        agent.height = def.Height * block;
         agent.stoppingDistance = 0;
         agent.autoBraking = true;
         agent.obstacleAvoidanceType = ObstacleAvoidanceType.LowQualityObstacleAvoidance;
@@ -343,8 +343,8 @@ internal static class McMobs
         collider.transform.SetParent(prefab.transform, false);
         var box = collider.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        box.size = new Vector3(def.Width, def.Height, def.Width) * blk;
-        box.center = new Vector3(0, def.Height * 0.5f * blk, 0);
+        box.size = new Vector3(def.Width, def.Height, def.Width) * block;
+        box.center = new Vector3(0, def.Height * 0.5f * block, 0);
         var body = collider.AddComponent<Rigidbody>();
         body.isKinematic = true;
         body.useGravity = false;
@@ -357,10 +357,10 @@ internal static class McMobs
             trigger.layer = LayerMask.NameToLayer("InteractableObject");
             trigger.tag = "InteractTrigger";
             trigger.transform.SetParent(prefab.transform, false);
-            var tBox = trigger.AddComponent<BoxCollider>();
-            tBox.isTrigger = true;
-            tBox.size = box.size;
-            tBox.center = box.center;
+            var triggerBox = trigger.AddComponent<BoxCollider>();
+            triggerBox.isTrigger = true;
+            triggerBox.size = box.size;
+            triggerBox.center = box.center;
             var interact = trigger.AddComponent<InteractTrigger>();
             interact.hoverTip = "";
             interact.disabledHoverTip = "";
@@ -383,16 +383,16 @@ internal static class McMobs
 
         GameObject eye = new GameObject("Eye");
         eye.transform.SetParent(prefab.transform, false);
-        eye.transform.localPosition = new Vector3(0, def.EyeHeight * blk, 0);
+        eye.transform.localPosition = new Vector3(0, def.EyeHeight * block, 0);
         mob.eye = eye.transform;
 
         var scan = new GameObject("ScanNode");
         scan.layer = LayerMask.NameToLayer("ScanNode");
         scan.transform.SetParent(prefab.transform, false);
-        scan.transform.localPosition = new Vector3(0, def.Height * 0.6f * blk, 0);
-        var scanCol = scan.AddComponent<BoxCollider>();
-        scanCol.isTrigger = true;
-        scanCol.size = Vector3.one;
+        scan.transform.localPosition = new Vector3(0, def.Height * 0.6f * block, 0);
+        var scanBox = scan.AddComponent<BoxCollider>();
+        scanBox.isTrigger = true;
+        scanBox.size = Vector3.one;
         var node = scan.AddComponent<ScanNodeProperties>();
         node.headerText = def.Name;
         node.subText = "";
@@ -575,10 +575,10 @@ internal static class McMobs
 
     internal static string DevSpawnShares()
     {
-        return string.Join(" | ", StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap).Select(l => $"{l.PlanetName}: in {ke(l.Enemies)} out {ke(l.OutsideEnemies)} day {ke(l.DaytimeEnemies)} power {l.maxEnemyPowerCount}/{l.maxOutsideEnemyPowerCount}/{l.maxDaytimeEnemyPowerCount}"));
+        return string.Join(" | ", StartOfRound.Instance.levels.Where(l => l.spawnEnemiesAndScrap).Select(l => $"{l.PlanetName}: in {ModShare(l.Enemies)} out {ModShare(l.OutsideEnemies)} day {ModShare(l.DaytimeEnemies)} power {l.maxEnemyPowerCount}/{l.maxOutsideEnemyPowerCount}/{l.maxDaytimeEnemyPowerCount}"));
     }
 
-    internal static string ke(List<SpawnableEnemyWithRarity> list)
+    internal static string ModShare(List<SpawnableEnemyWithRarity> list)
     {
         int total = list.Where(e => e.enemyType != null).Sum(e => e.rarity);
         int mine = list.Where(e => e.enemyType != null && Types.ContainsValue(e.enemyType)).Sum(e => e.rarity);
