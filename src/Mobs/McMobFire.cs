@@ -8,7 +8,7 @@ namespace MineCompany.Mobs;
 // animated at 20 frames a second and turning to face the player like a billboard.
 internal class McMobFire : MonoBehaviour
 {
-    private readonly List<(Transform part, MeshFilter filter, MeshRenderer renderer, int layer)> _layers = new();
+    private readonly List<(Transform card, MeshFilter filter, MeshRenderer renderer, int variant)> _cards = new();
     private int _frame = -1;
     private float _ticks;
 
@@ -18,7 +18,7 @@ internal class McMobFire : MonoBehaviour
         holder.transform.SetParent(parent, worldPositionStays: false);
         var fire = holder.AddComponent<McMobFire>();
 
-        var pixel = McConfig.BlockSize.Value;
+        var block = McConfig.BlockSize.Value;
         var size = widthBlocks * 1.4f;                          // vanilla scale is 1.4x the mob
         var cards = heightBlocks / size;
         float y = 0, xMul = 0.5f, fwd = 0.3f - (int)cards * 0.02f;
@@ -26,14 +26,14 @@ internal class McMobFire : MonoBehaviour
         {
             var card = new GameObject("flame" + i);
             card.transform.SetParent(holder.transform, worldPositionStays: false);
-            var width = xMul * 2f * size * pixel;
-            var height = 1.4f * size * pixel;
-            card.transform.localPosition = new Vector3(0, y * size * pixel + height * 0.5f, -fwd * size * pixel);
+            var width = xMul * 2f * size * block;
+            var height = 1.4f * size * block;
+            card.transform.localPosition = new Vector3(0, y * size * block + height * 0.5f, -fwd * size * block);
             card.transform.localScale = new Vector3(width / 0.64f, height / 0.64f, 0.2f);
             var filter = card.AddComponent<MeshFilter>();
-            var rendererLayer = card.AddComponent<MeshRenderer>();
-            rendererLayer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            fire._layers.Add((card.transform, filter, rendererLayer, i % 2));
+            var renderer = card.AddComponent<MeshRenderer>();
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            fire._cards.Add((card.transform, filter, renderer, i % 2));
 
             cards -= 0.45f;
             y += 0.45f; xMul *= 0.9f; fwd += 0.03f;             // so narrow quads sit higher
@@ -56,9 +56,9 @@ internal class McMobFire : MonoBehaviour
         var frame = (int)_ticks % 32;
         if (frame == _frame) return;
         _frame = frame;
-        foreach (var (_, filter, renderer, layer) in _layers)
+        foreach (var (_, filter, renderer, variant) in _cards)
         {
-            var texture = $"gen/frame/block/fire_{layer}/{frame}";
+            var texture = $"gen/frame/block/fire_{variant}/{frame}";
             filter.sharedMesh = McModels.MeshFor(texture);
             renderer.sharedMaterial = McMobModel.GlowMaterial(texture);
         }

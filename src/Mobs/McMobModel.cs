@@ -232,27 +232,27 @@ internal static class McMobModel
         var pixel = Pixel;
         foreach (var part in def.Parts)
         {
-            var child = MeshFor(def, part);
-            if (child == null) continue;
+            var partMesh = MeshFor(def, part);
+            if (partMesh == null) continue;
             var at = new Vector3(-part.Pivot.x, -part.Pivot.y, -part.Pivot.z) * pixel;
             var rotation = Rotation(part.Rotation); // as the built part's localRotation
             var start = vertices.Count;
-            foreach (var v in child.vertices) vertices.Add(flip.MultiplyPoint3x4(at + rotation * v));
-            foreach (var n in child.normals) normals.Add(flip.MultiplyVector(rotation * n).normalized);
-            uvs.AddRange(child.uv);
-            var childTris = child.triangles;
-            for (var i = 0; i < childTris.Length; i += 3)
+            foreach (var v in partMesh.vertices) vertices.Add(flip.MultiplyPoint3x4(at + rotation * v));
+            foreach (var n in partMesh.normals) normals.Add(flip.MultiplyVector(rotation * n).normalized);
+            uvs.AddRange(partMesh.uv);
+            var partTris = partMesh.triangles;
+            for (var i = 0; i < partTris.Length; i += 3)
             {
-                tris.Add(start + childTris[i]);
+                tris.Add(start + partTris[i]);
                 if (flip.determinant < 0)
                 {
-                    tris.Add(start + childTris[i + 2]);
-                    tris.Add(start + childTris[i + 1]);
+                    tris.Add(start + partTris[i + 2]);
+                    tris.Add(start + partTris[i + 1]);
                 }
                 else
                 {
-                    tris.Add(start + childTris[i + 1]);
-                    tris.Add(start + childTris[i + 2]);
+                    tris.Add(start + partTris[i + 1]);
+                    tris.Add(start + partTris[i + 2]);
                 }
             }
         }
@@ -321,16 +321,16 @@ internal static class McMobModel
 
         // A quad with vertices in box-space units; emitted winding is fixed up
         // against the outward direction.
-        void Quad(Vector3 da, Vector3 sy, Vector3 ta, Vector3 tb, Vector3 outward,
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 outward,
             Vector2 uvA, Vector2 uvB, Vector2 uvC, Vector2 uvD)
         {
-            if (Vector3.Dot(Vector3.Cross(sy - da, ta - da), outward) < 0f)
+            if (Vector3.Dot(Vector3.Cross(b - a, c - a), outward) < 0f)
             {
-                (tb, sy) = (sy, tb);
+                (d, b) = (b, d);
                 (uvD, uvB) = (uvB, uvD);
             }
             var at = verts.Count;
-            verts.Add(da); verts.Add(sy); verts.Add(ta); verts.Add(tb);
+            verts.Add(a); verts.Add(b); verts.Add(c); verts.Add(d);
             uvs.Add(uvA); uvs.Add(uvB); uvs.Add(uvC); uvs.Add(uvD);
             norms.Add(outward); norms.Add(outward); norms.Add(outward); norms.Add(outward);
             tris.AddRange(new[] { at, at + 1, at + 2, at, at + 2, at + 3 });
@@ -366,7 +366,7 @@ internal static class McMobModel
                 var br = Corner(corners[2]);
                 var bl = Corner(corners[3]);
                 Vector3 At(float along, float across) => tl + (tr - tl) * along + (bl - tl) * across;
-                var fn = (name is "right" or "left") && box.Mirror ? outward * -1f : outward;
+                var normal = (name is "right" or "left") && box.Mirror ? outward * -1f : outward;
 
                 var whole = true;
                 for (var y = 0; y < r.height && whole; y++)
@@ -375,7 +375,7 @@ internal static class McMobModel
 
                 if (whole)
                 {
-                    Quad(tl, tr, br, bl, fn,
+                    Quad(tl, tr, br, bl, normal,
                         Uv(r.x + 0.01f, r.y + 0.01f), Uv(r.xMax - 0.01f, r.y + 0.01f),
                         Uv(r.xMax - 0.01f, r.yMax - 0.01f), Uv(r.x + 0.01f, r.yMax - 0.01f));
                     continue;
@@ -389,7 +389,7 @@ internal static class McMobModel
                     var d0 = (float)y / r.height;
                     var d1 = (float)(y + 1) / r.height;
                     var uv = Uv(r.x + x + 0.5f, r.y + y + 0.5f);
-                    Quad(At(a0, d0), At(a1, d0), At(a1, d1), At(a0, d1), fn, uv, uv, uv, uv);
+                    Quad(At(a0, d0), At(a1, d0), At(a1, d1), At(a0, d1), normal, uv, uv, uv, uv);
                 }
             }
         }
