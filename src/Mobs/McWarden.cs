@@ -87,40 +87,40 @@ public class McWarden : McMob
         float headYaw = 0.30f * legAmp * gait + 0.06f * Mathf.Cos(t);       // sniffing side to side
         float body = leg * gaitAmp + 0.025f * Mathf.Cos(t);
         float bodyYaw = 0.10f * legAmp * gait + 0.025f * Mathf.Sin(t);
-        float arm = -(0.8f * leg * gait), armB = -(0.8f * legAmp * gait);   // same stride as the legs
-        float armYaw = 0f, my2Rib = 0f;
+        float leftArm = -(0.8f * leg * gait), rightArm = -(0.8f * legAmp * gait);   // same stride as the legs
+        float armYaw = 0f, ribSpread = 0f;
         float s = _stateTicks;
         switch (_state)
         {
             case State.Roaring:
-                float rp = Mathf.Sin(Mathf.Clamp01(s / RoarTicks) * Mathf.PI);
-                head -= 0.8f * rp;
-                armYaw = 0.7f * rp;
-                body -= 0.2f * rp;
+                float roar = Mathf.Sin(Mathf.Clamp01(s / RoarTicks) * Mathf.PI);
+                head -= 0.8f * roar;
+                armYaw = 0.7f * roar;
+                body -= 0.2f * roar;
                 break;
             case State.Sniffing:
-                float sp = Mathf.Sin(Mathf.Clamp01(s / SniffTicks) * Mathf.PI);
-                head -= 0.35f * sp + 0.10f * Mathf.Sin(s * 0.9f) * sp;   // sniffs work the snout
+                float sniff = Mathf.Sin(Mathf.Clamp01(s / SniffTicks) * Mathf.PI);
+                head -= 0.35f * sniff + 0.10f * Mathf.Sin(s * 0.9f) * sniff;   // sniffs work the snout
                 break;
             case State.SonicBoom:
-                float cw = Mathf.Clamp01(s / BoomHitTick);
+                float charge = Mathf.Clamp01(s / BoomHitTick);
                 float boomPhase = Mathf.Clamp01((s - BoomHitTick) / (BoomTicks - BoomHitTick)); // snap-and-settle
-                body += s < BoomHitTick ? -0.3f * cw : 0.3f * (1f - boomPhase);
-                my2Rib = s < BoomHitTick ? 0.9f * cw : 0.9f * (1f - boomPhase);
+                body += s < BoomHitTick ? -0.3f * charge : 0.3f * (1f - boomPhase);
+                ribSpread = s < BoomHitTick ? 0.9f * charge : 0.9f * (1f - boomPhase);
                 break;
         }
-        float a = Mathf.Sin(AttackTime * Mathf.PI);
-        arm -= 1.6f * a;
-        armB -= 1.6f * a;
+        float swing = Mathf.Sin(AttackTime * Mathf.PI);
+        leftArm -= 1.6f * swing;
+        rightArm -= 1.6f * swing;
         SetRot("head", head, HeadYaw * Mathf.Deg2Rad, headYaw);
         SetRot("body", body, 0f, bodyYaw);
         SetRot("left_leg", leg * gait, 0f, 0f);
         SetRot("right_leg", Mathf.Cos(phase + Mathf.PI) * gait, 0f, 0f);
         // The rib bars open out during the sonic boom.
-        SetRot("left_arm", arm, 0f, -armYaw);
-        SetRot("right_arm", armB, 0f, armYaw);
-        SetRot("left_ribcage", 0f, -my2Rib, 0f);
-        SetRot("right_ribcage", 0f, my2Rib, 0f);
+        SetRot("left_arm", leftArm, 0f, -armYaw);
+        SetRot("right_arm", rightArm, 0f, armYaw);
+        SetRot("left_ribcage", 0f, -ribSpread, 0f);
+        SetRot("right_ribcage", 0f, ribSpread, 0f);
         float flick = (_tendril / 10f) * Mathf.Cos(AgeTicks * 2.25f) * Mathf.PI * 0.1f;
         SetRot("left_tendril", flick, 0f, 0f);
         SetRot("right_tendril", -flick, 0f, 0f);
@@ -129,12 +129,12 @@ public class McWarden : McMob
     public override void Update()
     {
         base.Update();
-        float ticksScale = Time.deltaTime * 20f;
-        _stateTicks += ticksScale;
-        if (_tendril > 0f) _tendril = Mathf.Max(0f, _tendril - ticksScale);
+        float ticks = Time.deltaTime * 20f;
+        _stateTicks += ticks;
+        if (_tendril > 0f) _tendril = Mathf.Max(0f, _tendril - ticks);
         if (isEnemyDead || _state is State.Emerging or State.Digging) return;
         // Anger-band heartbeat: the angrier it is, the faster the thumps.
-        _heartbeat -= ticksScale;
+        _heartbeat -= ticks;
         if (_heartbeat <= 0f)
         {
             _heartbeat = 40f - Mathf.Floor(Mathf.Clamp01(_anger / (float)Angry) * 30f);
@@ -168,7 +168,7 @@ public class McWarden : McMob
     private void VibrationServerRpc(Vector3 at, int playerId)
     {
         if (isEnemyDead || _vibrationCooldown > 0 || _state is State.Emerging or State.Digging) return;
-        _vibrationCooldown = Agitated;
+        _vibrationCooldown = 40;
         _calmTicks = 0;
         var players = StartOfRound.Instance.allPlayerScripts;
         var source = playerId >= 0 && playerId < players.Length ? players[playerId] : null;
@@ -213,7 +213,7 @@ public class McWarden : McMob
 
     protected override void AfterHurt(PlayerControllerB attacker)
     {
-        if (attacker != null && PlayerIsTargetable(attacker, false, false, true)) AddAnger(attacker, DigTicks);
+        if (attacker != null && PlayerIsTargetable(attacker, false, false, true)) AddAnger(attacker, 100);
         _calmTicks = 0;
     }
 
@@ -324,7 +324,7 @@ public class McWarden : McMob
                 }
                 if (s >= BoomTicks)
                 {
-                    _boomCooldown = Agitated;
+                    _boomCooldown = 40;
                     SetState(Target != null ? State.Fighting : State.Idle);
                 }
                 break;
@@ -348,12 +348,12 @@ public class McWarden : McMob
     private PlayerControllerB AngriestTarget()
     {
         PlayerControllerB angriest = null;
-        int worst = Angry - 1;
+        int highest = Angry - 1;
         var players = StartOfRound.Instance.allPlayerScripts;
         foreach (var (id, anger) in _angerAt)
-            if (anger > worst && id >= 0 && id < players.Length
+            if (anger > highest && id >= 0 && id < players.Length
                 && players[id] is PlayerControllerB p && p != null && PlayerIsTargetable(p, false, false, true))
-            { angriest = p; worst = anger; }
+            { angriest = p; highest = anger; }
         return angriest;
     }
 
@@ -372,7 +372,7 @@ public class McWarden : McMob
         if (_meleeCooldown <= 0 && InReach(target))
         {
             _meleeCooldown = 18;
-            _boomCooldown = Agitated;
+            _boomCooldown = 40;
             FaceTowards(target.transform.position);
             WardenHitClientRpc((int)target.playerClientId, McMobs.ScaleDamage(Def.AttackDamage));
             return;
@@ -413,7 +413,7 @@ public class McWarden : McMob
             p != null && PlayerIsTargetable(p, false, false, true) && Distance(p) <= 24f * Block);
         if (_sniffCooldown <= 0 && smellsSomeone)
         {
-            _sniffCooldown = DigTicks;
+            _sniffCooldown = 100;
             SetState(State.Sniffing);
             return;
         }
