@@ -33,7 +33,7 @@ public class McPillager : McMob
     private McPillager _leader;
     private Vector3 _formation;
     private Vector3? _patrolTarget;
-    private Crossbow _cb;
+    private Crossbow _crossbow;
     private int _seeTime;
     private int _attackDelay;
     private int _repath;
@@ -79,11 +79,11 @@ public class McPillager : McMob
                     RoundManager.Instance.navHit, 3f * Block);
                 if (!RoundManager.Instance.GotNavMeshPositionResult) continue;
                 var child = RoundManager.Instance.SpawnEnemyGameObject(at, transform.eulerAngles.y, -1, pillager);
-                if (child.TryGet(out var netObject) && netObject.GetComponent<McPillager>() is { } pillager2 &&
-                    !(pillager2 == null))
+                if (child.TryGet(out var netObject) && netObject.GetComponent<McPillager>() is { } follower &&
+                    follower != null)
                 {
-                    pillager2._leader = this;
-                    pillager2._formation = new Vector3(
+                    follower._leader = this;
+                    follower._formation = new Vector3(
                         Random.Range(-3f, 3f), 0f, Random.Range(-4f, -1.5f)) * Block;
                 }
             }
@@ -106,7 +106,7 @@ public class McPillager : McMob
 
         if (_chargeTicks >= 0f)
         {
-            _cb = Crossbow.Uncharged;
+            _crossbow = Crossbow.Uncharged;
             SetCharging(false); // a charge dropped by a lost target reads as uncharged again
         }
 
@@ -150,7 +150,7 @@ public class McPillager : McMob
         {
             if (--_repath <= 0)
             {
-                agent.speed = SpeedFor(_cb == Crossbow.Uncharged ? 1f : 0.5f);
+                agent.speed = SpeedFor(_crossbow == Crossbow.Uncharged ? 1f : 0.5f);
                 SetDestinationToPosition(target.transform.position);
                 _repath = Random.Range(20, 41);
             }
@@ -163,19 +163,19 @@ public class McPillager : McMob
         }
 
         FaceTowards(target.transform.position);
-        switch (_cb)
+        switch (_crossbow)
         {
             case Crossbow.Uncharged:
-                if (!shoot) { _cb = Crossbow.Charging; SetCharging(true); }
+                if (!shoot) { _crossbow = Crossbow.Charging; SetCharging(true); }
                 break;
             case Crossbow.Charging:
-                if (_chargeTicks >= ChargeDuration) { _cb = Crossbow.Charged; _attackDelay = 20 + Random.Range(0, 20); SetCharging(false, true); }
+                if (_chargeTicks >= ChargeDuration) { _crossbow = Crossbow.Charged; _attackDelay = 20 + Random.Range(0, 20); SetCharging(false, true); }
                 break;
             case Crossbow.Charged:
-                if (--_attackDelay <= 0) { _attackDelay = 0; _cb = Crossbow.Ready; }
+                if (--_attackDelay <= 0) { _attackDelay = 0; _crossbow = Crossbow.Ready; }
                 break;
             case Crossbow.Ready:
-                if (sees) { Shoot(target); _cb = Crossbow.Uncharged; }
+                if (sees) { Shoot(target); _crossbow = Crossbow.Uncharged; }
                 break;
         }
     }
@@ -242,9 +242,9 @@ public class McPillager : McMob
         base.Update();
         if (_chargeTicks >= 0f)
         {
-            var musical = _chargeTicks;
+            var before = _chargeTicks;
             _chargeTicks += Time.deltaTime * 20f;
-            if (musical < 25f * 0.5f && _chargeTicks >= 25f * 0.5f)
+            if (before < ChargeDuration * 0.5f && _chargeTicks >= ChargeDuration * 0.5f)
                 PlayItem("item/crossbow/loading_middle");
         }
     }
@@ -271,7 +271,7 @@ public class McPillager : McMob
             // Charging: right arm cocked, left arm rising as the charge progresses.
             float pull = Mathf.Clamp01(_chargeTicks / ChargeDuration);
             SetRot("right_arm", -0.97079635f, -0.8f, 0f);
-            SetRot("left_arm", Mathf.Lerp(-0.97079635f, -1.5707964f, pull), Mathf.Lerp(0.4f, 0.85f, pull), 0f);
+            SetRot("left_arm", Mathf.Lerp(-0.97079635f, -Mathf.PI / 2, pull), Mathf.Lerp(0.4f, 0.85f, pull), 0f);
         }
         else
         {
