@@ -62,8 +62,8 @@ public class McEnderman : McMob
 
     private bool IsLookingAtMe(PlayerControllerB p)
     {
-        var eye = p.gameplayCamera.transform;
-        var toMe = this.eye.position - eye.position;
+        var cam = p.gameplayCamera.transform;
+        var toMe = eye.position - cam.position;
         // How far away I am, in blocks.
         var blocks = toMe.magnitude / Block;
         if (blocks > 64f || blocks < 0.01f) return false;
@@ -71,9 +71,9 @@ public class McEnderman : McMob
         // The look direction must point at my eyes, more precisely the
         // farther away I am, and nothing may be in between.
         var cosA = 1f - 0.025f / blocks;
-        if (Vector3.Dot(eye.forward, toMe.normalized) <= cosA) return false;
+        if (Vector3.Dot(cam.forward, toMe.normalized) <= cosA) return false;
 
-        return !Physics.Linecast(eye.position, this.eye.position,
+        return !Physics.Linecast(cam.position, eye.position,
             StartOfRound.Instance.collidersAndRoomMaskAndDefault,
             QueryTriggerInteraction.Ignore);
     }

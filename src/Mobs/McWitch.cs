@@ -76,11 +76,11 @@ namespace MineCompany.Mobs
             if (isEnemyDead || DevFrozen) return;
             if (_drinkTicks >= 0) { agent.speed = 0; if (_drinkTicks >= 32) FinishDrink(); return; }
             if (_swiftTicks > 0) agent.speed *= 1.2f * 1.2f;
-            int d = -1;
-            if (Random.value < 0.15f && Burning && _fireResTicks <= 0) d = PotionIndex("fire_resistance");
-            else if (Random.value < 0.05f && Health < Def.Health) d = PotionIndex("healing");
-            else if (Random.value < 0.5f && Target != null && _swiftTicks <= 0 && Distance(Target) / Block > 11) d = PotionIndex("swiftness");
-            if (d >= 0) DrinkClientRpc(d);
+            int potion = -1;
+            if (Random.value < 0.15f && Burning && _fireResTicks <= 0) potion = PotionIndex("fire_resistance");
+            else if (Random.value < 0.05f && Health < Def.Health) potion = PotionIndex("healing");
+            else if (Random.value < 0.5f && Target != null && _swiftTicks <= 0 && Distance(Target) / Block > 11) potion = PotionIndex("swiftness");
+            if (potion >= 0) DrinkClientRpc(potion);
         }
 
         // One RPC, -1 to finish.
@@ -118,10 +118,10 @@ namespace MineCompany.Mobs
 
         protected override void Chase(PlayerControllerB target)
         {
-            float horiz = Distance(target) / Block;
+            float dist = Distance(target) / Block;
             bool see = CanSee(target);
             _seeTime = see ? _seeTime + 1 : 0;
-            if (horiz <= 10 && _seeTime >= 5)
+            if (dist <= 10 && _seeTime >= 5)
             {
                 // hold and face instead of approaching
                 moveTowardsDestination = false;
@@ -142,8 +142,8 @@ namespace MineCompany.Mobs
         // horizontal distance.
         private void Throw(PlayerControllerB target)
         {
-            Vector3 chase = target.thisController != null ? target.thisController.velocity / 20 : Vector3.zero;
-            Vector3 dir = (target.transform.position + chase) - transform.position;
+            Vector3 lead = target.thisController != null ? target.thisController.velocity / 20 : Vector3.zero;
+            Vector3 dir = (target.transform.position + lead) - transform.position;
             float x = dir.x / Block, z = dir.z / Block;
             float dy = (target.gameplayCamera.transform.position.y - transform.position.y) / Block - 1.1f;
             float horiz = Mathf.Sqrt(x * x + z * z);
@@ -153,9 +153,9 @@ namespace MineCompany.Mobs
             else if (target.health / McConfig.PlayerHpPerMcDamage.Value >= 8 && !McEffects.HasEffect(target, McEffect.Poison)) id = "poison";
             else if (horiz <= 3 && !McEffects.HasEffect(target, McEffect.Weakness) && Random.value < 0.25f) id = "weakness";
             else id = "harming";
-            Vector3 dir2 = new Vector3(x, dy + horiz * 0.2f, z).normalized;
-            dir2 += new Vector3(Tri(), Tri(), Tri()) * 0.13782f;
-            Vector3 vel = dir2 * (0.75f * Block * 20);
+            Vector3 aim = new Vector3(x, dy + horiz * 0.2f, z).normalized;
+            aim += new Vector3(Tri(), Tri(), Tri()) * 0.13782f;
+            Vector3 vel = aim * (0.75f * Block * 20);
             Vector3 from = eye.position + Vector3.down * 0.1f * Block;
             ThrowClientRpc(PotionIndex(id), from, vel);
         }
@@ -178,12 +178,12 @@ namespace MineCompany.Mobs
             __rpc_exec_stage = __RpcExecStage.Send;
             if (potion < 0) return;
             PlayWitch("throw");
-            var th = new McNet.Throw { Thrower = -1, Potion = potion, Variant = 0, Origin = from, Velocity = velocity };
-            var pot = McThrownPotion.Spawn(th, IsServer);
-            pot.IgnoreAtStart = transform;
+            var thrown = new McNet.Throw { Thrower = -1, Potion = potion, Variant = 0, Origin = from, Velocity = velocity };
+            var flask = McThrownPotion.Spawn(thrown, IsServer);
+            flask.IgnoreAtStart = transform;
             if (IsServer)
                 // the server reports where the flask breaks to every client
-                pot.MobBreak = s => SplashClientRpc(s.Potion, s.DirectHit, s.DirectEnemy, s.Position);
+                flask.MobBreak = s => SplashClientRpc(s.Potion, s.DirectHit, s.DirectEnemy, s.Position);
         }
 
         [ClientRpc]

@@ -61,11 +61,11 @@ public class McWither : McMob
 
     protected override void Pose()
     {
-        var ws = Mathf.Cos(AgeTicks * 0.1f);
-        float ribcageX = (0.065f + 0.05f * ws) * Mathf.PI;
+        var breath = Mathf.Cos(AgeTicks * 0.1f);
+        float ribcageX = (0.065f + 0.05f * breath) * Mathf.PI;
         SetRot("ribcage", ribcageX, 0, 0);
         SetPivot("tail", new Vector3(-2f, 6.9f + Mathf.Cos(ribcageX) * 10f, -0.5f + Mathf.Sin(ribcageX) * 10f), true);
-        SetRot("tail", (0.265f + 0.1f * ws) * Mathf.PI, 0, 0);
+        SetRot("tail", (0.265f + 0.1f * breath) * Mathf.PI, 0, 0);
         float headY = HeadYaw * Mathf.Deg2Rad, headP = HeadPitch * Mathf.Deg2Rad;
         SetRot("center_head", headP, headY, 0);
         SetRot("right_head", headP + 0.15f * Mathf.Sin(AgeTicks * 0.05f), headY + 0.3f * Mathf.Sin(AgeTicks * 0.031f), 0);
@@ -120,7 +120,7 @@ public class McWither : McMob
             if (h < th || (!Powered && h < th + 5))
             {
                 v.y = Mathf.Max(0f, v.y);
-                v.y += (0.3f - v.y * 0.6f) * 1f;
+                v.y += 0.3f - v.y * 0.6f;
             }
             Vector3 dir = (target.transform.position - transform.position) / Block;
             dir.y = 0f;
@@ -217,8 +217,8 @@ public class McWither : McMob
             return;
         }
 
-        var lp = GameNetworkManager.Instance.localPlayerController;
-        if (lp == null || (int)lp.playerClientId != playerId || lp.isPlayerDead) return;
+        var local = GameNetworkManager.Instance.localPlayerController;
+        if (local == null || (int)local.playerClientId != playerId || local.isPlayerDead) return;
         DamageLocalPlayer(McMobs.ScaleDamage(8), transform.position, CauseOfDeath.Blast);
         var diff = McConfig.MobDifficulty.Value.Trim().ToLowerInvariant();
         int seconds = diff == "hard" ? 40 : diff == "easy" || diff == "peaceful" ? 0 : 10;

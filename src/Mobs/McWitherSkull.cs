@@ -59,10 +59,10 @@ public class McWitherSkull : MonoBehaviour
                 if (!hit.collider.isTrigger) { Hit(at - moveVec.normalized * 0.1f); return; }
                 continue;
             }
-            var mainScript = hit.transform.GetComponent<EnemyAICollisionDetect>();
-            if (mainScript != null && mainScript.mainScript != null && !mainScript.mainScript.isEnemyDead)
+            var collision = hit.transform.GetComponent<EnemyAICollisionDetect>();
+            if (collision != null && collision.mainScript != null && !collision.mainScript.isEnemyDead)
             {
-                Hit(at, mob: mainScript.mainScript as McMob);
+                Hit(at, mob: collision.mainScript as McMob);
                 return;
             }
             var player = hit.transform.GetComponent<PlayerControllerB>();
