@@ -410,7 +410,7 @@ namespace MineCompany.Mobs
             }
             agent.speed = Def.BlocksPerSecond * Block;
 
-            // Own brains (the ghast's flying): the whole AI is the subclass's
+            // Own brains (the wither, the warden): the whole AI is the subclass's
             if (CustomAI) { AiTick(); return; }
 
             if (!Hostile)
@@ -425,7 +425,7 @@ namespace MineCompany.Mobs
             else Stroll();
         }
 
-        // A subclass with its own flying/wall-hanging AI (the ghast): base agent off.
+        // A subclass with its own AI (the wither, the warden): base agent off.
         protected virtual bool CustomAI => false;
         protected virtual void AiTick() { }
 
@@ -452,7 +452,7 @@ namespace MineCompany.Mobs
             if (_panicSpot != null && Vector3.Distance(transform.position, _panicSpot.Value) > 0.8f * Block
                 && agent.hasPath) return;
             var spot = RoundManager.Instance.GetRandomNavMeshPositionInRadius(transform.position, 5f * Block, RoundManager.Instance.navHit);
-            _panicSpot = SetDestinationToPosition(spot, true) ? spot : (Vector3?)null;
+            _panicSpot = SetDestinationToPosition(spot, true) ? spot : null;
         }
 
         private void UpdateTarget()
@@ -586,7 +586,7 @@ namespace MineCompany.Mobs
             _stroll = null;
             if (Random.Range(0, 120) != 0) return;
             var pos = RoundManager.Instance.GetRandomNavMeshPositionInRadius(transform.position, 10f * Block, RoundManager.Instance.navHit);
-            _stroll = SetDestinationToPosition(pos, true) ? pos : (Vector3?)null;
+            _stroll = SetDestinationToPosition(pos, true) ? pos : null;
         }
 
         // ---- burning in daylight (server) ----
