@@ -63,7 +63,7 @@ internal static class McOreSpawner
     // --- generation -----------------------------------------------------------------------------
 
     // Live, not cached.
-    static float B => McConfig.BlockSize.Value;
+    static float BlockSize => McConfig.BlockSize.Value;
     // Relative weights and vein sizes (min/max blocks). ancient_debris is left out unless the moon
     // is listed in DebrisMoons.
     static readonly (string Id, int Weight, int Min, int Max)[] Inside =
@@ -81,13 +81,13 @@ internal static class McOreSpawner
     /// Skipped surface spots, counted by reason for one log line per round.
     static readonly Dictionary<string, int> Misses = new();
 
-    static (string, int, int, int) Pick((string, int, int, int)[] table, System.Random rng)
+    static (string Id, int Weight, int Min, int Max) Pick((string Id, int Weight, int Min, int Max)[] table, System.Random rng)
     {
-        var roll = rng.Next(table.Sum(t => t.Item2));
+        var roll = rng.Next(table.Sum(t => t.Weight));
         foreach (var t in table)
         {
-            if (roll < t.Item2) return t;
-            roll -= t.Item2;
+            if (roll < t.Weight) return t;
+            roll -= t.Weight;
         }
         return table[0];
     }
@@ -97,7 +97,7 @@ internal static class McOreSpawner
         foreach (var block in blocks)
         {
             var blockGo = UnityEngine.Object.Instantiate(_prefab, block.Center, block.Rotation);
-            blockGo.transform.localScale = Vector3.one * B;
+            blockGo.transform.localScale = Vector3.one * BlockSize;
             var b = blockGo.GetComponent<McOreBlock>();
             b.PendingType = type;
             b.OutDir = block.Out;     // the model's +Z points out of the surface
@@ -106,8 +106,8 @@ internal static class McOreSpawner
         }
     }
 
-    static bool Overlaps(Vector3 c, List<Block> placed, List<Block> mine) =>
-        placed.Any(p => (p.Center - c).sqrMagnitude < 0.81f * B * B) || mine.Any(p => (p.Center - c).sqrMagnitude < 0.81f * B * B);
+    static bool Overlaps(Vector3 c, List<Block> placed, List<Block> vein) =>
+        placed.Any(p => (p.Center - c).sqrMagnitude < 0.81f * BlockSize * BlockSize) || vein.Any(p => (p.Center - c).sqrMagnitude < 0.81f * BlockSize * BlockSize);
 
     // Level geometry only: nothing physical, interactive, hostile or spawned by this mod.
     static bool IsStatic(Collider c) => c.attachedRigidbody == null && c.GetComponentInParent<DoorLock>() == null &&
@@ -140,23 +140,23 @@ internal static class McOreSpawner
             var right = Vector3.Cross(Vector3.up, n).normalized;
             var rot = Quaternion.LookRotation(n);
             var floor = node.y;
-            var mine = new List<Block>();
+            var vein = new List<Block>();
             var cells = new List<Vector2Int>();
             bool Try(Vector2Int cell)
             {
-                var at = hit.point + right * (cell.x * B) + Vector3.up * (cell.y * B);
-                if (at.y - floor < 0.55f * B || at.y - floor > 1.9f * B) return false;
+                var at = hit.point + right * (cell.x * BlockSize) + Vector3.up * (cell.y * BlockSize);
+                if (at.y - floor < 0.55f * BlockSize || at.y - floor > 1.9f * BlockSize) return false;
                 // The whole block face must sit on flat wall.
                 if (!FlatWallAt(at, n, right, mask, out var surface)) return false;
-                var c = surface - n * ((0.5f - Protrude) * B);
-                if (Overlaps(c, placed, mine)) return false;
-                mine.Add(new Block { Center = c, Rotation = rot, Out = n });
+                var c = surface - n * ((0.5f - Protrude) * BlockSize);
+                if (Overlaps(c, placed, vein)) return false;
+                vein.Add(new Block { Center = c, Rotation = rot, Out = n });
                 cells.Add(cell);
                 return true;
             }
             if (!Try(Vector2Int.zero)) continue;
             Grow(rng, size, cells, Try);
-            Spawn(type, mine, placed);
+            Spawn(type, vein, placed);
             return true;
         }
         return false;
@@ -170,7 +170,7 @@ internal static class McOreSpawner
         for (int x = -1; x <= 1; x++)
         for (int y = -1; y <= 1; y++)
         {
-            var c = p + right * (x * 0.42f * B) + Vector3.up * (y * 0.42f * B);
+            var c = p + right * (x * 0.42f * BlockSize) + Vector3.up * (y * 0.42f * BlockSize);
             if (!Physics.Raycast(c + n * 0.60f, -n, out var h, 1f, mask, QueryTriggerInteraction.Ignore)) return false;
             if (Mathf.Abs(h.distance - 0.6f) > 0.12f || Vector3.Dot(h.normal, n) < 0.9f || !IsStatic(h.collider)) return false;
             if (x == 0 && y == 0) surface = h.point;
@@ -198,22 +198,22 @@ internal static class McOreSpawner
             var fwd = Vector3.ProjectOnPlane(Quaternion.Euler(0, (float)rng.NextDouble() * 360f, 0) * Vector3.forward, up).normalized;
             var right = Vector3.Cross(up, fwd).normalized;
             var rot = Quaternion.LookRotation(fwd, up);
-            var mine = new List<Block>();
+            var vein = new List<Block>();
             var cells = new List<Vector2Int>();
             bool Try(Vector2Int cell)
             {
-                var at = hit.point + right * (cell.x * B) + fwd * (cell.y * B);
+                var at = hit.point + right * (cell.x * BlockSize) + fwd * (cell.y * BlockSize);
                 if (!Physics.Raycast(at + up * 2f, -up, out var h, 4f, mask, QueryTriggerInteraction.Ignore)) return false;
-                if (h.normal.y < 0.75f || Mathf.Abs(Vector3.Dot(h.point - hit.point, up)) > 0.5f * B || !IsGround(h.collider)) return false;
-                var c = h.point - up * ((0.5f - GroundProtrude) * B);
-                if (Overlaps(c, placed, mine)) return false;
-                mine.Add(new Block { Center = c, Rotation = rot, Out = up });
+                if (h.normal.y < 0.75f || Mathf.Abs(Vector3.Dot(h.point - hit.point, up)) > 0.5f * BlockSize || !IsGround(h.collider)) return false;
+                var c = h.point - up * ((0.5f - GroundProtrude) * BlockSize);
+                if (Overlaps(c, placed, vein)) return false;
+                vein.Add(new Block { Center = c, Rotation = rot, Out = up });
                 cells.Add(cell);
                 return true;
             }
             if (!Try(Vector2Int.zero)) continue;
             Grow(rng, size, cells, Try);
-            Spawn(type, mine, placed);
+            Spawn(type, vein, placed);
             return true;
         }
         return false;
@@ -232,8 +232,8 @@ internal static class McOreSpawner
         if (n < 0 || n >= blocks.Count) return $"only {blocks.Count} ores";
         var b = blocks[n];
         var dir = b.transform.forward;
-        var up = b.transform.position + dir * b.Size;    // +Z sticks out of the face
-        if (Physics.Raycast(up, Vector3.down, out var floor, 4f, StartOfRound.Instance.collidersAndRoomMaskAndDefault))
+        var front = b.transform.position + dir * b.Size;    // +Z sticks out of the face
+        if (Physics.Raycast(front, Vector3.down, out var floor, 4f, StartOfRound.Instance.collidersAndRoomMaskAndDefault))
             me.TeleportPlayer(floor.point);
         else
             me.TeleportPlayer(b.transform.position + dir * 2f);   // fallback: at least keep it in sight
@@ -298,19 +298,19 @@ internal static class McOreSpawner
             .Select(s => s.Trim().ToLowerInvariant()).Where(s => s.Length > 0)
             .Any(s => level.PlanetName.ToLowerInvariant().Contains(s));
         var placed = new List<Block>();
-        int rows = 0, faces = 0;
+        int facilityVeins = 0, surfaceVeins = 0;
 
         var nodes = GameObject.FindGameObjectsWithTag("AINode").Select(n => n.transform.position).ToArray();
         if (nodes.Length > 0)
         {
             // About one vein per five nodes, between 6 and 26, scaled by the config multiplier.
-            int veins = Mathf.RoundToInt(Mathf.Clamp(nodes.Length * 0.20f, 6, 26)
+            int facilityTries = Mathf.RoundToInt(Mathf.Clamp(nodes.Length * 0.20f, 6, 26)
                                          * Mathf.Max(0, McConfig.InsideOreMultiplier.Value));
             var table = Inside.Where(o => debris || o.Id != "ancient_debris").ToArray();
-            for (int i = 0; i < veins; i++)
+            for (int i = 0; i < facilityTries; i++)
             {
                 var (id, _, min, max) = Pick(table, rng);
-                if (WallVein(rng, nodes, Ores.IndexOf(id), rng.Next(min, max + 1), placed)) rows++;
+                if (WallVein(rng, nodes, Ores.IndexOf(id), rng.Next(min, max + 1), placed)) facilityVeins++;
             }
         }
 
@@ -318,11 +318,11 @@ internal static class McOreSpawner
         if (outside.Length > 0)
         {
             // 3 to 6 surface veins, scaled by the config multiplier.
-            int surfaceRows = Mathf.RoundToInt(rng.Next(3, 7) * Mathf.Max(0, McConfig.SurfaceOreMultiplier.Value));
-            for (int i = 0; i < surfaceRows; i++)
+            int surfaceTries = Mathf.RoundToInt(rng.Next(3, 7) * Mathf.Max(0, McConfig.SurfaceOreMultiplier.Value));
+            for (int i = 0; i < surfaceTries; i++)
             {
                 var (id, _, min, max) = Pick(Outside, rng);
-                if (GroundVein(rng, outside, Ores.IndexOf(id), rng.Next(min, max + 1), placed)) faces++;
+                if (GroundVein(rng, outside, Ores.IndexOf(id), rng.Next(min, max + 1), placed)) surfaceVeins++;
             }
         }
 
@@ -331,7 +331,7 @@ internal static class McOreSpawner
         Misses.Clear();
 
         var scope = debris ? " (ancient debris possible)" : "";
-        MineCompany.Logger.LogInfo($"Ores: {McOreBlock.Spawned.Count} blocks in {rows} facility veins and {faces} surface veins on {level.PlanetName}{scope}");
+        MineCompany.Logger.LogInfo($"Ores: {McOreBlock.Spawned.Count} blocks in {facilityVeins} facility veins and {surfaceVeins} surface veins on {level.PlanetName}{scope}");
     }
 
     struct Block
