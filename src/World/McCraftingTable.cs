@@ -130,7 +130,7 @@ namespace MineCompany.World
             foreach ((string id, int amount) in r.Cost) _counts[McItemDefs.MaterialIndex(id)] -= amount;
 
             // A material result comes out as a stack of one.
-            var item = McSpawn.Item(r.Result, TopPoint, true, r.ResultDef.IsMaterial ? (1, 0, 0) : default((int, int, int)?));
+            var item = McSpawn.Item(r.Result, TopPoint, true, r.ResultDef.IsMaterial ? (1, 0, 0) : null);
             Sync();
             McSpawn.Hand(player, null, 0, item);
             PlaySoundClientRpc((int)Sound.Craft);

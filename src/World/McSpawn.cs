@@ -17,7 +17,7 @@ internal static class McSpawn
     /// <summary>
     /// The host's spawn path: the item in its place, networked, and announced to everyone.
     /// </summary>
-    internal static GrabbableObject Item(string id, Vector3 position, bool inShip, (int id, int a, int b)? state = null)
+    internal static GrabbableObject Item(string id, Vector3 position, bool inShip, (int ammo, int enchants, int damage)? state = null)
     {
         if (!McContent.Items.TryGetValue(id, out var item)) return null;
         var parent = inShip ? StartOfRound.Instance.elevatorTransform : RoundManager.Instance.spawnedScrapContainer;
@@ -41,7 +41,7 @@ internal static class McSpawn
     {
         var player = StartOfRound.Instance.allPlayerScripts[playerId];
         var obj = Item(id, player.transform.position + Vector3.up, player.isInHangarShipRoom,
-            McItemDefs.ById[id].IsMaterial ? ((int id, int a, int b)?)(count, 0, 0) : null);
+            McItemDefs.ById[id].IsMaterial ? (count, 0, 0) : null);
         Hand(player, null, 0, obj);
         return $"gave {id} x{count} to {player.playerUsername}";
     }
