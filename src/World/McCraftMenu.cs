@@ -70,13 +70,13 @@ namespace MineCompany.World
         private void Draw()
         {
             foreach (Transform row in _list.Cast<Transform>().ToList()) Destroy(row.gameObject);
-            int me = (int)Me.playerClientId, n = 0;
+            int playerId = (int)Me.playerClientId, n = 0;
             for (int i = 0; i < McRecipes.All.Count; i++)
             {
                 McRecipe r = McRecipes.All[i];
                 int recipe = i;
                 bool can = _table.CanCraft(r);
-                Row(n++, $"{r.ResultDef.Name} : {r.CostText}", can, () => _table.CraftServerRpc(me, recipe));
+                Row(n++, $"{r.ResultDef.Name} : {r.CostText}", can, () => _table.CraftServerRpc(playerId, recipe));
             }
             var counts = _table.Counts;
             for (int i = 0; i < counts.Count; i++)
@@ -84,9 +84,9 @@ namespace MineCompany.World
                 if (counts[i] <= 0) continue;
                 int material = i;
                 Row(n++, $"Take out {McItemDefs.Materials[i].Name} x{Mathf.Min(counts[i], 64)} ({counts[i]} stored)", true,
-                    () => _table.TakeOutServerRpc(me, material));
+                    () => _table.TakeOutServerRpc(playerId, material));
             }
-            Row(n++, "Take off armour", McArmor.Any(me), () => _table.TakeOffArmorServerRpc(me));
+            Row(n++, "Take off armour", McArmor.Any(playerId), () => _table.TakeOffArmorServerRpc(playerId));
             Row(n, "Close", true, Close);
         }
 
