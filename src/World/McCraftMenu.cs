@@ -1,6 +1,7 @@
 using System.Linq;
 using GameNetcodeStuff;
 using MineCompany.Armor;
+using MineCompany.Items;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -83,7 +84,7 @@ namespace MineCompany.World
             {
                 if (counts[i] <= 0) continue;
                 int material = i;
-                Row(n++, $"Take out {McItemDefs.Materials[i].Name} x{Mathf.Min(counts[i], 64)} ({counts[i]} stored)", true,
+                Row(n++, $"Take out {McItemDefs.Materials[i].Name} x{Mathf.Min(counts[i], McStack.Max)} ({counts[i]} stored)", true,
                     () => _table.TakeOutServerRpc(playerId, material));
             }
             Row(n++, "Take off armour", McArmor.Any(playerId), () => _table.TakeOffArmorServerRpc(playerId));

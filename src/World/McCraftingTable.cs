@@ -143,7 +143,7 @@ namespace MineCompany.World
             PlayerControllerB player = Player(playerId, rpc);
             if (player == null || !InReach(player) || material < 0 || material >= _counts.Length || _counts[material] <= 0) return;
 
-            int amount = Mathf.Min(_counts[material], 64);
+            int amount = Mathf.Min(_counts[material], McStack.Max);
             _counts[material] -= amount;
             var stack = McSpawn.Item(McItemDefs.Materials[material].Id, TopPoint, true, (amount, 0, 0));
             Sync();

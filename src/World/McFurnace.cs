@@ -73,7 +73,7 @@ public class McFurnace : McStation
 
     // Smelt only while there's both a reachable output and free space for it.
     private bool CanSmelt =>
-        _inCount > 0 && Result != null && (_outCount == 0 || Output == Result) && _outCount < 64;
+        _inCount > 0 && Result != null && (_outCount == 0 || Output == Result) && _outCount < McStack.Max;
 
     // Server only. Progress only runs while something is cooking, and the
     // lit fire is a state everyone syncs.
@@ -105,7 +105,7 @@ public class McFurnace : McStation
         if (held is McStack stack && stack.Def.SmeltsTo.Length > 0)
         {
             var index = McItemDefs.Materials.IndexOf(stack.Def);
-            return (_inCount == 0 || _inId == index) && _inCount < 64
+            return (_inCount == 0 || _inId == index) && _inCount < McStack.Max
                 ? ($"Smelt {stack.Def.Name} x{stack.Count} : [E]", true)
                 : ($"The furnace is busy with {Input?.Name}", false);
         }
@@ -145,7 +145,7 @@ public class McFurnace : McStation
         if (stack == null || player.currentlyHeldObjectServer != stack || stack.Def.SmeltsTo.Length == 0) return;
         var index = McItemDefs.Materials.IndexOf(stack.Def);
         if (_inCount > 0 && _inId != index) return;
-        var take = Mathf.Min(stack.Count, 64 - _inCount);
+        var take = Mathf.Min(stack.Count, McStack.Max - _inCount);
         if (take <= 0) return;
         _inId = index;
         _inCount += take;
@@ -177,9 +177,9 @@ public class McFurnace : McStation
     protected override void LoadState(int[] d)
     {
         _inId = d.Length > 0 ? d[0] : -1;
-        _inCount = d.Length > 1 ? Mathf.Clamp(d[1], 0, 64) : 0;
+        _inCount = d.Length > 1 ? Mathf.Clamp(d[1], 0, McStack.Max) : 0;
         _outId = d.Length > 2 ? d[2] : -1;
-        _outCount = d.Length > 3 ? Mathf.Clamp(d[3], 0, 64) : 0;
+        _outCount = d.Length > 3 ? Mathf.Clamp(d[3], 0, McStack.Max) : 0;
         _progress = d.Length > 4 ? d[4] / 1000f : 0;
         if (Input == null) _inCount = 0;
         if (Output == null) _outCount = 0;
