@@ -76,8 +76,7 @@ namespace MineCompany.World
             {
                 McRecipe r = McRecipes.All[i];
                 int recipe = i;
-                bool can = _table.CanCraft(r);
-                Row(n++, $"{r.ResultDef.Name} : {r.CostText}", can, () => _table.CraftServerRpc(playerId, recipe));
+                Row(n++, $"{r.ResultDef.Name} : {r.CostText}", _table.CanCraft(r), () => _table.CraftServerRpc(playerId, recipe));
             }
             var counts = _table.Counts;
             for (int i = 0; i < counts.Count; i++)

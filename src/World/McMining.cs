@@ -57,8 +57,7 @@ internal sealed class McMining
         if (target == null) return;
 
         // Vanilla cadence: progress is given per game tick, twenty a second.
-        var ench = _pick.Enchants;
-        _progress += Ores.ProgressPerTick(target.Type, _pick.Def.Tier, ench.Level(Ench.Efficiency), p.thisController.isGrounded) * Time.deltaTime * 20;
+        _progress += Ores.ProgressPerTick(target.Type, _pick.Def.Tier, _pick.Enchants.Level(Ench.Efficiency), p.thisController.isGrounded) * Time.deltaTime * 20;
         if (Time.time >= _nextHitSound)
         {
             _nextHitSound = Time.time + 0.2f;

@@ -70,8 +70,7 @@ public class McOreBlock : NetworkBehaviour
     internal void CrackServerRpc(int stage, ServerRpcParams rpc = default)
     {
         if (NetworkManager is not { IsListening: true }) return;
-        int s = Mathf.Clamp(stage, -1, 9);
-        CrackClientRpc(s, rpc.Receive.SenderClientId);
+        CrackClientRpc(Mathf.Clamp(stage, -1, 9), rpc.Receive.SenderClientId);
     }
 
     [ClientRpc]

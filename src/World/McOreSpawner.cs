@@ -27,19 +27,16 @@ internal static class McOreSpawner
     {
         var prefab = NetworkPrefabs.CreateNetworkPrefab("MC_ore");
         // No NetworkTransform: the block never moves once spawned.
-        var net = prefab.GetComponent<NetworkObject>();
-        net.AutoObjectParentSync = false;
+        prefab.GetComponent<NetworkObject>().AutoObjectParentSync = false;
 
         // Layer 8 (Room).
         prefab.layer = 8;
         // A unit cube with its pivot at the centre; the instance scale sets the block size.
-        var col = prefab.AddComponent<BoxCollider>();
-        col.size = Vector3.one;
+        prefab.AddComponent<BoxCollider>().size = Vector3.one;
 
         var view = new GameObject("View") { layer = 8 };
         view.transform.SetParent(prefab.transform, false);
-        var filter = view.AddComponent<MeshFilter>();
-        filter.sharedMesh = McBlocks.Cube;
+        view.AddComponent<MeshFilter>().sharedMesh = McBlocks.Cube;
         var render = view.AddComponent<MeshRenderer>();
 
         var node = new GameObject("ScanNode") { layer = 22 };       // ScanNode

@@ -27,8 +27,7 @@ internal static class McStations
     static GameObject Make<T>(string name, McBlocks.Faces faces) where T : McStation
     {
         var go = NetworkPrefabs.CreateNetworkPrefab(name);
-        var netobj = go.GetComponent<NetworkObject>();
-        netobj.AutoObjectParentSync = false;
+        go.GetComponent<NetworkObject>().AutoObjectParentSync = false;
         go.layer = 8;
         go.AddComponent<BoxCollider>().size = Vector3.one;
         var view = new GameObject("View") {layer = 8};
