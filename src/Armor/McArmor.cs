@@ -102,7 +102,7 @@ internal static class McArmor
             if (!worn[i].IsEmpty)
             {
                 var g = McSpawn.Item(worn[i].Item.Id, at + Random.insideUnitSphere * 0.3f, inShip,
-                    (Ammo: 0, Ench: worn[i].Ench, Damage: worn[i].Damage));
+                    (ammo: 0, ench: worn[i].Ench, damage: worn[i].Damage));
                 if (g != null) dropped.Add(g);
             }
         if (dropped.Count > 0 || Any(playerId))

@@ -17,7 +17,7 @@ internal static class McSpawn
     /// <summary>
     /// The host's spawn path: the item in its place, networked, and announced to everyone.
     /// </summary>
-    internal static GrabbableObject Item(string id, Vector3 position, bool inShip, (int ammo, int enchants, int damage)? state = null)
+    internal static GrabbableObject Item(string id, Vector3 position, bool inShip, (int ammo, int ench, int damage)? state = null)
     {
         if (!McContent.Items.TryGetValue(id, out var item)) return null;
         var parent = inShip ? StartOfRound.Instance.elevatorTransform : RoundManager.Instance.spawnedScrapContainer;
